@@ -1,0 +1,8 @@
+using Microsoft.Office.Interop.Excel;
+
+namespace ValleRel.Classes.Charting
+{
+    internal class DefaultChartStyles
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace ValleRel.Classes
+{
+    /// <summary>
+    /// Empty placeholder class with no members.
+    /// </summary>
+    class CustomColors
+    {
+    }
+}

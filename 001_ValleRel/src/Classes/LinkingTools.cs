@@ -1,0 +1,15 @@
+using Microsoft.Office.Tools.Excel;
+using ValleRel.Model;
+using System.Media;
+using System.Windows.Forms;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace ValleRel.Classes
+{
+    /// <summary>
+    /// Empty class with no members; nothing in this file depends on it.
+    /// </summary>
+    class LinkingTools
+    {
+    }
+}
