@@ -11,7 +11,7 @@ namespace Tests
     public class ExcelFileLibraryTests
     {
         /// <summary>Model, Data and Notes sheets, saved in a temporary folder. The Documents folder (under
-        /// Mono: HOME, read once per process) is the test process's temporary one (tests.runsettings):
+        /// Mono: HOME, read once per process) is the test process's temporary one (tests/Tests.csproj):
         /// its library starts empty.</summary>
         private static ExcelHost SavedBook(out string home)
         {

@@ -13,7 +13,7 @@ namespace Tests
 {
     /// <summary>The PowerPoint library: LibraryForm from the ribbon's Decks, Slides and Objects buttons, and Update
     /// Library Links. The Documents folder (under Mono: HOME, read once per process) is the test process's temporary
-    /// one (tests.runsettings); each test starts with an empty PowerPoint library there, and with its own shared
+    /// one (tests/Tests.csproj); each test starts with an empty PowerPoint library there, and with its own shared
     /// folder recorded as the shared library but not there until the test makes it.</summary>
     public class PowerPointLibraryTests : IDisposable
     {

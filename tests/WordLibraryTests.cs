@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The Word library (LibraryUtility.OpenLibrary and UpdateLinks from the ribbon). The Documents
-    /// folder is the test process's temporary HOME (tests.runsettings); each test starts with an empty
+    /// folder is the test process's temporary HOME (tests/Tests.csproj); each test starts with an empty
     /// Word library there and no shared folder set.</summary>
     public class WordLibraryTests
     {
