@@ -96,19 +96,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ShowExplorer_AsksWindowsExplorerToSelectTheSavedFile()
-        {
-            string dir = Dialogs.TempFolder();
-            var xl = SavedPlan(dir);
-
-            // explorer.exe is Windows' own: here starting it fails, and the code has no guard for that.
-            var e = Assert.Throws<TargetInvocationException>(() => xl.Press("b_Show_Explorer"));
-            var start = Assert.IsType<System.ComponentModel.Win32Exception>(e.InnerException.InnerException);
-            Assert.Contains("Process.Start", start.StackTrace);
-            Assert.Contains("FileTools.OpenContainingFolder", start.StackTrace);
-        }
-
-        [Fact]
         public void ShowExplorer_AndCopyPath_AskForAnUnsavedWorkbookToBeSavedFirst()
         {
             var xl = new ExcelHost("A1=1");

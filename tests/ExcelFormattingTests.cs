@@ -45,18 +45,8 @@ namespace Tests
             Assert.Equal("#,##0.0_);(#,##0.0);\"–\"_);@", xl["A1:A2"].NumberFormat);
         }
 
-        [Fact]
-        public void NumberCycle_StartsAtTheFirstFormatWhenTheCurrentOneIsNotInTheCycle()
-        {
-            var xl = new ExcelHost("A1=5");
-            xl.Select("A1");
-
-            xl.Press("b_PercentCycle");
-
-            Assert.Equal("0%;(0%);\"–\"_);@_)", xl["A1"].NumberFormat);
-        }
-
         [Theory]
+        [InlineData("b_PercentCycle", "0%;(0%);\"–\"_);@_)")]
         [InlineData("b_CurrencyCycle", "$#,##0_);($#,##0);\"–\"_);@_)")]
         [InlineData("b_DateCycle", "m/d/yyyy_);@_)")]
         [InlineData("b_MultipleCycle", "#,##0\"x\"_);(#,##0\"x\");\"–\"_);@_)")]
