@@ -124,6 +124,28 @@ namespace Tests
             Assert.DoesNotContain(range, pictures);
         }
 
+        /// <summary>The 360 x 220 chart comes in at its own size (a picture pasted, an SVG of 360pt by 220pt),
+        /// so the side the size mode keeps gives the other one by the chart's ratio.</summary>
+        [Theory]
+        [InlineData("Picture", "Match Width", 300, 150, "300,183.3")]
+        [InlineData("SVG", "Match Width", 200, 150, "200,122.2")]
+        [InlineData("SVG", "Match Height", 150, 120, "196.4,120")]
+        public void UpdateAllLinks_AChartPictureKeepsTheChartsRatio(string importType, string sizeMode, float width, float height, string expected)
+        {
+            var xl = new ExcelHost("A1=Quarter", "B1=Sales", "A2=Q1", "B2=10");
+            ((Excel.ChartObjects)xl.Sheet.ChartObjects()).Add(200, 10, 360, 220).Name = "SalesChart";
+            string path = Path.Combine(TempDir(), "charts.xlsx");
+            xl.Book.SaveAs(path);
+            var word = new WordHost("Sales by quarter:");
+            Linked(word, "Sales by quarter", "Chart", path, "Sheet1", "SalesChart", importType, sizeMode, 72, 100, width, height);
+
+            using (new WordDialogs("OK"))
+                word.Press("btnUpdateAllLinks");
+
+            var picture = word.Doc.Shapes.Cast<Word.Shape>().Single();
+            Assert.Equal(expected, Math.Round(picture.Width, 1) + "," + Math.Round(picture.Height, 1));
+        }
+
         [Fact]
         public void LinkManager_GoToSelectsTheLink_RemoveDeletesAShapeAndAsksWhatToDoWithATextLink()
         {

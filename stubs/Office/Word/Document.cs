@@ -186,10 +186,11 @@ namespace Microsoft.Office.Interop.Word
             _doc.Select(R, pasted);
         }
 
+        /// <summary>The copied object's own width or height; a chart's is its chart area's, as Word shows it.</summary>
         static float Size(object o, string name)
         {
-            try { return Convert.ToSingle(o.GetType().GetProperty(name)?.GetValue(o) ?? 100f); }
-            catch { return 100f; }
+            if (o is Microsoft.Office.Interop.Excel.Chart chart) o = chart.ChartArea;
+            return Convert.ToSingle(o.GetType().GetProperty(name).GetValue(o));
         }
     }
 

@@ -2,7 +2,6 @@
 // pasting what Excel copied as a floating picture, text boxes, pictures from files and the aspect-ratio lock.
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Word
@@ -40,21 +39,16 @@ namespace Microsoft.Office.Interop.Word
         public Shape AddTextbox(MsoTextOrientation Orientation, float Left, float Top, float Width, float Height, object Anchor = null) =>
             new Shape(_story, Anchor as Range, MsoShapeType.msoTextBox, "Text Box") { Left = Left, Top = Top, Width = Width, Height = Height };
 
-        /// <summary>A floating picture of the file; without a size it takes the width and height an SVG file names
-        /// (nothing else is read from the file).</summary>
+        /// <summary>A floating picture of the file; without a size it takes the width and height an SVG file names,
+        /// with their units, as PowerPoint's does (nothing else is read from the file).</summary>
         public Shape AddPicture(string FileName, object LinkToFile = null, object SaveWithDocument = null, object Left = null, object Top = null,
             object Width = null, object Height = null, object Anchor = null)
         {
             if (!File.Exists(FileName)) throw WordError.Fail("The file could not be found.", 5152);
             float? Given(object o) => o == null || o is System.Reflection.Missing ? (float?)null : Convert.ToSingle(o);
-            string content = File.ReadAllText(FileName);
-            float Native(string attribute)
-            {
-                var m = Regex.Match(content, "<svg[^>]*\\b" + attribute + "=\"([0-9.]+)\"");
-                return m.Success ? float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0f;
-            }
+            var svg = PowerPoint.Shape.SvgSize(FileName);
             return new Shape(_story, Anchor as Range, MsoShapeType.msoPicture, "Picture")
-            { Left = Given(Left) ?? 0f, Top = Given(Top) ?? 0f, Width = Given(Width) ?? Native("width"), Height = Given(Height) ?? Native("height") };
+            { Left = Given(Left) ?? 0f, Top = Given(Top) ?? 0f, Width = Given(Width) ?? svg?.w ?? 0f, Height = Given(Height) ?? svg?.h ?? 0f };
         }
     }
 
