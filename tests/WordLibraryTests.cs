@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
+using Word = Microsoft.Office.Interop.Word;
 
 namespace Tests
 {
@@ -116,6 +117,27 @@ namespace Tests
             Assert.Contains("<LibraryMetadata><ID>" + Path.GetFileNameWithoutExtension(file).Split('_')[1] + "</ID>",
                 word.Doc.CustomXMLParts.Cast<Microsoft.Office.Core.CustomXMLPart>().Single().XML);
             Assert.True(Directory.Exists(Path.Combine(shared, "Word", "Pages")));
+        }
+
+        [Fact]
+        public void DocumentLibrary_NewKeepsTheFormattingTablesAndContentControls_WhichInsertPutsIntoAnotherDocument()
+        {
+            EmptyLibrary();
+            var word = new WordHost("Travel policy", "Book early");
+            word.Find("Travel policy").Font.Bold = 1;
+            word.Doc.Tables.Add(word.Find("Book", caret: true), 2, 2).Cell(2, 1).Range.Text = "Hotel";
+            word.Doc.ContentControls.Add(Word.WdContentControlType.wdContentControlText, word.Find("early")).Title = "When";
+            Word.Document other = null;
+            using (new Steps(
+                Click("New"), Type("Travel Policy"), Click("OK"),
+                f => { other = word.App.Documents.Add(); Choose("Travel Policy", "Insert")(f); }, Click("OK"),
+                f => f.Close()))
+                word.Press("btnDocumentLibrary");
+
+            Assert.Equal(word.Doc.Content.Text + "\r", other.Content.Text);
+            Assert.Equal(1, other.Range(0, 13).Font.Bold);
+            Assert.Equal("Hotel\r\a", other.Tables.Cast<Word.Table>().Single().Cell(2, 1).Range.Text);
+            Assert.Equal("When:early", string.Join(",", other.ContentControls.Cast<Word.ContentControl>().Select(c => c.Title + ":" + c.Range.Text)));
         }
 
         private static void StringAssert(string actual, string prefix) => Assert.StartsWith(prefix, actual);

@@ -117,12 +117,10 @@ namespace RenneDex
             string path = Path.Combine(GetLibraryPath(), safe + "_" + Guid.NewGuid().ToString("N") + ".docx");
             try
             {
-                // The text goes ahead of the new document's own last paragraph mark.
-                string text = range.Text.TrimEnd('\r');
                 Word.Document copy = _app.Documents.Add();
                 try
                 {
-                    copy.Range(0, 0).Text = text;
+                    copy.Content.FormattedText = range.FormattedText;
                     copy.SaveAs2(path);
                 }
                 finally

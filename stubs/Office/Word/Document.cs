@@ -106,7 +106,7 @@ namespace Microsoft.Office.Interop.Word
                 ? 1 + Body.Chars.ToString().Count(c => c == '\f')
                 : throw new NotSupportedException("The Word stand-in counts pages only.");
 
-        /// <summary>The body text, one paragraph or table row a line, cells separated by tabs: what the stand-in writes to files.</summary>
+        /// <summary>The body text, one paragraph or table row a line, cells separated by tabs: what the stand-in writes to PDF files.</summary>
         internal string PlainText
         {
             get
@@ -117,15 +117,15 @@ namespace Microsoft.Office.Interop.Word
             }
         }
 
-        /// <summary>Saves under FileName: a relative name goes beside the document (or in the current
-        /// folder); a web address is recorded but nothing is written.</summary>
+        /// <summary>Saves the body under FileName as the stand-in's own file (Range.ToXml): a relative name goes beside
+        /// the document (or in the current folder); a web address is recorded but nothing is written.</summary>
         public void SaveAs2(object FileName = null)
         {
             string name = FileName == null || FileName is System.Reflection.Missing ? FullName : Convert.ToString(FileName);
             bool IsWeb(string s) => s.StartsWith("http", StringComparison.OrdinalIgnoreCase);
             if (!IsWeb(name) && !System.IO.Path.IsPathRooted(name))
                 name = IsWeb(Path) ? Path.TrimEnd('/') + "/" + name : System.IO.Path.Combine(Path.Length > 0 ? Path : Environment.CurrentDirectory, name);
-            if (!IsWeb(name)) File.WriteAllText(name, PlainText);
+            if (!IsWeb(name)) Content.ToXml().Save(name);
             int cut = IsWeb(name) ? name.LastIndexOf('/') : name.Length - System.IO.Path.GetFileName(name).Length;
             FullName = name;
             Name = name.Substring(cut).TrimStart('/', '\\');

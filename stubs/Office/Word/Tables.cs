@@ -46,6 +46,13 @@ namespace Microsoft.Office.Interop.Word
             story.Tables.Add(this);
         }
 
+        /// <summary>A table over text that holds its cells' marks already; its rows and cells are added after.</summary>
+        internal Table(Range span)
+        {
+            Span = span;
+            span.Story.Tables.Add(this);
+        }
+
         public Rows Rows => new Rows(RowList.Count);
         public Columns Columns => new Columns(RowList.Count == 0 ? 0 : RowList.Max(r => r.Cells.Count));
         public Borders Borders { get; } = new Borders();
