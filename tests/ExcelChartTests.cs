@@ -296,7 +296,7 @@ namespace Tests
             var xl = Book("B7=30", "B8=40", "B9=50");
             var chart = Chart(xl, Excel.XlChartType.xlColumnClustered, "B");
             var source = (Excel.ChartObject)chart.Parent;
-            xl.App.InputBoxAnswers.Enqueue("5");   // rows
+            xl.App.InputBoxAnswers.Enqueue("5.0");   // rows: Excel gives a number typed into its box back as a Double
             xl.App.InputBoxAnswers.Enqueue("0");   // columns
 
             xl.Press("b_OffsetChart");

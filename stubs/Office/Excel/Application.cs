@@ -135,7 +135,8 @@ namespace Microsoft.Office.Interop.Excel
             if (Scroll is bool b && b && Selection is Range sel && ActiveWindow != null) { ActiveWindow.ScrollRow = sel.Row; ActiveWindow.ScrollColumn = sel.Column; }
         }
 
-        /// <summary>Answers for InputBox, queued by the host (the user's typing); none left means Cancel.</summary>
+        /// <summary>Answers for InputBox, queued by the host (the user's typing); none left means Cancel. Type 1 gives
+        /// a number (a Double), and False for text that is no number; Type 8 a range.</summary>
         public readonly Queue<string> InputBoxAnswers = new Queue<string>();
         public dynamic InputBox(string Prompt, object Title = null, object Default = null, object Left = null, object Top = null,
             object HelpFile = null, object HelpContextID = null, object Type = null)
@@ -143,6 +144,8 @@ namespace Microsoft.Office.Interop.Excel
             if (InputBoxAnswers.Count == 0) return false;
             string answer = InputBoxAnswers.Dequeue();
             if (Type != null && Convert.ToInt32(Type) == 8) return Evaluate(answer);
+            if (Type != null && Convert.ToInt32(Type) == 1)
+                return double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out double n) ? (object)n : false;
             return answer;
         }
     }
