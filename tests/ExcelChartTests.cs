@@ -580,7 +580,7 @@ namespace Tests
         {
             var xl = Book();
             xl.Book.Worksheets.Add(After: xl.Sheet);
-            var chart = Chart(xl, Excel.XlChartType.xlColumnClustered, "B");
+            Chart(xl, Excel.XlChartType.xlColumnClustered, "B");
             var said = new List<string>();
 
             // OK with no sheet ticked.
@@ -591,14 +591,13 @@ namespace Tests
                 ((Button)picker.AcceptButton).PerformClick();
                 return true;
             }, Answer(said));
-            // An offset that leaves the sheet: the copy is made, its series can't be moved.
+            // An offset that leaves the sheet: its series can't be moved, and no copy is made.
             xl.App.InputBoxAnswers.Enqueue("-5");
             xl.App.InputBoxAnswers.Enqueue("0");
             Drive(() => xl.Press("b_OffsetChart"), Answer(said));
 
             Assert.Equal(new[] { "No destination sheets selected.", "Failed to duplicate chart:\r\nException from HRESULT: 0x800A03EC" }, said);
-            var copy = ((Excel.ChartObject)xl.Sheet.ChartObjects(2)).Chart;
-            Assert.Equal(Series(chart, 1).Formula, Series(copy, 1).Formula);
+            Assert.Equal(1, ((Excel.ChartObjects)xl.Sheet.ChartObjects()).Count);
         }
 
         [Fact]

@@ -61,6 +61,10 @@ namespace ValleRel
                 app.EnableEvents = false;
                 app.DisplayAlerts = false;
 
+                // The moved formulas are worked out on the source's series first, so an offset
+                // that leaves the sheet fails before any copy is made.
+                string[] moved = OffsetSeries(chartObj.Chart, sheet, rowOffset, colOffset);
+
                 // The copy is made on the source's own sheet, so the sheet relinking inside
                 // DuplicateOnce leaves every reference as it is.
                 ChartDuplicator.DuplicateOnce(chartObj, sheet, sheet, wb.Name);
@@ -71,7 +75,8 @@ namespace ValleRel
                 copy.Left = chartObj.Left + chartObj.Width + Gap;
                 copy.Top = chartObj.Top;
 
-                OffsetSeries(copy.Chart, sheet, rowOffset, colOffset);
+                dynamic copySeries = copy.Chart.SeriesCollection(Type.Missing);
+                for (int idx = 1; idx <= moved.Length; idx++) copySeries.Item(idx).Formula = moved[idx - 1];
                 Marshal.ReleaseComObject(copy);
             }
             catch (Exception ex)
@@ -88,21 +93,20 @@ namespace ValleRel
         }
 
         /// <summary>
-        /// Moves every reference in each series' SERIES formula (name, categories and values) by
-        /// the offset. Setting the formula re-points the series in one step.
+        /// Each series' SERIES formula (name, categories and values) with every reference moved by
+        /// the offset. Setting such a formula re-points a series in one step.
         /// </summary>
-        private static void OffsetSeries(Excel.Chart chart, Excel.Worksheet sheet, int rowOffset, int colOffset)
+        private static string[] OffsetSeries(Excel.Chart chart, Excel.Worksheet sheet, int rowOffset, int colOffset)
         {
             dynamic seriesCol = chart.SeriesCollection(Type.Missing);
-            int count = (int)seriesCol.Count;
-            for (int idx = 1; idx <= count; idx++)
+            var moved = new string[(int)seriesCol.Count];
+            for (int idx = 1; idx <= moved.Length; idx++)
             {
                 dynamic ser = seriesCol.Item(idx);
-                string f = ser.Formula;
-                string nf = OffsetReferences(sheet, f, rowOffset, colOffset);
-                if (!string.Equals(nf, f, StringComparison.Ordinal)) ser.Formula = nf;
+                moved[idx - 1] = OffsetReferences(sheet, ser.Formula, rowOffset, colOffset);
                 Marshal.ReleaseComObject(ser);
             }
+            return moved;
         }
 
         /// <summary>
@@ -120,7 +124,7 @@ namespace ValleRel
             for (int i = 0; i < pieces.Length; i += 2)
             {
                 // Each cell is moved with Excel's own Offset and written back with the same '$'
-                // signs. An offset that leaves the sheet throws here, before the series changes.
+                // signs. An offset that leaves the sheet throws here, before the copy is made.
                 pieces[i] = CellRef.Replace(pieces[i], m =>
                 {
                     Excel.Range cell = sheet.Range[m.Value].Offset[rowOffset, colOffset];

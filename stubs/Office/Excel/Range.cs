@@ -203,6 +203,8 @@ namespace Microsoft.Office.Interop.Excel
         public RangeAccessor Offset => new RangeAccessor((ro, co) =>
         {
             int dr = Missing(ro) ? 0 : ToInt(ro), dc = Missing(co) ? 0 : ToInt(co);
+            // As in Excel, an offset past the sheet's edge fails.
+            if (AreaList.Any(a => a.R1 + dr < 1 || a.C1 + dc < 1 || a.R2 + dr > A1.MaxRows || a.C2 + dc > A1.MaxCols)) throw Workbook.Fail();
             return new Range(Sheet, AreaList.Select(a => new Area(a.R1 + dr, a.C1 + dc, a.R2 + dr, a.C2 + dc)), Kind);
         });
 
