@@ -429,10 +429,12 @@ namespace Tests
         // ------------------------------------------------------------------ Brand
 
         [Fact]
-        public void ChartBrandFormat_AppliesTheColoursFontLegendAndGridlinesSavedInSettings()
+        public void ChartBrandFormat_AppliesTheColoursFontLegendAndGridlinesSavedInSettings_APieAllButGridlines()
         {
             var xl = Book();
-            var chart = Chart(xl, Excel.XlChartType.xlColumnClustered);
+            var pie = Chart(xl, Excel.XlChartType.xlPie, "B", select: false);
+            var chart = Chart(xl, Excel.XlChartType.xlColumnClustered, select: false);
+            xl.App.SetSelection(new Excel.DrawingObjects(xl.Sheet.Shapes.Range(new[] { pie, chart }.Select(c => ((Excel.ChartObject)c.Parent).Name).ToArray())));
 
             Drive(() => xl.Press("btnSettings"), () =>
             {
@@ -455,6 +457,7 @@ namespace Tests
             Assert.Equal(("Arial", 9f), (font.Name, font.Size));
             Assert.False(chart.HasLegend);
             Assert.True(Axis(chart, Excel.XlAxisType.xlValue).HasMajorGridlines);
+            Assert.Equal(("#1F3864", false), (ColorTranslator.ToHtml(ColorTranslator.FromOle(Series(pie, 1).Format.Fill.ForeColor.RGB)), pie.HasLegend));
         }
 
         // ------------------------------------------------------------------ what the jobs refuse, and their branches

@@ -69,8 +69,8 @@ namespace ValleRel.Classes.Brand
             }
 
             if (s.HasLegend.HasValue) chart.HasLegend = s.HasLegend.Value;
-            if (s.HasMajorGridlines.HasValue)
-                ((Excel.Axis)chart.Axes(Excel.XlAxisType.xlValue)).HasMajorGridlines = s.HasMajorGridlines.Value;
+            if (s.HasMajorGridlines.HasValue && FormatTools.TryGetAxis(chart, Excel.XlAxisType.xlValue) is Excel.Axis axis)
+                axis.HasMajorGridlines = s.HasMajorGridlines.Value;
         }
     }
 }

@@ -315,7 +315,7 @@ namespace ValleRel.Classes.Charting
         /// <summary>
         /// Returns null when Axes throws because the chart has no axis of that type and group.
         /// </summary>
-        private static Ax.Axis TryGetAxis(Ax.Chart ch, Ax.XlAxisType type,
+        internal static Ax.Axis TryGetAxis(Ax.Chart ch, Ax.XlAxisType type,
                                           Ax.XlAxisGroup grp = Ax.XlAxisGroup.xlPrimary)
         {
             try { return (Ax.Axis)ch.Axes(type, grp); }
