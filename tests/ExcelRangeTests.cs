@@ -161,14 +161,18 @@ namespace Tests
             Assert.Equal("A1:C3", Address(xl.Sheet.UsedRange));
         }
 
-        [Fact]
-        public void DeleteBlankRows_WithOneCellSelected_WorksOnTheUsedRange()
+        [Theory]
+        [InlineData("A1")]
+        [InlineData("A:F")]   // whole columns: their part inside the used range, not 1,048,576 rows one by one
+        public void DeleteBlankRows_WithOneCellOrWholeColumnsSelected_WorksOnTheUsedRange(string selection)
         {
             var xl = new ExcelHost("A1=1", "A3=3", "B4==A3");
-            xl.Select("A1");
+            xl.Select(selection);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
 
             xl.Press("b_deleteBlankRows");
 
+            Assert.InRange(clock.Elapsed.TotalSeconds, 0, 1);
             Assert.Equal(3.0, xl["A2"].Value2);
             Assert.Equal("=A2", xl["B3"].Formula);
             Assert.Equal("A1:B3", Address(xl.Sheet.UsedRange));

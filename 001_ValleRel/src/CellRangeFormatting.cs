@@ -455,9 +455,9 @@ namespace ValleRel
         }
         
         /// <summary>
-        /// Deletes every column of the selection (or of the used range when a single cell is
-        /// selected) that holds nothing in that area. Columns go from right to left so the
-        /// indexes still to visit don't move.
+        /// Deletes every column of the selection's part inside the used range (or of the used
+        /// range when a single cell is selected) that holds nothing in that area. Columns go from
+        /// right to left so the indexes still to visit don't move.
         /// </summary>
         public static void deleteBlankColumns()
         {
@@ -480,7 +480,8 @@ namespace ValleRel
                 return;
             }
 
-            Microsoft.Office.Interop.Excel.Range area = selection.Count > 1 ? selection : selection.Worksheet.UsedRange;
+            Microsoft.Office.Interop.Excel.Range area = selection.Count > 1 ? excelApp.Intersect(selection, selection.Worksheet.UsedRange) : selection.Worksheet.UsedRange;
+            if (area == null) return;
             bool originalScreenUpdating = excelApp.ScreenUpdating;
             try
             {
