@@ -95,19 +95,24 @@ namespace Tests
         }
 
         [Fact]
-        public void TraceDependents_ListsTheCellsThatUseTheActiveCell()
+        public void TraceDependents_ListsTheCellsThatUseTheActiveCell_RightDrillsIntoADependentsDependents_LeftComesBack()
         {
             var xl = Model();
             xl.Select("B1");
-            string[] rows = null;
-            string selected = null;
+            string[] rows = null, drilled = null, back = null;
+            string selected = null, title = null;
 
             Trace(xl, "btnTraceDependents",
-                form => { rows = Rows(form); UserAnswers.Key(form, Keys.Down); },
-                form => { selected = Selected(xl); UserAnswers.Key(form, Keys.Escape); });
+                form => { title = form.Text; rows = Rows(form); UserAnswers.Key(form, Keys.Down); },
+                form => { selected = Selected(xl); UserAnswers.Key(form, Keys.Down); UserAnswers.Key(form, Keys.Right); },
+                form => { drilled = Rows(form); UserAnswers.Key(form, Keys.Left); },
+                form => { back = Rows(form); UserAnswers.Key(form, Keys.Escape); });
 
+            Assert.Equal("Trace Dependents", title);
             Assert.Equal(new[] { "B1 12.5", "D1 ", "B3 500" }, rows);
             Assert.Equal("D1", selected);
+            Assert.Equal(new[] { "B3 500", "B5 36.0%" }, drilled);
+            Assert.Equal(rows, back);
             Assert.Equal("B1", Selected(xl));
         }
 

@@ -8,7 +8,8 @@ namespace ValleRel
 
     /// <summary>
     /// The dependents' side of TracePrecedent: lists the cells whose formulas use the active cell
-    /// directly, in the same window, with the same navigation.
+    /// directly, in the same window, with the same navigation; drilling into a row lists that
+    /// cell's dependents.
     /// </summary>
     public static class TraceDependent
     {
@@ -52,6 +53,20 @@ namespace ValleRel
             // part of the traced cell's formula, so its span sits at the end of that formula with
             // no length: the box never highlights anything for it.
             var rows = new List<TracePrecedent.PrecedentInfo>();
+            AddRows(dependents, formula, rows);
+
+            // The form is shown modeless, like the precedents window, and the spreadsheet stays
+            // usable while it is open. A drilled-into cell with no dependents gets no rows.
+            var frm = new TracePrecedent.PrecedentsForm(formula, rows, activeCell)
+            {
+                Text = "Trace Dependents",
+                ListLevel = (a, f, cell, list) => { try { AddRows(cell.DirectDependents, f, list); } catch (COMException) { } }
+            };
+            frm.Show();
+        }
+
+        private static void AddRows(Excel.Range dependents, string formula, List<TracePrecedent.PrecedentInfo> rows)
+        {
             foreach (Excel.Range area in dependents.Areas)
             {
                 foreach (Excel.Range cell in area.Cells)
@@ -62,14 +77,6 @@ namespace ValleRel
                 }
                 Marshal.ReleaseComObject(area);
             }
-
-            // The form is shown modeless, like the precedents window, and the spreadsheet stays
-            // usable while it is open.
-            var frm = new TracePrecedent.PrecedentsForm(formula, rows, activeCell)
-            {
-                Text = "Trace Dependents"
-            };
-            frm.Show();
         }
     }
 }

@@ -153,6 +153,9 @@ namespace ValleRel
             }
 
             private readonly Stack<DrillDownState> _drillDownStack = new Stack<DrillDownState>();
+            // Lists the rows of a drilled-into cell: its precedents here, its dependents in the
+            // dependents window (TraceDependent).
+            public Action<Excel.Application, string, Excel.Range, List<PrecedentInfo>> ListLevel = ParseFormula;
             private readonly Panel _formulaPanel;
             private RichTextBox _currentFormulaLabel;
             private readonly Excel.Range _initialOriginCell;
@@ -534,7 +537,7 @@ namespace ValleRel
                     app.Calculation = Excel.XlCalculation.xlCalculationManual;
                     try
                     {
-                        ParseFormula(app, formula, newOrigin, packets);
+                        ListLevel(app, formula, newOrigin, packets);
                     }
                     finally
                     {
