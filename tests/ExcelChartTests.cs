@@ -296,7 +296,7 @@ namespace Tests
             var xl = Book("B7=30", "B8=40", "B9=50");
             var chart = Chart(xl, Excel.XlChartType.xlColumnClustered, "B");
             var source = (Excel.ChartObject)chart.Parent;
-            xl.App.InputBoxAnswers.Enqueue("5");   // rows
+            xl.App.InputBoxAnswers.Enqueue("5.0");   // rows: Excel gives a number typed into its box back as a Double
             xl.App.InputBoxAnswers.Enqueue("0");   // columns
 
             xl.Press("b_OffsetChart");
@@ -429,10 +429,12 @@ namespace Tests
         // ------------------------------------------------------------------ Brand
 
         [Fact]
-        public void ChartBrandFormat_AppliesTheColoursFontLegendAndGridlinesSavedInSettings()
+        public void ChartBrandFormat_AppliesTheColoursFontLegendAndGridlinesSavedInSettings_APieAllButGridlines()
         {
             var xl = Book();
-            var chart = Chart(xl, Excel.XlChartType.xlColumnClustered);
+            var pie = Chart(xl, Excel.XlChartType.xlPie, "B", select: false);
+            var chart = Chart(xl, Excel.XlChartType.xlColumnClustered, select: false);
+            xl.App.SetSelection(new Excel.DrawingObjects(xl.Sheet.Shapes.Range(new[] { pie, chart }.Select(c => ((Excel.ChartObject)c.Parent).Name).ToArray())));
 
             Drive(() => xl.Press("btnSettings"), () =>
             {
@@ -455,6 +457,7 @@ namespace Tests
             Assert.Equal(("Arial", 9f), (font.Name, font.Size));
             Assert.False(chart.HasLegend);
             Assert.True(Axis(chart, Excel.XlAxisType.xlValue).HasMajorGridlines);
+            Assert.Equal(("#1F3864", false), (ColorTranslator.ToHtml(ColorTranslator.FromOle(Series(pie, 1).Format.Fill.ForeColor.RGB)), pie.HasLegend));
         }
 
         // ------------------------------------------------------------------ what the jobs refuse, and their branches
@@ -580,7 +583,7 @@ namespace Tests
         {
             var xl = Book();
             xl.Book.Worksheets.Add(After: xl.Sheet);
-            var chart = Chart(xl, Excel.XlChartType.xlColumnClustered, "B");
+            Chart(xl, Excel.XlChartType.xlColumnClustered, "B");
             var said = new List<string>();
 
             // OK with no sheet ticked.
@@ -591,14 +594,13 @@ namespace Tests
                 ((Button)picker.AcceptButton).PerformClick();
                 return true;
             }, Answer(said));
-            // An offset that leaves the sheet: the copy is made, its series can't be moved.
+            // An offset that leaves the sheet: its series can't be moved, and no copy is made.
             xl.App.InputBoxAnswers.Enqueue("-5");
             xl.App.InputBoxAnswers.Enqueue("0");
             Drive(() => xl.Press("b_OffsetChart"), Answer(said));
 
             Assert.Equal(new[] { "No destination sheets selected.", "Failed to duplicate chart:\r\nException from HRESULT: 0x800A03EC" }, said);
-            var copy = ((Excel.ChartObject)xl.Sheet.ChartObjects(2)).Chart;
-            Assert.Equal(Series(chart, 1).Formula, Series(copy, 1).Formula);
+            Assert.Equal(1, ((Excel.ChartObjects)xl.Sheet.ChartObjects()).Count);
         }
 
         [Fact]
