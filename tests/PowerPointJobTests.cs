@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Microsoft.Office.Core;
+using ValleRel.Settings;
 using Xunit;
 using static Tests.PowerPointDialogs;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
@@ -18,6 +19,7 @@ namespace Tests
         // ---------------------------------------------------------------- alignment
 
         [Theory]
+        [InlineData("btnAlignLeft", true, 60f, 60f)]
         [InlineData("btnAlignRight", true, -20f, 20f)]
         [InlineData("btnAlignCenter", true, 20f, 40f)]
         [InlineData("btnAlignTop", false, 300f, 300f)]
@@ -50,6 +52,24 @@ namespace Tests
             pp.Press("btnAlignLeft");
 
             Assert.Equal(-25f, s.Left, 3);
+        }
+
+        [Fact]
+        public void AlignLeft_WithAlignToBorderOffInSettingsJson_PutsTheShapeNotItsOutlineOnTheSlideEdge()
+        {
+            System.IO.Directory.CreateDirectory(SettingsManager.AppDataDir);
+            System.IO.File.WriteAllText(SettingsManager.JsonPath, "{ \"AlignToBorder\": false }");
+            try
+            {
+                var pp = new PowerPointHost();
+                var s = pp.AddShape(100, 100, 100, 50);
+                pp.Select(s);
+
+                pp.Press("btnAlignLeft");
+
+                Assert.Equal(0f, s.Left);
+            }
+            finally { SettingsManager.Save(new AllSettings()); }
         }
 
         [Fact]

@@ -12,6 +12,8 @@ namespace BrivaVio
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
+            // settings.json: the shared settings the PowerPoint jobs read (AlignToBorder)
+            ValleRel.Settings.SettingsManager.Load();
             // The update check runs in the background; its prompt is owned by PowerPoint's window.
             CaldeTia.UpdateManager.CheckForUpdatesOnStartup(new WindowHandleWrapper(new IntPtr(Application.HWND)));
             LicenseCheck = CheckLicenseAsync();
