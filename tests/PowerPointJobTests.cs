@@ -467,12 +467,14 @@ namespace Tests
         };
 
         [Fact]
-        public void CustomColors_EditedSwatchesAndTheirShades_BecomeTheThemesCustomColours()
+        public void CustomColors_OpensAtItsFullWidth_EditedSwatchesAndTheirShades_BecomeTheThemesCustomColours()
         {
             var pp = new PowerPointHost();
+            int width = 0;
 
-            using (new PowerPointDialogs(EditSwatch(0, "Brand", "1f77b4").Concat(new[] { Press("Generate Shades", closes: false), Press("Apply") }).ToArray()))
+            using (new PowerPointDialogs(EditSwatch(0, "Brand", "1f77b4").Prepend(On("CustomColorForm", f => width = f.Width)).Concat(new[] { Press("Generate Shades", closes: false), Press("Apply") }).ToArray()))
                 pp.Press("btnCustomColors");
+            Assert.Equal(720, width);
 
             var colours = CustomColours(pp.Presentation);
             Assert.Equal(50, colours.Length);

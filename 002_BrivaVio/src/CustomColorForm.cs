@@ -63,10 +63,10 @@ namespace BrivaVio
             MinimizeBox = false;
             Width = 720;
             MinimumSize = new System.Drawing.Size(720, 0);
-            // AutoSize with GrowAndShrink sizes the form to its content. The 720 minimum width
-            // keeps it from shrinking narrower than the swatch card.
+            // AutoSize with GrowOnly grows the form to its content from the 720 width. (Under Mono,
+            // GrowAndShrink shrinks it to its padding: a top-docked panel gives it no width.)
             AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            AutoSizeMode = AutoSizeMode.GrowOnly;
             Padding = new Padding(20);
             Font = new Font("Segoe UI", 9F);
             BackColor = System.Drawing.Color.White;
