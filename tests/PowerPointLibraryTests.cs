@@ -63,12 +63,13 @@ namespace Tests
         // ---------------------------------------------------------------- the jobs, from the ribbon
 
         [Fact]
-        public void SlideLibrary_SavesTheSlideInViewAndInsertsItAfterTheCurrentSlideTaggedWithItsId()
+        public void SlideLibrary_SavesOnlyTheSlideInViewOfTwoChosenAndInsertsItAfterTheCurrentSlideTaggedWithItsId()
         {
             var pp = new PowerPointHost(slides: 3);
             Box(pp.Slide(2), 60, 120, "Revenue up 12%");
             pp.Slide(2).Tags.Add("Section", "Results");
-            pp.App.ActiveWindow.View.GotoSlide(2);
+            Box(pp.Slide(3), 60, 120, "Outlook");
+            pp.Presentation.Slides.Range(new object[] { 2, 3 }).Select();   // slide 2 in view
 
             using (new Dialogs(Click("New"), Dialogs.Input("Results"), Dialogs.Message("OK"), Click("Insert"), Dialogs.Message("OK"), Close()))
                 pp.Press("btnSlideLibrary");
@@ -80,7 +81,7 @@ namespace Tests
             Assert.Equal(new[] { "Revenue up 12%" }, Texts(pp.Slide(3)));
             Assert.Equal(asset.id, pp.Slide(3).Tags[IdTag]);
             Assert.Equal("Results", pp.Slide(3).Tags["Section"]);
-            Assert.Empty(Texts(pp.Slide(4)));
+            Assert.Equal(new[] { "Outlook" }, Texts(pp.Slide(4)));
         }
 
         [Fact]

@@ -976,13 +976,13 @@ namespace BrivaVio
             }
         }
 
-        /// <summary>Saves what the current tab keeps: the presentation, the selected slides or the selected objects.</summary>
+        /// <summary>Saves what the current tab keeps: the presentation, the slide in view or the selected objects.</summary>
         private void SaveCurrent(string pptxPath, string pngThumbPath, string id)
         {
             if (_currentAssetType == LibraryAssetType.Deck)
                 SaveActiveDeck(pptxPath, pngThumbPath);
             else if (_currentAssetType == LibraryAssetType.Slide)
-                SaveSelectedSlides(pptxPath, pngThumbPath);
+                SaveSlideInView(pptxPath, pngThumbPath);
             else
                 SaveSelectedObjects(pptxPath, pngThumbPath, id);
         }
@@ -1003,27 +1003,14 @@ namespace BrivaVio
             EnsureThumbnail(pngThumbPath, "Deck Asset");
         }
 
-        private void SaveSelectedSlides(string pptxFilePath, string pngThumbPath)
+        private void SaveSlideInView(string pptxFilePath, string pngThumbPath)
         {
-            // Selection.SlideRange is the slides chosen in the thumbnails, or the slide in view.
-            var keep = new HashSet<int>();
-            PowerPoint.SlideRange selected = _ppt.ActiveWindow.Selection.SlideRange;
-            try
-            {
-                foreach (PowerPoint.Slide slide in selected)
-                {
-                    keep.Add(slide.SlideIndex);
-                    Marshal.ReleaseComObject(slide);
-                }
-            }
-            finally
-            {
-                Marshal.ReleaseComObject(selected);
-            }
-            if (keep.Count == 0)
-                throw new InvalidOperationException("Select at least one slide before saving a Slide asset.");
+            // A Slide asset holds one slide, the slide in view, as LibraryUtility.UpdateLinks
+            // inserts the file's first slide for each slide tagged with the asset's ID.
+            if (!(_ppt.ActiveWindow.View.Slide is PowerPoint.Slide current))
+                throw new InvalidOperationException("Go to the slide to save as a Slide asset.");
 
-            SavePrunedCopy(pptxFilePath, keep, null, null);
+            SavePrunedCopy(pptxFilePath, new[] { current.SlideIndex }, null, null);
             EnsureThumbnail(pngThumbPath, "Slide Asset");
         }
 
