@@ -374,6 +374,24 @@ namespace Tests
             Assert.Equal(new[] { "Nord", "1111" }, new[] { table.Cell(2, 1).Shape.TextFrame.TextRange.Text, table.Cell(3, 3).Shape.TextFrame.TextRange.Text });
         }
 
+        [Theory]
+        [InlineData("btnUpdateRangeLinks")]
+        [InlineData("btnUpdateAllLinks")]
+        public void UpdateLinks_RebuildATableOfOneCellFromItsNewValue(string button)
+        {
+            var xl = Source(out _);
+            var pp = new PowerPointHost();
+            xl.Select("B3");
+            pp.Select(pp.AddShape(60, 50, 120, 40));
+            Run(() => pp.Press("btnImportRangeTable"));
+            xl["B3"].Value2 = 1500;
+
+            Run(() => pp.Press(button));
+
+            var table = pp.Slide().Shapes.Cast<PowerPoint.Shape>().Single(s => s.HasTable == MsoTriState.msoTrue).Table;
+            Assert.Equal("1500", table.Cell(1, 1).Shape.TextFrame.TextRange.Text);
+        }
+
         [Fact]
         public void UpdateTextLinks_RewritesEachLinkedRunAndKeepsTheOtherLinksOfTheText()
         {

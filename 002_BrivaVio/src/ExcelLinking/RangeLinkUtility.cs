@@ -792,8 +792,10 @@ namespace BrivaVio.ExcelLinking
                                     // The refresh rebuilds a table from raw Value2 values only,
                                     // without the formatting, merges or style applied at first
                                     // import. A single-cell range returns a scalar rather than an
-                                    // array, so the cast here fails for it.
-                                    object[,] arrayValues = sourceRange.Value2;
+                                    // array, so it is put in a 1-based 1x1 array.
+                                    object value2 = sourceRange.Value2;
+                                    object[,] arrayValues = value2 as object[,] ?? (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
+                                    if (!(value2 is object[,])) arrayValues[1, 1] = value2;
                                     int rowCount = arrayValues.GetLength(0);
                                     int colCount = arrayValues.GetLength(1);
 

@@ -837,8 +837,10 @@ namespace BrivaVio.Classes.ExcelLinking
                 }
                 else if (importType == "Table")
                 {
-                    // -- TABLE
-                    object[,] values = (object[,])currentRange.Value2;
+                    // -- TABLE (one cell's Value2 is a scalar: put in a 1-based 1x1 array)
+                    object value2 = currentRange.Value2;
+                    object[,] values = value2 as object[,] ?? (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
+                    if (!(value2 is object[,])) values[1, 1] = value2;
                     int rows = values.GetLength(0);
                     int cols = values.GetLength(1);
 
