@@ -348,17 +348,21 @@ namespace Tests
             Assert.All(formats, f => Assert.Equal(new[] { expected, expected }, new[] { f.SpaceBefore, f.SpaceAfter }));
         }
 
-        [Fact]
-        public void ParagraphSpacing_WithTextSelected_ChangesOnlyTheSelectedParagraph()
+        [Theory]
+        [InlineData(6, 0, new[] { 0f, 6f, 0f })]   // a caret in "Two"
+        [InlineData(6, 2, new[] { 0f, 6f, 0f })]   // "wo"
+        [InlineData(5, 4, new[] { 0f, 6f, 0f })]   // "Two" and its paragraph mark
+        [InlineData(2, 4, new[] { 6f, 6f, 0f })]   // "ne\rT", across two paragraphs
+        public void ParagraphSpacing_WithTextSelected_ChangesEachParagraphTheSelectionTouches(int start, int length, float[] expected)
         {
             var pp = new PowerPointHost();
             var a = pp.AddShape(40, 40, 300, 80);
-            a.TextFrame.TextRange.Text = "One\rTwo";
-            a.TextFrame.TextRange.Paragraphs(2).Select();
+            a.TextFrame.TextRange.Text = "One\rTwo\rThree";
+            a.TextFrame.TextRange.Characters(start, length).Select();
 
             pp.Press("btnSpacingIncrease");
 
-            Assert.Equal(new[] { 0f, 6f }, new[] { a.TextFrame.TextRange.Paragraphs(1), a.TextFrame.TextRange.Paragraphs(2) }.Select(p => p.ParagraphFormat.SpaceAfter));
+            Assert.Equal(expected, Enumerable.Range(1, 3).Select(i => a.TextFrame.TextRange.Paragraphs(i).ParagraphFormat.SpaceAfter));
         }
 
         [Fact]

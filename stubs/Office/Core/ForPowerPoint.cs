@@ -108,6 +108,14 @@ namespace Microsoft.Office.Core
             return parts;
         }
 
+        /// <summary>The whole paragraphs (with their closing "\r") that this range touches.</summary>
+        internal TextRange2 WholeParagraphs()
+        {
+            string t = Root.Text; int s = Math.Min(From - 1, t.Length), last = Math.Max(s, s + Count0 - 1);
+            int begin = s == 0 ? 0 : t.LastIndexOf('\r', s - 1) + 1, end = t.IndexOf('\r', last);
+            return Root.Span(begin + 1, (end < 0 ? t.Length : end + 1) - begin);
+        }
+
         static bool Same(Dictionary<string, object> a, Dictionary<string, object> b) =>
             a.Count == b.Count && a.All(kv => b.TryGetValue(kv.Key, out var v) && Equals(kv.Value, v));
 

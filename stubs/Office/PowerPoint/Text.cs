@@ -51,7 +51,8 @@ namespace Microsoft.Office.Interop.PowerPoint
         /// <summary>How many runs or paragraphs the range was made of (1 otherwise).</summary>
         public int Count => _count;
         public Font Font => new Font(Span);
-        public ParagraphFormat ParagraphFormat => new ParagraphFormat(Span);
+        /// <summary>The format of every paragraph the range touches (a caret: its paragraph).</summary>
+        public ParagraphFormat ParagraphFormat => new ParagraphFormat(Span.WholeParagraphs());
         public ActionSettings ActionSettings => new ActionSettings(Span);
 
         public TextRange Characters(int Start = -1, int Length = -1) =>
