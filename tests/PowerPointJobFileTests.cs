@@ -94,7 +94,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OpenContainingFolder_ASavedDeckGoesToTheShell_AnEditedUnsavedOneIsRefused()
+        public void OpenContainingFolder_ASavedDeckGoesToTheShell()
         {
             var pp = Deck("Deck.pptx");
 
@@ -104,14 +104,22 @@ namespace Tests
                 pp.Press("btnOpenContainingFolder");
                 Assert.StartsWith("Error: Unexpected error: ", d.Seen.Single());
             }
+        }
 
-            var fresh = new PowerPointHost();
-            fresh.AddShape(10, 10, 50, 50);
-            fresh.Presentation.Saved = MsoTriState.msoFalse;
+        [Theory]
+        [InlineData(null, "btnOpenContainingFolder", "File Not Saved: The current presentation has not been saved. Please save it first.")]
+        [InlineData(null, "btnCopyFilePath", "File Not Saved: Presentation not saved. Save it first to get path.")]
+        [InlineData("Gone.pptx", "btnOpenContainingFolder", "File Not Saved: Current presentation not saved. Save it first.")]
+        public void FileJobs_OnADeckNeverSavedOrChangedSinceItsLastSave_AskForASaveFirst(string savedAs, string button, string said)
+        {
+            var pp = savedAs == null ? new PowerPointHost() : Deck(savedAs);
+            if (savedAs != null) File.Delete(Path.Combine(_dir, savedAs));   // nor is its file there any more
+            pp.AddShape(10, 10, 50, 50);
+
             using (var d = new PowerPointDialogs(Press("OK")))
             {
-                fresh.Press("btnOpenContainingFolder");
-                Assert.Equal("File Not Saved: The current presentation has not been saved. Please save it first.", d.Seen.Single());
+                pp.Press(button);
+                Assert.Equal(said, d.Seen.Single());
             }
         }
 

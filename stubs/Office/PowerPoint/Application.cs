@@ -48,6 +48,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             if (!System.IO.File.Exists(full)) throw Application.Fail($"PowerPoint can't open the file {FileName}.");
             var p = new Presentation(_app, System.IO.Path.GetFileName(full), System.IO.Path.GetDirectoryName(full));
             Pptx.Load(p, full);
+            p.Saved = MsoTriState.msoTrue;
             return Adopt(p, WithWindow);
         }
 

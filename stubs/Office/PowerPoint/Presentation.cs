@@ -27,7 +27,15 @@ namespace Microsoft.Office.Interop.PowerPoint
         public string Name { get; private set; }
         public string Path { get; private set; }
         public string FullName => Path == "" ? Name : System.IO.Path.Combine(Path, Name);
-        public MsoTriState Saved { get; set; } = MsoTriState.msoTrue;
+        /// <summary>msoFalse when never saved, or changed (its slides' shapes: place, size, text, fill, tags) since it was last
+        /// saved or opened.</summary>
+        public MsoTriState Saved
+        {
+            get => Path != "" && _savedContent == Content ? MsoTriState.msoTrue : MsoTriState.msoFalse;
+            set => _savedContent = value == MsoTriState.msoTrue ? Content : null;
+        }
+        private string _savedContent;
+        private string Content => string.Join(Environment.NewLine, Slides.List.Select(s => s.Describe()));
         public SlideSetup PageSetup { get; } = new SlideSetup();
         public Slides Slides { get; }
         public SlideShowWindow SlideShowWindow => null;
