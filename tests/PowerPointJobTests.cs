@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Microsoft.Office.Core;
+using ValleRel.Settings;
 using Xunit;
 using static Tests.PowerPointDialogs;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
@@ -18,6 +19,7 @@ namespace Tests
         // ---------------------------------------------------------------- alignment
 
         [Theory]
+        [InlineData("btnAlignLeft", true, 60f, 60f)]
         [InlineData("btnAlignRight", true, -20f, 20f)]
         [InlineData("btnAlignCenter", true, 20f, 40f)]
         [InlineData("btnAlignTop", false, 300f, 300f)]
@@ -50,6 +52,24 @@ namespace Tests
             pp.Press("btnAlignLeft");
 
             Assert.Equal(-25f, s.Left, 3);
+        }
+
+        [Fact]
+        public void AlignLeft_WithAlignToBorderOffInSettingsJson_PutsTheShapeNotItsOutlineOnTheSlideEdge()
+        {
+            System.IO.Directory.CreateDirectory(SettingsManager.AppDataDir);
+            System.IO.File.WriteAllText(SettingsManager.JsonPath, "{ \"AlignToBorder\": false }");
+            try
+            {
+                var pp = new PowerPointHost();
+                var s = pp.AddShape(100, 100, 100, 50);
+                pp.Select(s);
+
+                pp.Press("btnAlignLeft");
+
+                Assert.Equal(0f, s.Left);
+            }
+            finally { SettingsManager.Save(new AllSettings()); }
         }
 
         [Fact]
@@ -328,17 +348,21 @@ namespace Tests
             Assert.All(formats, f => Assert.Equal(new[] { expected, expected }, new[] { f.SpaceBefore, f.SpaceAfter }));
         }
 
-        [Fact]
-        public void ParagraphSpacing_WithTextSelected_ChangesOnlyTheSelectedParagraph()
+        [Theory]
+        [InlineData(6, 0, new[] { 0f, 6f, 0f })]   // a caret in "Two"
+        [InlineData(6, 2, new[] { 0f, 6f, 0f })]   // "wo"
+        [InlineData(5, 4, new[] { 0f, 6f, 0f })]   // "Two" and its paragraph mark
+        [InlineData(2, 4, new[] { 6f, 6f, 0f })]   // "ne\rT", across two paragraphs
+        public void ParagraphSpacing_WithTextSelected_ChangesEachParagraphTheSelectionTouches(int start, int length, float[] expected)
         {
             var pp = new PowerPointHost();
             var a = pp.AddShape(40, 40, 300, 80);
-            a.TextFrame.TextRange.Text = "One\rTwo";
-            a.TextFrame.TextRange.Paragraphs(2).Select();
+            a.TextFrame.TextRange.Text = "One\rTwo\rThree";
+            a.TextFrame.TextRange.Characters(start, length).Select();
 
             pp.Press("btnSpacingIncrease");
 
-            Assert.Equal(new[] { 0f, 6f }, new[] { a.TextFrame.TextRange.Paragraphs(1), a.TextFrame.TextRange.Paragraphs(2) }.Select(p => p.ParagraphFormat.SpaceAfter));
+            Assert.Equal(expected, Enumerable.Range(1, 3).Select(i => a.TextFrame.TextRange.Paragraphs(i).ParagraphFormat.SpaceAfter));
         }
 
         [Fact]
@@ -447,12 +471,14 @@ namespace Tests
         };
 
         [Fact]
-        public void CustomColors_EditedSwatchesAndTheirShades_BecomeTheThemesCustomColours()
+        public void CustomColors_OpensAtItsFullWidth_EditedSwatchesAndTheirShades_BecomeTheThemesCustomColours()
         {
             var pp = new PowerPointHost();
+            int width = 0;
 
-            using (new PowerPointDialogs(EditSwatch(0, "Brand", "1f77b4").Concat(new[] { Press("Generate Shades", closes: false), Press("Apply") }).ToArray()))
+            using (new PowerPointDialogs(EditSwatch(0, "Brand", "1f77b4").Prepend(On("CustomColorForm", f => width = f.Width)).Concat(new[] { Press("Generate Shades", closes: false), Press("Apply") }).ToArray()))
                 pp.Press("btnCustomColors");
+            Assert.Equal(720, width);
 
             var colours = CustomColours(pp.Presentation);
             Assert.Equal(50, colours.Length);
