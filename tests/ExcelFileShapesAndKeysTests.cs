@@ -19,21 +19,40 @@ namespace Tests
         private static void SelectShapes(ExcelHost xl, params string[] names) =>
             xl.App.SetSelection(new Excel.DrawingObjects(xl.Sheet.Shapes.Range(names)));
 
-        [Fact]
-        public void ShapeControls_AlignAndExtendASingleShapeToItsPageBetweenThePageBreaks()
+        /// <summary>Used range A1:J40, page breaks before row 20 and column F: the selected shape's page is F1:J19,
+        /// 240 to 480 points across and 0 to 285 down. Shapes have a 0.75 pt outline.</summary>
+        private static Excel.Shape ShapeOnItsPage(ExcelHost xl)
         {
-            // Used range A1:J40, page breaks before row 20 and column F: the shape's page is F1:J19,
-            // 240 to 480 points across and 0 to 285 down. Shapes have a 0.75 pt outline.
-            var xl = new ExcelHost("A1=1", "J40=2");
             xl.Sheet.HPageBreaks.Add(xl["A20"]);
             xl.Sheet.VPageBreaks.Add(xl["F1"]);
             Excel.Shape a = Box(xl, "A", 340, 60, 100, 40);
             SelectShapes(xl, "A");
+            return a;
+        }
+
+        [Fact]
+        public void ShapeControls_AlignAndExtendASingleShapeToItsPageBetweenThePageBreaks()
+        {
+            var xl = new ExcelHost("A1=1", "J40=2");
+            Excel.Shape a = ShapeOnItsPage(xl);
 
             xl.Press("btnAlignRight");
             Assert.Equal(480 - 100 - 0.375f, a.Left);
             xl.Press("btnExtendBottom");
             Assert.Equal(new[] { 60f, 285 - 60 - 0.375f }, new[] { a.Top, a.Height });
+        }
+
+        [Theory]
+        [InlineData("btnFitHorz", 250.375f, 60f, 219.25f, 40f)]
+        [InlineData("btnFitVert", 340f, 10.375f, 100f, 264.25f)]
+        public void FitOneShape_FillsItsPageLessTheMarginTheUserGives(string id, float left, float top, float width, float height)
+        {
+            var xl = new ExcelHost("A1=1", "J40=2");
+            Excel.Shape a = ShapeOnItsPage(xl);
+
+            using (new Dialogs(Dialogs.Input("10"))) xl.Press(id);
+
+            Assert.Equal(new[] { left, top, width, height }, new[] { a.Left, a.Top, a.Width, a.Height });
         }
 
         [Fact]

@@ -432,7 +432,7 @@ namespace ValleRel.Size
 
         /// <summary>
         /// Fits selected shapes horizontally relative to an anchor (last selected shape = anchor).
-        /// Single‑shape mode: resize + center within parent.
+        /// Single‑shape mode: resize + center within the page bounds.
         /// Multi‑shape mode: code first computes width so the group exactly fills anchor; user only supplies gap.
         /// </summary>
         public static void FitToHorizontal(Excel.ShapeRange sr)
@@ -451,19 +451,22 @@ namespace ValleRel.Size
                         out margin))
                     margin = 10;
 
-                // Parent is read dynamically and its Width is taken as the space to fill; margin
-                // is placed on both sides.
-                double parentW = ((dynamic)shp.Parent).Width;
+                // The page bounds of the Extend methods are the space to fill; margin is placed
+                // on both sides.
+                Excel.Worksheet ws = (Excel.Worksheet)shp.Parent;
+                PageBreakBounds bounds = GetPageBreakBounds(ws, sr);
+                double pageLeft = ws.Columns[bounds.LeftCol].Left;
+                double parentW = ws.Columns[bounds.RightCol].Left + ws.Columns[bounds.RightCol].Width - pageLeft;
                 double lineW = ValleRel.Utilities.Utility.GetLineWeight(shp);
                 double newW = parentW - (2 * margin);
 
                 // make sure the width stays positive
                 if (newW <= 0) return;
-                // Border weight is subtracted so the outer width including the line equals parent
-                // width - 2 x margin; e.g. parent 400, margin 10, line 2 gives Width 378 and Left
-                // 11.
+                // Border weight is subtracted so the outer width including the line equals page
+                // width - 2 x margin; e.g. page 400, margin 10, line 2 gives Width 378 and Left
+                // 11 past the page's left edge.
                 shp.Width = ValleRel.Utilities.Utility.F(newW - lineW);
-                shp.Left = ValleRel.Utilities.Utility.F(margin + (lineW / 2));
+                shp.Left = ValleRel.Utilities.Utility.F(pageLeft + margin + (lineW / 2));
 
                 return;
             }
@@ -523,7 +526,7 @@ namespace ValleRel.Size
         }
 
         /// <summary>
-        /// Vertical counterpart of FitToHorizontal: a single shape fills its parent's height minus
+        /// Vertical counterpart of FitToHorizontal: a single shape fills the page bounds' height minus
         /// a margin at top and bottom; several shapes are stacked with equal heights and gaps to
         /// fill the anchor's outer height.
         /// </summary>
@@ -542,15 +545,18 @@ namespace ValleRel.Size
                         out margin))
                     margin = 10;
 
-                // Parent Height is read dynamically; a non-positive result after margins leaves
+                // The page bounds give the height; a non-positive result after margins leaves
                 // the shape untouched.
-                double parentH = ((dynamic)shp.Parent).Height;
+                Excel.Worksheet ws = (Excel.Worksheet)shp.Parent;
+                PageBreakBounds bounds = GetPageBreakBounds(ws, sr);
+                double pageTop = ws.Rows[bounds.TopRow].Top;
+                double parentH = ws.Rows[bounds.BottomRow].Top + ws.Rows[bounds.BottomRow].Height - pageTop;
                 double lineH = ValleRel.Utilities.Utility.GetLineWeight(shp);
                 double newH = parentH - (2 * margin);
 
                 if (newH <= 0) return;
                 shp.Height = ValleRel.Utilities.Utility.F(newH - lineH);
-                shp.Top = ValleRel.Utilities.Utility.F(margin + (lineH / 2));
+                shp.Top = ValleRel.Utilities.Utility.F(pageTop + margin + (lineH / 2));
 
                 return;
             }
