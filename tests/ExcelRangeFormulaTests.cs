@@ -87,20 +87,24 @@ namespace Tests
             Assert.Equal("=5*-1", xl["A1"].Formula);
         }
 
-        [Fact]
-        public void ConvertToLet_NamesEachRepeatedCallAndRange()
+        [Theory]
+        [InlineData("=SUM(B1:C1)/SUM(B1:C1)+B1*B1", "=LET(a,SUM(B1:C1),b,B1:C1,c,B1,a/a+c*c)")]
+        [InlineData("=B1+B1+B10", "=LET(a,B1,a+a+B10)")]
+        public void ConvertToLet_NamesEachRepeatedCallAndWholeReference(string formula, string let)
         {
-            var xl = WithFormula("=SUM(B1:C1)/SUM(B1:C1)+B1*B1");
+            var xl = WithFormula(formula);
             xl.Press("b_ConvertToLet");
-            Assert.Equal("=LET(a,SUM(B1:C1),b,B1:C1,c,B1,a/a+c*c)", xl["A1"].Formula);
+            Assert.Equal(let, xl["A1"].Formula);
         }
 
-        [Fact]
-        public void AnchorCycle_MovesEachReferenceOneStepAlongItsAnchors()
+        [Theory]
+        [InlineData("=B1+C$1+$B1+$C$1", "=$B$1+$C1+B1+C$1")]
+        [InlineData("=Sheet2!B1*LOG10(C1)&\" Q1\"", "=Sheet2!$B$1*LOG10($C$1)&\" Q1\"")]
+        public void AnchorCycle_MovesEachWholeReferenceOneStepAlongItsAnchors(string formula, string cycled)
         {
-            var xl = WithFormula("=B1+C$1+$B1+$C$1");
+            var xl = WithFormula(formula);
             xl.Press("b_AnchorCycle");
-            Assert.Equal("=$B$1+$C1+B1+C$1", xl["A1"].Formula);
+            Assert.Equal(cycled, xl["A1"].Formula);
         }
 
         /// <summary>Each row is tested by evaluating "=" + its value + the criteria; with no criteria the

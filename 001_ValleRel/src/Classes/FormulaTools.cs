@@ -181,11 +181,12 @@ namespace ValleRel.Classes
             }
 
             // 3) Replace them in the body
-            var body = new StringBuilder(raw);
+            string body = raw;
             // Replacing longest first turns a whole call into its letter before any shorter token
             // inside it is replaced.
+            // Only whole references are replaced: A1 is not touched inside A10, $A1 or Sheet2!A1.
             foreach (var kv in map.Keys.OrderByDescending(s => s.Length))
-                body.Replace(kv, map[kv]);
+                body = Regex.Replace(body, @"(?<![\w.$!])" + Regex.Escape(kv) + @"(?![\w(])", map[kv]);
 
             // 4) Build the LET wrapper
             var sb = new StringBuilder("=LET(");
@@ -391,9 +392,10 @@ namespace ValleRel.Classes
 
         private static string CycleAnchors(string formula)
         {
-            // Letter case of the column is kept as written.
+            // Letter case of the column is kept as written. Only whole references change: none
+            // inside a name (Sheet2, LOG10) or a quoted text (an even number of quotes follows).
             return Regex.Replace(formula,
-                @"(\$?)([A-Za-z]{1,3})(\$?)(\d+)",
+                @"(?<![\w.$])(\$?)([A-Za-z]{1,3})(\$?)(\d+)(?![\w(.])(?=(?:[^""]*""[^""]*"")*[^""]*$)",
                 m =>
                 {
                     bool absC = m.Groups[1].Value != "";
