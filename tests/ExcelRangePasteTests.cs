@@ -70,7 +70,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PasteDuplicate_ShiftsReferencesInsideTheBlockAndKeepsOthers()
+        public void PasteDuplicate_ShiftsEachReferenceInsideTheBlockAndKeepsEachOther()
         {
             var xl = new ExcelHost("A1=1", "B1==A1*2", "C1==A1+Z9");
             CopyAndStore(xl, "A1:C1");
@@ -79,7 +79,7 @@ namespace Tests
             xl.Press("b_pasteDuplicate");
 
             Assert.Equal("=D3*2", xl["E3"].Formula);
-            Assert.Equal("=A1+Z9", xl["F3"].Formula);
+            Assert.Equal("=D3+Z9", xl["F3"].Formula);
         }
 
         [Fact]

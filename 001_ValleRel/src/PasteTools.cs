@@ -267,7 +267,8 @@ namespace ValleRel
                         if (_storedHasExternalRef[r - 1, c - 1])
                         {
                             var cell = target.Cells[r, c] as Excel.Range;
-                            cell.Formula = _storedFormulas[r - 1, c - 1] ?? "";
+                            string f = _storedFormulas[r - 1, c - 1] ?? "";
+                            cell.Formula = A1RefRegex.Replace(f, m => PastedRef(f, m, target));
                         }
                     }
                 }
@@ -318,6 +319,23 @@ namespace ValleRel
                         arr[r, c] = s;
             }
             return arr;
+        }
+
+        /// <summary>
+        /// One reference of a stored A1 formula as pasted at target: inside the source block (and not
+        /// after a sheet name) its relative parts move with the block, as the R1C1 paste moves them;
+        /// any other reference keeps its A1 text.
+        /// </summary>
+        private static string PastedRef(string f, Match m, Excel.Range target)
+        {
+            int row = int.Parse(m.Groups[2].Value), column = LetterToNumber(m.Groups[1].Value);
+            if ((m.Index > 0 && f[m.Index - 1] == '!') || row < _storedStartRow || row >= _storedStartRow + _storedRows
+                || column < _storedStartCol || column >= _storedStartCol + _storedCols)
+                return m.Value;
+            bool absRow = m.Value.LastIndexOf('$') > 0, absCol = m.Value.StartsWith("$");
+            var moved = (Excel.Range)target.Worksheet.Cells[absRow ? row : row - _storedStartRow + target.Row,
+                                                          absCol ? column : column - _storedStartCol + target.Column];
+            return moved.Address[absRow, absCol];
         }
 
         /// <summary>
