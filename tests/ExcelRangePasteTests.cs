@@ -17,14 +17,15 @@ namespace Tests
         }
 
         [Fact]
-        public void RunCopyAndStore_CopiesTheSelectionAsExcelDoes()
+        public void RunCopyAndStore_CopiesTheSelectionAsExcelDoes_SoExcelsPastePastesIt()
         {
             var xl = new ExcelHost("A1=1", "B1==A1*2");
 
             CopyAndStore(xl, "A1:B1");
+            xl["D5"].PasteSpecial();   // what ^v does next
 
-            Assert.Equal(Excel.XlCutCopyMode.xlCopy, xl.App.CutCopyMode);
-            Assert.Equal("$A$1:$B$1", ((Excel.Range)OfficeStandIn.StandInClipboard.Content).get_Address());
+            Assert.Equal(1.0, xl["D5"].Value2);
+            Assert.Equal("=D5*2", xl["E5"].Formula);
         }
 
         [Fact]
