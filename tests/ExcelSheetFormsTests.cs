@@ -85,15 +85,16 @@ namespace Tests
         }
 
         [Fact]
-        public void SheetSelector_ShowsAndActivatesTheHiddenSheetPickedInTheDialog()
+        public void SheetSelector_ShowsAndActivatesTheHiddenSheetPickedInTheDialog_WhoseSelectionTheNextJobTakes()
         {
             var xl = new ExcelHost("A1=1");
             Excel.Worksheet data = xl.Book.Worksheets.Add(After: xl.Sheet);
             data.Name = "Data";
             Excel.Worksheet archive = xl.Book.Worksheets.Add(After: data);
             archive.Name = "Archive";
+            archive.Range["A1"].Value2 = 5;
             archive.Visible = Excel.XlSheetVisibility.xlSheetHidden;
-            xl.Sheet.Activate();
+            xl.Select("A1");
 
             using (new UiDriver(() =>
             {
@@ -107,9 +108,12 @@ namespace Tests
             {
                 xl.Press("btnSheetSelect");
             }
+            xl.Press("b_NumberCycle");
 
             Assert.Equal(Excel.XlSheetVisibility.xlSheetVisible, archive.Visible);
             Assert.Same(archive, xl.App.ActiveSheet);
+            Assert.NotEqual("General", archive.Range["A1"].NumberFormat);
+            Assert.Equal("General", xl["A1"].NumberFormat);
         }
 
         /// <summary>SuperFind keeps its pane for the add-in's life (one add-in per Excel); each test starts a new add-in.</summary>

@@ -18,7 +18,8 @@ namespace Microsoft.Office.Interop.Excel
     public partial class Application : _Application
     {
         internal Workbook ActiveWorkbookObj;
-        private object _selection;
+        /// <summary>Excel keeps a selection per sheet: this is the active sheet's (none on a new book's first sheet until one is made).</summary>
+        private object _selection => (ActiveSheet as Worksheet)?.SelectionObj;
 
         public Application()
         {
@@ -41,8 +42,8 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>What the user does with the mouse: select a range, a chart or shapes.</summary>
         public void SetSelection(object selection)
         {
-            _selection = selection;
             if (selection is Range r) { r.Sheet.Activate(); if (ActiveWindow == null) Windows.Add(new Window(r.Sheet.Parent)); }
+            if (ActiveSheet is Worksheet ws) ws.SelectionObj = selection;
         }
 
         /// <summary>Raised when cells' contents are changed (the host's edits or a command's), while events are enabled.</summary>

@@ -34,6 +34,7 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly List<Shape> ShapeList = new List<Shape>();
         internal readonly ChartObjects ChartObjectList;
         internal int ShapeCounter;
+        internal object SelectionObj;
 
         public Worksheet(Workbook parent, string name) { Parent = parent; Name = name; ChartObjectList = new ChartObjects(this); Shapes = new Shapes(this); }
 
@@ -48,7 +49,7 @@ namespace Microsoft.Office.Interop.Excel
         public bool DisplayPageBreaks { get; set; }
         internal string QuotedName => Regex.IsMatch(Name, @"^[A-Za-z_][A-Za-z0-9_.]*$") ? Name : "'" + Name.Replace("'", "''") + "'";
 
-        public void Activate() { Parent.Activate(); Parent.ActiveSheetObj = this; }
+        public void Activate() { Parent.Activate(); Parent.ActiveSheetObj = this; SelectionObj = SelectionObj ?? Range["A1"]; }
         public void Select(object Replace = null) => Activate();
 
         // ---------- ranges ----------
