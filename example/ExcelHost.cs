@@ -64,10 +64,12 @@ internal static class ExcelHost
     /// when licensed, so the method runs when a key is bound to it, or behind the licence.</summary>
     private static void RunMacro(ValleRel.ThisAddIn addIn, string method, bool behindLicence)
     {
+        var target = addIn.AutomationObject.GetType().GetMethod(method);
+        if (target == null) { Console.WriteLine($"Keys: no method '{method}' in the add-in."); return; }
         bool bound = addIn.Application.KeyBindings.Values.Any(m => m.Contains("\"" + method + "\""));
         if (!bound && !behindLicence) { Console.WriteLine($"Keys: no key is bound to {method} (not licensed)."); return; }
         Console.WriteLine(bound ? $"Keys: running {method}." : $"Keys: {method}: --behind-licence, running it although no key is bound.");
-        try { addIn.AutomationObject.GetType().GetMethod(method).Invoke(addIn.AutomationObject, null); }
+        try { target.Invoke(addIn.AutomationObject, null); }
         catch (System.Reflection.TargetInvocationException e) { Console.WriteLine($"Keys: {method} threw {e.InnerException.GetType().Name}: {e.InnerException.Message}"); }
     }
 
@@ -291,10 +293,10 @@ internal static class ExcelHost
             }
             foreach (Excel.FormatCondition fc in ws.Cells.FormatConditions)
                 Console.WriteLine($"  condition {fc.AppliesTo.get_Address(false, false)}: {(Excel.XlFormatConditionType)fc.Type} {fc.Formula1} fill={Hex(fc.Interior.Color)}");
-            foreach (Excel.Range col in ws.UsedRange.Columns)
+            foreach (Excel.Range col in ws.Columns)
                 if ((double)col.ColumnWidth != 8.43 || (bool)col.Hidden || (int)col.EntireColumn.OutlineLevel > 1)
                     Console.WriteLine($"  column {col.get_Address(false, false)}: width={col.ColumnWidth}{((bool)col.Hidden ? " hidden" : "")}{Outline(col.EntireColumn)}");
-            foreach (Excel.Range row in ws.UsedRange.Rows)
+            foreach (Excel.Range row in ws.Rows)
                 if ((double)row.RowHeight != 15.0 || (bool)row.Hidden || (int)row.EntireRow.OutlineLevel > 1)
                     Console.WriteLine($"  row {row.Row}: height={row.RowHeight}{((bool)row.Hidden ? " hidden" : "")}{Outline(row.EntireRow)}");
             foreach (Excel.ChartObject co in (Excel.ChartObjects)ws.ChartObjects())
