@@ -17,14 +17,15 @@ namespace Tests
         }
 
         [Fact]
-        public void RunCopyAndStore_CopiesTheSelectionAsExcelDoes()
+        public void RunCopyAndStore_CopiesTheSelectionAsExcelDoes_SoExcelsPastePastesIt()
         {
             var xl = new ExcelHost("A1=1", "B1==A1*2");
 
             CopyAndStore(xl, "A1:B1");
+            xl["D5"].PasteSpecial();   // what ^v does next
 
-            Assert.Equal(Excel.XlCutCopyMode.xlCopy, xl.App.CutCopyMode);
-            Assert.Equal("$A$1:$B$1", ((Excel.Range)OfficeStandIn.StandInClipboard.Content).get_Address());
+            Assert.Equal(1.0, xl["D5"].Value2);
+            Assert.Equal("=D5*2", xl["E5"].Formula);
         }
 
         [Fact]
@@ -70,7 +71,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PasteDuplicate_ShiftsReferencesInsideTheBlockAndKeepsOthers()
+        public void PasteDuplicate_ShiftsEachReferenceInsideTheBlockAndKeepsEachOther()
         {
             var xl = new ExcelHost("A1=1", "B1==A1*2", "C1==A1+Z9");
             CopyAndStore(xl, "A1:C1");
@@ -79,7 +80,7 @@ namespace Tests
             xl.Press("b_pasteDuplicate");
 
             Assert.Equal("=D3*2", xl["E3"].Formula);
-            Assert.Equal("=A1+Z9", xl["F3"].Formula);
+            Assert.Equal("=D3+Z9", xl["F3"].Formula);
         }
 
         [Fact]
