@@ -14,8 +14,7 @@ internal static class ExcelHost
         var wb = LoadWorkbook(app, file, ref select);
         var addIn = new ValleRel.ThisAddIn(app);
         var ribbon = Program.LoadRibbon(addIn, "Microsoft.Excel.Workbook");
-        addIn.RaiseStartup();
-        addIn.LicenseCheck.Wait();
+        Program.Start(addIn, () => addIn.LicenseCheck, behindLicence);
         Console.WriteLine("Started the Excel add-in; licensed: " + Licensing.IsActive);
         if (select != null) Select(wb, select);
 

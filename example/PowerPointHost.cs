@@ -19,8 +19,7 @@ internal static class PowerPointHost
         var pres = LoadPresentation(app, file, ref select, ref excelSelect);
         var addIn = new BrivaVio.ThisAddIn(app);
         var ribbon = Program.LoadRibbon(addIn, "Microsoft.PowerPoint.Presentation");
-        addIn.RaiseStartup();
-        addIn.LicenseCheck.Wait();
+        Program.Start(addIn, () => addIn.LicenseCheck, behindLicence);
         Console.WriteLine("Started the PowerPoint add-in; licensed: " + Licensing.IsActive);
         RunMessageLoop();
         if (select != null) Select(app, pres, select);

@@ -12,6 +12,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using Microsoft.Office.Core;
 
@@ -94,6 +95,33 @@ internal static class Program
         else
             Call(ribbon.Callbacks, onAction, control);
     }
+
+    /// <summary>Raises Startup as VSTO does and runs the message loop, as Office would, until the add-in's licence check
+    /// (which goes on on this thread after each await) ends. Its windows are the user's; with --behind-licence the
+    /// example answers them as a user without a subscription: the sign-in prompt with Cancel, "Login required" with OK.</summary>
+    internal static void Start(Microsoft.Office.Tools.AddInBase addIn, Func<System.Threading.Tasks.Task> licenceCheck, bool behindLicence)
+    {
+        var answered = new System.Collections.Generic.HashSet<Form>();
+        var timer = new Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
+            {
+                string text = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f);
+                string button = f.Text == "Sign In - CaldeTia" ? "Cancel" : text?.StartsWith("Login required") == true ? "OK" : null;
+                if (button == null || !answered.Add(f)) continue;
+                Console.WriteLine($"Licence: --behind-licence, answering \"{f.Text}: {text ?? f.Controls.OfType<Label>().First().Text}\" with {button}.");
+                f.BeginInvoke(new Action(() => Buttons(f).First(b => b.Text == button).PerformClick()));
+            }
+        };
+        if (behindLicence) timer.Start();
+        addIn.RaiseStartup();
+        for (var check = licenceCheck(); !check.IsCompleted; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+        timer.Dispose();
+    }
+
+    private static System.Collections.Generic.IEnumerable<Button> Buttons(Control root) =>
+        root.Controls.OfType<Button>().Concat(root.Controls.Cast<Control>().SelectMany(Buttons));
 
     private static object Call(object target, string method, params object[] args)
     {

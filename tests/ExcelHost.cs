@@ -21,6 +21,7 @@ namespace Tests
         public readonly Excel.Workbook Book;
         public readonly ValleRel.ThisAddIn AddIn;
         public readonly TestRibbon Ribbon;
+        public readonly System.Collections.Generic.List<string> StartWindows;
 
         public ExcelHost(params string[] cells)
         {
@@ -33,8 +34,20 @@ namespace Tests
             }
             AddIn = new ValleRel.ThisAddIn(App);
             Ribbon = new TestRibbon(AddIn, "Microsoft.Excel.Workbook");
-            AddIn.RaiseStartup();
+            StartWindows = Start(AddIn);
             AddIn.LicenseCheck.Wait();
+        }
+
+        /// <summary>Raises Startup as a user without a subscription meets it: the licence check's sign-in prompt is
+        /// answered with Cancel, its "Login required" box with OK; returns what the windows said.</summary>
+        internal static System.Collections.Generic.List<string> Start(Microsoft.Office.Tools.AddInBase addIn)
+        {
+            using (var answers = new Dialogs(f => f.Text == "Sign In - CaldeTia" ? () => Dialogs.Click(f, "Cancel") : (Action)null,
+                                             f => Dialogs.Describe(f).StartsWith("Sign In: Login required") ? Dialogs.Message("OK")(f) : null))
+            {
+                addIn.RaiseStartup();
+                return answers.Seen;
+            }
         }
 
         public void Press(string id) => Ribbon.Press(id);

@@ -18,7 +18,7 @@ namespace Tests
             for (int i = 1; i <= slides; i++) Presentation.Slides.AddSlide(i, null);
             AddIn = new BrivaVio.ThisAddIn(App);
             Ribbon = new TestRibbon(AddIn, "Microsoft.PowerPoint.Presentation");
-            AddIn.RaiseStartup();
+            ExcelHost.Start(AddIn);
         }
 
         public PowerPoint.Slide Slide(int index = 1) => Presentation.Slides[index];

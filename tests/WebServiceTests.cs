@@ -306,35 +306,11 @@ namespace Tests
             using (var same = new WebServer(updates))
                 StartWithUpdatesFrom(same.Url + "/version.txt", form =>
                 {
-                    seen = seen ?? form;
+                    if (form?.Text.StartsWith("Sign In") != true) seen = seen ?? form;   // the licence check's windows are the host's
                     return ThrottleExpiry() is string s && DateTime.Parse(s).ToUniversalTime() < DateTime.UtcNow.AddMinutes(1);
                 });
 
             Assert.Null(seen);   // no prompt; the next check may come at the next start (not an hour later, as after a failed one)
-        }
-
-        // ---------- the licence: sign-out ----------
-
-        [Fact]
-        public void SignOut_FromTheRibbon_StopsAtTheDeviceId_WhichMonoCannotRead_KeepingTheSignIn()
-        {
-            var pp = new PowerPointHost();
-            typeof(Licensing).GetMethod("SetStoredValue", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { "UserEmail", "ann@example.com" });
-            Form seen = null;
-            var until = DateTime.Now.AddSeconds(1);
-            // Only a window the sign-out itself opens counts, not one another test left open.
-            var before = Application.OpenForms.Cast<Form>().ToList();
-            try
-            {
-                UserAnswers.While(() => pp.Press("btnSignOut"), form => { if (form != null && !before.Contains(form)) seen = seen ?? form; return DateTime.Now > until; });
-
-                // GetDeviceId's ManagementObjectSearcher throws NotImplementedException under Mono before
-                // anything is cleared or said.
-                Assert.Null(seen);
-                Assert.Equal("ann@example.com", Licensing.GetCurrentEmail());
-                Assert.False(Licensing.IsActive);
-            }
-            finally { Licensing.ClearAllStoredValues(); }
         }
     }
 }

@@ -50,6 +50,7 @@ namespace OfficeStandIn
                 Patch(h, typeof(Type), nameof(Type.GetTypeFromProgID), nameof(ProgIdPrefix));
                 Patch(h, typeof(System.Windows.Forms.MessageBox), nameof(System.Windows.Forms.MessageBox.Show), nameof(OwnerPrefix),
                       m => m.GetParameters()[0].ParameterType == typeof(System.Windows.Forms.IWin32Window));
+                Wmi.Patch(h);
             }
         }
 
