@@ -101,18 +101,18 @@ internal static class Program
     /// example answers them as a user without a subscription: the sign-in prompt with Cancel, "Login required" with OK.</summary>
     internal static void Start(Microsoft.Office.Tools.AddInBase addIn, Func<System.Threading.Tasks.Task> licenceCheck, bool behindLicence)
     {
-        var answered = new System.Collections.Generic.HashSet<Form>();
+        var said = new System.Collections.Generic.HashSet<string>();
         var timer = new Timer { Interval = 100 };
         timer.Tick += (s, e) =>
         {
-            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
-            {
-                string text = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f);
-                string button = f.Text == "Sign In - CaldeTia" ? "Cancel" : text?.StartsWith("Login required") == true ? "OK" : null;
-                if (button == null || !answered.Add(f)) continue;
-                Console.WriteLine($"Licence: --behind-licence, answering \"{f.Text}: {text ?? f.Controls.OfType<Label>().First().Text}\" with {button}.");
-                f.BeginInvoke(new Action(() => Buttons(f).First(b => b.Text == button).PerformClick()));
-            }
+            // the newest window only: one below it (e.g. under the update prompt) can't be clicked
+            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(o => o.Visible);
+            string text = (string)f?.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f);
+            string button = f?.Text == "Sign In - CaldeTia" ? "Cancel" : text?.StartsWith("Login required") == true ? "OK" : null;
+            if (button == null) return;
+            string line = $"Licence: --behind-licence, answering \"{f.Text}: {text ?? f.Controls.OfType<Label>().First().Text}\" with {button}.";
+            if (said.Add(line)) Console.WriteLine(line);
+            f.BeginInvoke(new Action(() => Buttons(f).First(b => b.Text == button).PerformClick()));
         };
         if (behindLicence) timer.Start();
         addIn.RaiseStartup();
