@@ -476,7 +476,9 @@ namespace Tests
             var pp = new PowerPointHost();
             int width = 0;
 
-            using (new PowerPointDialogs(EditSwatch(0, "Brand", "1f77b4").Prepend(On("CustomColorForm", f => width = f.Width)).Concat(new[] { Press("Generate Shades", closes: false), Press("Apply") }).ToArray()))
+            // Generate Shades once the swatch has its colour: the swatch's click goes on after its dialog has closed
+            var edited = new Answer { Act = f => All<BrivaVio.ColorSwatch>(f).OrderBy(c => c.TabIndex).First().HexString.ToUpper() == "1F77B4" ? () => { } : (Action)null };
+            using (new PowerPointDialogs(EditSwatch(0, "Brand", "1f77b4").Prepend(On("CustomColorForm", f => width = f.Width)).Concat(new[] { edited, Press("Generate Shades", closes: false), Press("Apply") }).ToArray()))
                 pp.Press("btnCustomColors");
             Assert.Equal(720, width);
 
