@@ -282,7 +282,7 @@ namespace Tests
             {
                 if (form?.Text == "CaldeTia – Update available") { asked = Said(form); UserAnswers.Buttons(form).Single(b => b.Text == "Yes").PerformClick(); }
                 else if (form?.Text == "CaldeTia – Update") outcome = Close(form);
-                return outcome != null;
+                return outcome != null && ThrottleExpiry() != null;   // the check has ended: its key is not deleted under it
             });
 
             Assert.Contains("Current version: 1.0.0", asked);

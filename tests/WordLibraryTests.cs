@@ -37,6 +37,8 @@ namespace Tests
             public readonly List<string> Messages = new List<string>();
             private bool _busy;
             private string _failure;
+            private Action<Form> _retry;
+            private int _tries;
 
             public Steps(params Action<Form>[] steps)
             {
@@ -47,13 +49,17 @@ namespace Tests
                     if (form == null || _busy) return;
                     if (form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(form) is string text)
                         Messages.Add(form.Text + ": " + text);
-                    if (_steps.Count == 0) { _failure = "unexpected window " + form.Text; form.Close(); return; }
-                    var step = _steps.Dequeue();
+                    if (_retry == null && _steps.Count == 0) { _failure = "unexpected window " + form.Text; form.Close(); return; }
+                    var step = _retry ?? _steps.Dequeue();
+                    _retry = null;
                     _busy = true;
                     form.BeginInvoke((Action)(() =>
                     {
                         _busy = false;
-                        try { step(form); } catch (Exception ex) { _failure = ex.Message; form.Close(); }
+                        try { step(form); _tries = 0; }
+                        // the window the step is for may still be opening: again on a later tick, for 2 s
+                        catch (Exception) when (++_tries < 20) { _retry = step; }
+                        catch (Exception ex) { _failure = ex.Message; form.Close(); }
                     }));
                 };
                 _timer.Start();
@@ -63,7 +69,7 @@ namespace Tests
             {
                 _timer.Dispose();
                 Assert.True(_failure == null, _failure);
-                Assert.True(_steps.Count == 0, _steps.Count + " steps not run");
+                Assert.True(_steps.Count == 0 && _retry == null, _steps.Count + " steps not run");
             }
         }
 
