@@ -5,7 +5,7 @@
 //
 //   Example.exe excel FILE [--select Sheet1!A1:B2] [--behind-licence] [CONTROL_ID[:INDEX] ...]
 //   Example.exe powerpoint FILE [--select 1:Shape,Shape] [--behind-licence] [CONTROL_ID[:INDEX] ...]
-//   Example.exe word FILE [--select "text WORDS"] [CONTROL_ID ...]
+//   Example.exe word FILE [--select "text WORDS"] [--behind-licence] [CONTROL_ID ...]
 //
 // This file holds what all hosts share: the command line and the ribbon as Office drives it;
 // ExcelHost.cs loads and prints a workbook, PowerPointHost.cs a presentation, WordHost.cs a document.
