@@ -90,6 +90,8 @@ namespace Tests
         [Theory]
         [InlineData("=SUM(B1:C1)/SUM(B1:C1)+B1*B1", "=LET(a,SUM(B1:C1),b,B1:C1,c,B1,a/a+c*c)")]
         [InlineData("=B1+B1+B10", "=LET(a,B1,a+a+B10)")]
+        [InlineData("=\"B1 is \"&B1&\" of \"&B1", "=LET(a,B1,\"B1 is \"&a&\" of \"&a)")]
+        [InlineData("='FY24'!B1+'FY24'!B1*LOG10(C1)+LOG10(B1)", "='FY24'!B1+'FY24'!B1*LOG10(C1)+LOG10(B1)")]
         public void ConvertToLet_NamesEachRepeatedCallAndWholeReference(string formula, string let)
         {
             var xl = WithFormula(formula);
@@ -100,6 +102,7 @@ namespace Tests
         [Theory]
         [InlineData("=B1+C$1+$B1+$C$1", "=$B$1+$C1+B1+C$1")]
         [InlineData("=Sheet2!B1*LOG10(C1)&\" Q1\"", "=Sheet2!$B$1*LOG10($C$1)&\" Q1\"")]
+        [InlineData("='FY24'!B1*2&\"see B1\"", "='FY24'!$B$1*2&\"see B1\"")]
         public void AnchorCycle_MovesEachWholeReferenceOneStepAlongItsAnchors(string formula, string cycled)
         {
             var xl = WithFormula(formula);

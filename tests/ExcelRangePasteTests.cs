@@ -73,14 +73,14 @@ namespace Tests
         [Fact]
         public void PasteDuplicate_ShiftsEachReferenceInsideTheBlockAndKeepsEachOther()
         {
-            var xl = new ExcelHost("A1=1", "B1==A1*2", "C1==A1+Z9");
+            var xl = new ExcelHost("A1=1", "B1==A1*2&\" A1\"", "C1==A1+Z9&\" A1\"");
             CopyAndStore(xl, "A1:C1");
             xl.Select("D3");
 
             xl.Press("b_pasteDuplicate");
 
-            Assert.Equal("=D3*2", xl["E3"].Formula);
-            Assert.Equal("=D3+Z9", xl["F3"].Formula);
+            Assert.Equal("=D3*2&\" A1\"", xl["E3"].Formula);
+            Assert.Equal("=D3+Z9&\" A1\"", xl["F3"].Formula);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace ValleRel
         private static string _storedWorkbookName;
 
         private static readonly Regex A1RefRegex =
-            new Regex(@"\$?([A-Za-z]+)\$?(\d+)", RegexOptions.Compiled);
+            new Regex(@"""[^""]*""|'[^']*'|\$?([A-Za-z]+)\$?(\d+)", RegexOptions.Compiled);
 
         // ---------------------------
         // COPY function
@@ -268,7 +268,7 @@ namespace ValleRel
                         {
                             var cell = target.Cells[r, c] as Excel.Range;
                             string f = _storedFormulas[r - 1, c - 1] ?? "";
-                            cell.Formula = A1RefRegex.Replace(f, m => PastedRef(f, m, target));
+                            cell.Formula = A1RefRegex.Replace(f, m => m.Groups[1].Success ? PastedRef(f, m, target) : m.Value);
                         }
                     }
                 }
@@ -373,6 +373,7 @@ namespace ValleRel
                         var matches = A1RefRegex.Matches(f);
                         foreach (Match m in matches)
                         {
+                            if (!m.Groups[1].Success) continue;   // a quoted text
                             int column = LetterToNumber(m.Groups[1].Value);
                             int row = int.Parse(m.Groups[2].Value);
 

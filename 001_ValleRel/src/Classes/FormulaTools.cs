@@ -114,6 +114,11 @@ namespace ValleRel.Classes
             }
         }
 
+        // A quoted text or sheet name, matched first so that no reference is taken from inside it.
+        private const string Quoted = @"""[^""]*""|'[^']*'";
+
+        private static bool IsQuoted(Match m) => m.Value[0] == '"' || m.Value[0] == '\'';
+
         // ---------- Formula-to-LET ----------
         private static string ConvertFormulaToLet(string formula)
         {
@@ -122,11 +127,12 @@ namespace ValleRel.Classes
             // 1) Count how many times every sub-term appears   (ranges + funcs)
             var freq = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-            // 1-a  A1 references / ranges
+            // 1-a  A1 references / ranges, whole ones only, as step 3 replaces them
             foreach (Match m in Regex.Matches(raw,
-                      @"\$?[A-Z]{1,3}\$?\d+(:\$?[A-Z]{1,3}\$?\d+)?",
+                      Quoted + @"|(?<![\w.$!])\$?[A-Z]{1,3}\$?\d+(:\$?[A-Z]{1,3}\$?\d+)?(?![\w(])",
                       RegexOptions.IgnoreCase))
-                freq[m.Value] = freq.TryGetValue(m.Value, out int c) ? c + 1 : 1;
+                if (!IsQuoted(m))
+                    freq[m.Value] = freq.TryGetValue(m.Value, out int c) ? c + 1 : 1;
 
             // 1-b  Function calls e.g. SUMIFS(…), MIN(…), CHOOSE(…)
             //      For each closing ")", take its matching "(" and
@@ -184,9 +190,11 @@ namespace ValleRel.Classes
             string body = raw;
             // Replacing longest first turns a whole call into its letter before any shorter token
             // inside it is replaced.
-            // Only whole references are replaced: A1 is not touched inside A10, $A1 or Sheet2!A1.
+            // Only whole references are replaced: A1 is not touched inside A10, $A1, Sheet2!A1 or a
+            // quoted text or sheet name.
             foreach (var kv in map.Keys.OrderByDescending(s => s.Length))
-                body = Regex.Replace(body, @"(?<![\w.$!])" + Regex.Escape(kv) + @"(?![\w(])", map[kv]);
+                body = Regex.Replace(body, Quoted + @"|(?<![\w.$!])" + Regex.Escape(kv) + @"(?![\w(])",
+                                     m => IsQuoted(m) ? m.Value : map[kv]);
 
             // 4) Build the LET wrapper
             var sb = new StringBuilder("=LET(");
@@ -393,11 +401,12 @@ namespace ValleRel.Classes
         private static string CycleAnchors(string formula)
         {
             // Letter case of the column is kept as written. Only whole references change: none
-            // inside a name (Sheet2, LOG10) or a quoted text (an even number of quotes follows).
+            // inside a name (Sheet2, LOG10) or a quoted text or sheet name.
             return Regex.Replace(formula,
-                @"(?<![\w.$])(\$?)([A-Za-z]{1,3})(\$?)(\d+)(?![\w(.])(?=(?:[^""]*""[^""]*"")*[^""]*$)",
+                Quoted + @"|(?<![\w.$])(\$?)([A-Za-z]{1,3})(\$?)(\d+)(?![\w(.])",
                 m =>
                 {
+                    if (IsQuoted(m)) return m.Value;
                     bool absC = m.Groups[1].Value != "";
                     string col = m.Groups[2].Value;
                     bool absR = m.Groups[3].Value != "";

@@ -155,8 +155,11 @@ namespace Microsoft.Office.Interop.Excel
         internal Area? MergeAt(int r, int c) { foreach (var m in Merges) if (m.Contains(r, c)) return m; return null; }
 
         // ---------- R1C1 ----------
-        static readonly Regex RefA1 = new Regex(@"(?<![A-Za-z_\d!\.])(\$?)([A-Z]{1,3})(\$?)(\d+)(?![\d(A-Za-z_])");
-        static readonly Regex RefR1C1 = new Regex(@"R(\[-?\d+\]|\d+)?C(\[-?\d+\]|\d+)?(?![A-Za-z_(])");
+        // A quoted text or sheet name is matched first and kept as it is, both ways.
+        const string Quoted = @"""[^""]*""|'[^']*'|";
+        static bool IsQuoted(Match m) => m.Value[0] == '"' || m.Value[0] == '\'';
+        static readonly Regex RefA1 = new Regex(Quoted + @"(?<![A-Za-z_\d!\.])(\$?)([A-Z]{1,3})(\$?)(\d+)(?![\d(A-Za-z_])");
+        static readonly Regex RefR1C1 = new Regex(Quoted + @"R(\[-?\d+\]|\d+)?C(\[-?\d+\]|\d+)?(?![A-Za-z_(])");
 
         internal string GetFormulaR1C1(int r, int c)
         {
@@ -164,6 +167,7 @@ namespace Microsoft.Office.Interop.Excel
             if (f == null || !f.StartsWith("=")) return f;
             return RefA1.Replace(f, m =>
             {
+                if (IsQuoted(m)) return m.Value;
                 int col = A1.ColNumber(m.Groups[2].Value), row = int.Parse(m.Groups[4].Value);
                 string rs = m.Groups[3].Value == "$" ? "R" + row : row == r ? "R" : "R[" + (row - r) + "]";
                 string cs = m.Groups[1].Value == "$" ? "C" + col : col == c ? "C" : "C[" + (col - c) + "]";
@@ -176,6 +180,7 @@ namespace Microsoft.Office.Interop.Excel
             if (f == null || !f.StartsWith("=")) return f;
             return RefR1C1.Replace(f, m =>
             {
+                if (IsQuoted(m)) return m.Value;
                 string rp = m.Groups[1].Value, cp = m.Groups[2].Value;
                 string rr = rp == "" ? r.ToString() : rp.StartsWith("[") ? (r + int.Parse(rp.Trim('[', ']'))).ToString() : "$" + rp;
                 string cc = cp == "" ? A1.Col(c) : cp.StartsWith("[") ? A1.Col(c + int.Parse(cp.Trim('[', ']'))) : "$" + A1.Col(int.Parse(cp));
