@@ -125,25 +125,32 @@ namespace Tests
             Assert.True(Directory.Exists(Path.Combine(shared, "Word", "Pages")));
         }
 
-        [Fact]
-        public void DocumentLibrary_NewKeepsTheFormattingTablesAndContentControls_WhichInsertPutsIntoAnotherDocument()
+        /// <summary>The object library saves the selection: from the start to the table's last cell, which
+        /// selects the table's rows whole, so all but the last paragraph's text.</summary>
+        [Theory]
+        [InlineData("btnDocumentLibrary", "")]
+        [InlineData("btnObjectLibrary", "Book early")]
+        public void Library_NewKeepsTheFormattingTablesAndContentControls_WhichInsertPutsIntoAnotherDocument(string button, string notSelected)
         {
             EmptyLibrary();
             var word = new WordHost("Travel policy", "Book early");
             word.Find("Travel policy").Font.Bold = 1;
-            word.Doc.Tables.Add(word.Find("Book", caret: true), 2, 2).Cell(2, 1).Range.Text = "Hotel";
-            word.Doc.ContentControls.Add(Word.WdContentControlType.wdContentControlText, word.Find("early")).Title = "When";
+            var table = word.Doc.Tables.Add(word.Find("Book", caret: true), 2, 2);
+            table.Cell(2, 1).Range.Text = "Hotel";
+            word.Doc.ContentControls.Add(Word.WdContentControlType.wdContentControlText, word.Find("policy")).Title = "What";
+            word.Doc.Range(0, table.Cell(2, 2).Range.End).Select();
             Word.Document other = null;
             using (new Steps(
                 Click("New"), Type("Travel Policy"), Click("OK"),
                 f => { other = word.App.Documents.Add(); Choose("Travel Policy", "Insert")(f); }, Click("OK"),
                 f => f.Close()))
-                word.Press("btnDocumentLibrary");
+                word.Press(button);
 
-            Assert.Equal(word.Doc.Content.Text + "\r", other.Content.Text);
+            string text = word.Doc.Content.Text;
+            Assert.Equal(text.Remove(text.Length - 1 - notSelected.Length, notSelected.Length) + "\r", other.Content.Text);
             Assert.Equal(1, other.Range(0, 13).Font.Bold);
             Assert.Equal("Hotel\r\a", other.Tables.Cast<Word.Table>().Single().Cell(2, 1).Range.Text);
-            Assert.Equal("When:early", string.Join(",", other.ContentControls.Cast<Word.ContentControl>().Select(c => c.Title + ":" + c.Range.Text)));
+            Assert.Equal("What:policy", string.Join(",", other.ContentControls.Cast<Word.ContentControl>().Select(c => c.Title + ":" + c.Range.Text)));
         }
 
         private static void StringAssert(string actual, string prefix) => Assert.StartsWith(prefix, actual);

@@ -75,7 +75,9 @@ namespace Microsoft.Office.Interop.Word
 
         internal void Select(Range at, IEnumerable<Shape> shapes)
         {
-            SelRange = new Range(at.Story, at.S, at.E);
+            // Every cell of a table selected selects its rows whole, the last row mark included, as in Word.
+            var whole = at.Story.Tables.FirstOrDefault(t => t.Live && at.S <= t.Span.S && at.E == t.AllCells.Last().Span.E);
+            SelRange = new Range(at.Story, at.S, whole?.Span.E ?? at.E);
             var list = shapes?.ToList() ?? new List<Shape>();
             SelectedShapes.Clear();
             SelectedShapes.AddRange(list);
