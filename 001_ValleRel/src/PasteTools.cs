@@ -22,7 +22,7 @@ namespace ValleRel
         private static string _storedWorkbookName;
 
         private static readonly Regex A1RefRegex =
-            new Regex(@"""[^""]*""|'[^']*'|\$?([A-Za-z]+)\$?(\d+)", RegexOptions.Compiled);
+            new Regex(Classes.FormulaTools.Quoted + @"|\$?([A-Za-z]+)\$?(\d+)", RegexOptions.Compiled);
 
         // ---------------------------
         // COPY function

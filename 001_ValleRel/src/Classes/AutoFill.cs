@@ -554,7 +554,7 @@ namespace ValleRel.Classes
         }
 
         // Normalizes Excel 2D COM results (single values become a 1-based 1x1 array)
-        private static object[,] To2D(object value2, int rows, int cols)
+        internal static object[,] To2D(object value2, int rows, int cols)
         {
             if (value2 is object[,] arr2) return arr2;
             // Built with lower bounds of 1 to match the arrays Excel returns, so callers can use

@@ -115,7 +115,7 @@ namespace ValleRel.Classes
         }
 
         // A quoted text or sheet name, matched first so that no reference is taken from inside it.
-        private const string Quoted = @"""[^""]*""|'[^']*'";
+        internal const string Quoted = @"""[^""]*""|'[^']*'";
 
         private static bool IsQuoted(Match m) => m.Value[0] == '"' || m.Value[0] == '\'';
 

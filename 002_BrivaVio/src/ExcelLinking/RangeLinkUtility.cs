@@ -793,9 +793,7 @@ namespace BrivaVio.ExcelLinking
                                     // without the formatting, merges or style applied at first
                                     // import. A single-cell range returns a scalar rather than an
                                     // array, so it is put in a 1-based 1x1 array.
-                                    object value2 = sourceRange.Value2;
-                                    object[,] arrayValues = value2 as object[,] ?? (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
-                                    if (!(value2 is object[,])) arrayValues[1, 1] = value2;
+                                    object[,] arrayValues = ValleRel.Classes.AutoFill.To2D(sourceRange.Value2, 1, 1);
                                     int rowCount = arrayValues.GetLength(0);
                                     int colCount = arrayValues.GetLength(1);
 

@@ -838,9 +838,7 @@ namespace BrivaVio.Classes.ExcelLinking
                 else if (importType == "Table")
                 {
                     // -- TABLE (one cell's Value2 is a scalar: put in a 1-based 1x1 array)
-                    object value2 = currentRange.Value2;
-                    object[,] values = value2 as object[,] ?? (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
-                    if (!(value2 is object[,])) values[1, 1] = value2;
+                    object[,] values = ValleRel.Classes.AutoFill.To2D(currentRange.Value2, 1, 1);
                     int rows = values.GetLength(0);
                     int cols = values.GetLength(1);
 
