@@ -315,13 +315,14 @@ namespace ValleRel
             // throws partway through.
             var app = Globals.ThisAddIn.Application;
             bool oldScreen = app.ScreenUpdating;
-            XlCalculation oldCalc = app.Calculation;
+            XlCalculation? oldCalc = null;
+            try { oldCalc = app.Calculation; } catch { }
             bool oldEvents = app.EnableEvents;
 
             try
             {
                 app.ScreenUpdating = false;
-                app.Calculation = XlCalculation.xlCalculationManual;
+                if (oldCalc.HasValue) app.Calculation = XlCalculation.xlCalculationManual;
                 app.EnableEvents = false;
 
                 foreach (var shortcut in _shortcuts)
@@ -348,7 +349,7 @@ namespace ValleRel
             finally
             {
                 app.ScreenUpdating = oldScreen;
-                app.Calculation = oldCalc;
+                if (oldCalc.HasValue) app.Calculation = oldCalc.Value;
                 app.EnableEvents = oldEvents;
             }
         }
@@ -357,13 +358,14 @@ namespace ValleRel
         {
             var app = Globals.ThisAddIn.Application;
             bool oldScreen = app.ScreenUpdating;
-            XlCalculation oldCalc = app.Calculation;
+            XlCalculation? oldCalc = null;
+            try { oldCalc = app.Calculation; } catch { }
             bool oldEvents = app.EnableEvents;
 
             try
             {
                 app.ScreenUpdating = false;
-                app.Calculation = XlCalculation.xlCalculationManual;
+                if (oldCalc.HasValue) app.Calculation = XlCalculation.xlCalculationManual;
                 app.EnableEvents = false;
 
                 foreach (var shortcut in _shortcuts)
@@ -383,7 +385,7 @@ namespace ValleRel
             finally
             {
                 app.ScreenUpdating = oldScreen;
-                app.Calculation = oldCalc;
+                if (oldCalc.HasValue) app.Calculation = oldCalc.Value;
                 app.EnableEvents = oldEvents;
             }
         }
