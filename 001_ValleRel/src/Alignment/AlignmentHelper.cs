@@ -137,6 +137,9 @@ namespace ValleRel.Alignment
                 int safeLeftCol = Math.Max(tl.Column, p.LeftCol);
                 int safeBttmRow = Math.Min(br.Row, p.BottomRow);
                 int safeRightCol = Math.Min(br.Column, p.RightCol);
+                // A shape lying outside the page on an axis snaps to its own cells on that axis.
+                if (safeBttmRow < safeTopRow) { safeTopRow = tl.Row; safeBttmRow = br.Row; }
+                if (safeRightCol < safeLeftCol) { safeLeftCol = tl.Column; safeRightCol = br.Column; }
                 // The range spans from the clamped top-left cell to the clamped bottom-right cell.
                 // Its pixel edges become the shape's new box.
                 Excel.Range safeRange = ws.Range[ws.Cells[safeTopRow, safeLeftCol], ws.Cells[safeBttmRow, safeRightCol]];
