@@ -1085,14 +1085,14 @@ namespace ValleRel
                 Range sel = app.Selection as Range;
 
                 // Ignore a single cell selection — treat it like "no selection"
-                if (sel == null || (sel.Cells != null && sel.Cells.Count == 1))
+                if (sel == null || (sel.Cells != null && Convert.ToInt64(sel.Cells.CountLarge) == 1))
                     scope = ws.UsedRange;
                 else
                     scope = sel;
 
                 // Nothing to convert, so the method returns before any application setting
                 // changes.
-                if (scope == null || scope.Cells.Count == 0) return;
+                if (scope == null || Convert.ToInt64(scope.Cells.CountLarge) == 0) return;
 
                 // 2) Freeze app state during operation
                 app.ScreenUpdating = false;
