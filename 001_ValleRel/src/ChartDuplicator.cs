@@ -312,8 +312,10 @@ namespace ValleRel
                 // was not matched as this one, so it is kept as is. For example, with needle
                 // "Data!", the text "[Other.xlsx]Data!" is left unchanged.
                 bool insideAnotherBook = j > 0 && text[j - 1] == ']';
+                // A match directly after a name character is the tail of a longer sheet name.
+                bool partOfLongerName = j > 0 && (char.IsLetterOrDigit(text[j - 1]) || text[j - 1] == '_');
                 sb.Append(text, i, j - i);
-                sb.Append(insideAnotherBook ? needle : replacement);
+                sb.Append(insideAnotherBook || partOfLongerName ? needle : replacement);
                 // Scanning resumes after the needle, so overlapping occurrences are not matched
                 // twice.
                 i = j + needle.Length;
