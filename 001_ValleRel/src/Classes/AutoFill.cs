@@ -68,7 +68,7 @@ namespace ValleRel.Classes
         // ===== PRECEDENT-DRIVEN: derive exact extent from the formula's precedent =====
 
         private static readonly Regex A1Ref = new Regex(
-            @"(?:'[^']+'!|\[[^\]]+\][^!]+!)?\s*(\$?)([A-Za-z]{1,3})(\$?)(\d+)",
+            @"(?<sheet>'[^']+'!|\[[^\]]+\][^!]+!|[\w.]+!)?\s*(\$?)([A-Za-z]{1,3})(\$?)(\d+)",
             RegexOptions.Compiled);
 
         private static int TryGetPrecedentDrivenExtentRight(
@@ -80,7 +80,7 @@ namespace ValleRel.Classes
             Range src = (Range)sel.Cells[1, 1];
 
             string formula = SafeGetFormula(src);
-            if (string.IsNullOrEmpty(formula)) return 0;
+            if (string.IsNullOrEmpty(formula) || formula[0] != '=') return 0;
 
             // 1) If the source cell references EXACTLY one cell (direct), derive extent
             int r, c;
@@ -106,7 +106,9 @@ namespace ValleRel.Classes
                 // If the column of the first reference is absolute, don't expand horizontally.
                 if (colAbs == true) return 0;
 
-                int extent = ContiguousRunRight(ws, aR, aC) - sel.Columns.Count;
+                Worksheet refWs = RefSheet(ws, formula);
+                if (refWs == null) return 0;
+                int extent = ContiguousRunRight(refWs, aR, aC) - sel.Columns.Count;
                 return extent > 0 ? extent : 0;
             }
 
@@ -120,7 +122,7 @@ namespace ValleRel.Classes
         {
             Range src = (Range)sel.Cells[1, 1];
             string formula = SafeGetFormula(src);
-            if (string.IsNullOrEmpty(formula)) return 0;
+            if (string.IsNullOrEmpty(formula) || formula[0] != '=') return 0;
 
             // 1) Direct, single-cell precedent
             int r, c;
@@ -141,7 +143,9 @@ namespace ValleRel.Classes
                 // If the row is absolute, the source is "fixed" along that axis:
                 if (rowAbs == true) return 0;  // e.g. Y$35 → row is fixed; no downward expansion
 
-                int extent = ContiguousRunDown(ws, aR, aC) - sel.Rows.Count;
+                Worksheet refWs = RefSheet(ws, formula);
+                if (refWs == null) return 0;
+                int extent = ContiguousRunDown(refWs, aR, aC) - sel.Rows.Count;
                 return extent > 0 ? extent : 0;
             }
 
@@ -162,9 +166,8 @@ namespace ValleRel.Classes
             colAbs = rowAbs = false; row = col = 0;
             if (string.IsNullOrEmpty(formula)) return false;
 
-            // The optional prefix takes a quoted sheet name or a bracketed book name followed by a
-            // sheet; an unquoted sheet name is not part of the prefix, and the match then starts
-            // at the cell letters.
+            // The optional prefix takes a quoted sheet name, a bracketed book name followed by a
+            // sheet, or an unquoted sheet name; it is captured in the sheet group.
             Match m = A1Ref.Match(formula);
             if (!m.Success) return false;
 
@@ -184,6 +187,22 @@ namespace ValleRel.Classes
             return TryParseFirstA1Reference(formula, out cA, out rA, out r, out c)
                    && r == refRow && c == refCol
                    && cA == true; // column is absolute → treat as anchored
+        }
+
+        private static Worksheet RefSheet(Worksheet ws, string formula)
+        {
+            Match m = A1Ref.Match(formula);
+            string p = m.Success ? m.Groups["sheet"].Value : "";
+            if (p.Length == 0) return ws;
+            p = p.Substring(0, p.Length - 1).Trim('\'');
+            int b = p.IndexOf(']');
+            try
+            {
+                if (b < 0) return (Worksheet)((Workbook)ws.Parent).Worksheets[p];
+                int a = p.LastIndexOf('[', b);
+                return (Worksheet)ws.Application.Workbooks[p.Substring(a + 1, b - a - 1)].Worksheets[p.Substring(b + 1)];
+            }
+            catch { return null; }
         }
 
         private static int ColToNum(string letters)
