@@ -49,6 +49,10 @@ namespace ValleRel.Classes.Charting
             string xRange = formulaParts[1];
             string yRange = formulaParts[2];
 
+            // Keep the sheet part so the ranges resolve on the data sheet
+            string xSheet = xRange.Contains("!") ? xRange.Substring(0, xRange.IndexOf("!") + 1) : "";
+            string ySheet = yRange.Contains("!") ? yRange.Substring(0, yRange.IndexOf("!") + 1) : "";
+
             // Strip sheet name from ranges
             if (xRange.Contains("!"))
                 xRange = xRange.Substring(xRange.IndexOf("!") + 1);
@@ -80,8 +84,11 @@ namespace ValleRel.Classes.Charting
             tableArea.Clear();
 
             // Get start and end cells from original data
-            range = ws.Range[xRange];
-            var yrange = ws.Range[yRange];
+            range = app.Range[xSheet + xRange];
+            var yrange = app.Range[ySheet + yRange];
+            // A range on the chart's own sheet needs no sheet part
+            if (range.Worksheet.Name == ws.Name) xSheet = "";
+            if (yrange.Worksheet.Name == ws.Name) ySheet = "";
 
             // Determine if data is horizontal or vertical
             bool isVertical = range.Columns.Count == 1;
@@ -96,24 +103,27 @@ namespace ValleRel.Classes.Charting
                 yrange.Cells[yrange.Rows.Count, 1].Address[false, false] :
                 yrange.Cells[1, yrange.Columns.Count].Address[false, false];
 
+            startCellAddress = ySheet + startCellAddress;
+            endCellAddress = ySheet + endCellAddress;
+
             // Populate intermediate calculations table
             tableLocation.Value = "Label";
             // CAGR = (end/start)^(1/(n-1)) - 1, where n is the count of y cells, so n-1 is the
             // number of periods. Example: start 100, end 200, 5 points gives 2^(1/4)-1, about
             // 18.9%. A one-point series divides by zero, and a zero start value errors too.
-            tableLocation.Offset[0, 2].Formula = $"=({endCellAddress}/{startCellAddress})^(1/({countFunction}({yRange})-1))-1";
+            tableLocation.Offset[0, 2].Formula = $"=({endCellAddress}/{startCellAddress})^(1/({countFunction}({ySheet}{yRange})-1))-1";
             tableLocation.Offset[0, 2].NumberFormat = "\"CAGR: \" 0.0%";
 
             tableLocation.Offset[1, 0].Value = "Y-Offset";
             // This is the average step per period. It lifts the arrow above the data line by one
             // step, so the arrow does not sit on the plotted points.
-            tableLocation.Offset[1, 1].Formula = $"=({endCellAddress}-{startCellAddress})/({countFunction}({yRange})-1)";
+            tableLocation.Offset[1, 1].Formula = $"=({endCellAddress}-{startCellAddress})/({countFunction}({ySheet}{yRange})-1)";
 
             tableLocation.Offset[2, 0].Value = "X-Axis";
             // The x values 1 and n put the arrow ends at the first and last category positions,
             // because the scatter series plots against category index.
             tableLocation.Offset[2, 1].Value = 1;
-            tableLocation.Offset[2, 3].Formula = $"={countFunction}({xRange})";
+            tableLocation.Offset[2, 3].Formula = $"={countFunction}({xSheet}{xRange})";
             // The middle x is the average of the two ends, so point 2 lands at the centre of the
             // arrow, where the label is attached.
             tableLocation.Offset[2, 2].Formula = $"=AVERAGE({tableLocation.Offset[2, 1].Address[false, false, Excel.XlReferenceStyle.xlA1]},{tableLocation.Offset[2, 3].Address[false, false, Excel.XlReferenceStyle.xlA1]})";
