@@ -98,7 +98,7 @@ namespace ValleRel.Classes.Charting
                     {
                         // Scanning from the end picks the last usable point, so trailing blank
                         // cells are skipped and do not count as zero.
-                        for (int j = vals.Length - 1; j >= 0; j--)
+                        for (int j = vals.GetUpperBound(0); j >= vals.GetLowerBound(0); j--)
                         {
                             // Only doubles count; blanks, text, NaN and infinities are skipped,
                             // and a series with no usable value keeps 0.0.
