@@ -512,9 +512,9 @@ namespace Tests
             Form window = Open(f => f.Text == "Chart-Label Tools");
             try
             {
-                // "Right" is the middle of the plot area's right edge.
+                // "Right" is flush to the chart's right edge, half way down the plot area.
                 Find<Button>(window, b => b.Text == "Right").PerformClick();
-                Assert.Equal((chart.PlotArea.Width - label.Width, (chart.PlotArea.Height - label.Height) / 2), (label.Left, label.Top));
+                Assert.Equal((chart.ChartArea.Width - label.Width, chart.PlotArea.Top + (chart.PlotArea.Height - label.Height) / 2), (label.Left, label.Top));
 
                 xl.App.SetSelection(Series(chart, 2));
                 var press = window.GetType().GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic);

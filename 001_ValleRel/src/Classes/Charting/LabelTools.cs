@@ -287,19 +287,20 @@ namespace ValleRel.Classes.Charting
 
             void AlignDynamic(dynamic d, Chart c)
             {
-                // Positions are computed from the plot area's width and height with the edge at 0.
-                // Example: plot width 400 and element width 100 gives Left = 150 for the middle
-                // anchors.
+                // Middle anchors are centred on the plot area, offset by its Left/Top; edge anchors
+                // are flush to the chart area's edges.
+                // Example: plot Left 20, plot width 400 and element width 100 gives Left = 170.
                 var pa = c.PlotArea;
+                var ca = c.ChartArea;
                 double w = d.Width;
                 double h = d.Height;
                 // An anchor not listed leaves the element where it is.
                 switch (anchor)
                 {
-                    case "TopMiddle": d.Top = 0; d.Left = (pa.Width - w) / 2; break;
-                    case "BottomMiddle": d.Top = pa.Height - h; d.Left = (pa.Width - w) / 2; break;
-                    case "MiddleLeft": d.Top = (pa.Height - h) / 2; d.Left = 0; break;
-                    case "MiddleRight": d.Top = (pa.Height - h) / 2; d.Left = pa.Width - w; break;
+                    case "TopMiddle": d.Top = 0; d.Left = pa.Left + (pa.Width - w) / 2; break;
+                    case "BottomMiddle": d.Top = ca.Height - h; d.Left = pa.Left + (pa.Width - w) / 2; break;
+                    case "MiddleLeft": d.Top = pa.Top + (pa.Height - h) / 2; d.Left = 0; break;
+                    case "MiddleRight": d.Top = pa.Top + (pa.Height - h) / 2; d.Left = ca.Width - w; break;
                 }
             }
         }
@@ -463,15 +464,15 @@ namespace ValleRel.Classes.Charting
                 // Both sides are converted to OLE Automation dates (days), so 1e-4 is about 8.6
                 // seconds. Plain numbers pass through as doubles, so numeric X values also compare
                 // here with that tolerance.
-                return Math.Abs(o1 - o2) < 1e-4;          // tolerance of 1e-4 days
+                if (Math.Abs(o1 - o2) < 1e-4) return true; // tolerance of 1e-4 days
             }
 
             /* 2) fall back to double-parse (pure numeric labels) ---------------------- */
             if (double.TryParse(xObj?.ToString(), out double n1) &&
                 double.TryParse(target, out double n2))
             {
-                // Reached when at least one side is neither a double nor parseable as a date, e.g.
-                // a numeric string that DateTime.TryParse rejects.
+                // Reached when the date comparison did not match or could not be made, e.g. a
+                // numeric target that DateTime.TryParse read as a date.
                 return Math.Abs(n1 - n2) < 1e-9;
             }
 
