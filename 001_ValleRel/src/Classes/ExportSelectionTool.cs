@@ -367,8 +367,9 @@ namespace ValleRel.Classes
             // smaller files use a plain stream. Both paths copy in 2 MB chunks.
             if (fi.Exists && fi.Length > 50L * 1024 * 1024)
             {
+                using (var srcStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
                 using (var mmf = System.IO.MemoryMappedFiles.MemoryMappedFile.CreateFromFile(
-                    sourcePath, FileMode.Open, null, 0, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read))
+                    srcStream, null, 0, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read, null, HandleInheritability.None, false))
                 using (var view = mmf.CreateViewStream(0, 0, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read))
                 using (var dst = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None, 2 * 1024 * 1024))
                 {
