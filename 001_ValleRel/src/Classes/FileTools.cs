@@ -84,10 +84,10 @@ namespace ValleRel.Classes
                     if (isCloud)
                     {
                         // Copy as _v1, then Save As _v2
-                        wb.SaveCopyAs(v1Filename);
-                        // For cloud workbooks the bare file name is passed, with no folder or URL,
+                        wb.SaveCopyAs(dir.TrimEnd('/') + "/" + v1Filename);
+                        // For cloud workbooks the file name is joined to the workbook's folder URL,
                         // and no existence check is made beforehand.
-                        wb.SaveAs(v2Filename, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                        wb.SaveAs(dir.TrimEnd('/') + "/" + v2Filename, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                                   Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, true, Type.Missing, Type.Missing, Type.Missing);
                         MessageBox.Show($"Versioning added.\nNew version: \"{v2Filename}\"",
                                         "VersionUp", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -162,7 +162,7 @@ namespace ValleRel.Classes
 
                     if (isCloud)
                     {
-                        wb.SaveAs(newFilename, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                        wb.SaveAs(dir.TrimEnd('/') + "/" + newFilename, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                                   Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, true, Type.Missing, Type.Missing, Type.Missing);
                         MessageBox.Show($"Saved new version: \"{newFilename}\"",
                                         "VersionUp", MessageBoxButtons.OK, MessageBoxIcon.Information);
