@@ -185,8 +185,9 @@ namespace ValleRel.Classes
                 var updates = new ConcurrentBag<(string zipPath, XmlDocument doc)>();
                 Parallel.ForEach(toProcess, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, sheetInfo =>
                 {
-                    // Each worker only reads its own entry and edits a private XmlDocument.
-                    var wsXml = LoadXmlFromEntry(sheetInfo.entry);
+                    // Reads from the shared archive are serialized; each worker edits a private XmlDocument.
+                    XmlDocument wsXml;
+                    lock (zip) { wsXml = LoadXmlFromEntry(sheetInfo.entry); }
                     if (ProcessWorksheetFormulas(wsXml, nonKeptRegex))
                         updates.Add((sheetInfo.zipPath, wsXml));
                 });
@@ -218,15 +219,23 @@ namespace ValleRel.Classes
             // below always yields the cell element.
             var fList = wsXml.SelectNodes("//s:c[s:f]/s:f", ns);
             if (fList == null) return false;
+            var droppedSharedIds = new HashSet<string>();
+            foreach (XmlElement fNode in fList)
+            {
+                if (fNode.GetAttribute("t") == "shared" && fNode.GetAttribute("si").Length > 0 && nonKeptRegex.IsMatch(fNode.InnerText))
+                    droppedSharedIds.Add(fNode.GetAttribute("si"));
+            }
             foreach (XmlElement fNode in fList)
             {
                 var text = fNode.InnerText ?? "";
-                // A formula without "!" cannot name another sheet, so the regex is skipped for it.
-                if (text.IndexOf('!') < 0)
+                bool droppedShared = fNode.GetAttribute("t") == "shared" && droppedSharedIds.Contains(fNode.GetAttribute("si"));
+                // A formula without "!" cannot name another sheet, so the regex is skipped for it,
+                // unless it shares a master formula that is being removed.
+                if (!droppedShared && text.IndexOf('!') < 0)
                     continue; // no sheet reference
 
                 // If formula mentions a non-kept sheet, write an empty cached value
-                bool referencesNonKept = nonKeptRegex.IsMatch(text);
+                bool referencesNonKept = droppedShared || nonKeptRegex.IsMatch(text);
 
                 if (referencesNonKept)
                 {
@@ -264,9 +273,9 @@ namespace ValleRel.Classes
                 // the name Bob's.
                 var quot = string.Join("|", sheetNames.Select(n => Regex.Escape(n.Replace("'", "''"))));
                 // The lookahead requires a following "!", so "Data" matches in Data!A1 but not as
-                // a bare word. Unquoted names also match inside longer names, so Data also matches
-                // OldData!A1.
-                string pattern = "(?i)(?:'(?:" + quot + ")'|(?:" + unq + "))(?=!)";
+                // a bare word. Unquoted names must not follow a letter, digit, underscore or period,
+                // so Data does not match OldData!A1.
+                string pattern = "(?i)(?:'(?:" + quot + ")'|(?<![\\w.])(?:" + unq + "))(?=!)";
                 return new Regex(pattern, RegexOptions.Compiled | RegexOptions.CultureInvariant);
             });
         }
