@@ -226,8 +226,8 @@ namespace ValleRel.Classes
 
         /// <summary>
         /// Deletes a part, then every internal part named in its .rels file (depth-first), then the
-        /// .rels file itself. Parts shared with kept sheets, such as a common style or theme
-        /// target, would also be removed.
+        /// .rels file itself. Child parts that any other .rels file in the package still names
+        /// are kept.
         /// </summary>
         private static void DeletePartAndRels(ZipArchive zip, string partPath)
         {
@@ -263,6 +263,7 @@ namespace ValleRel.Classes
                             if (string.Equals(r.GetAttribute("TargetMode"), "External", StringComparison.OrdinalIgnoreCase)) continue; // skip external links
 
                             string childPath = ResolvePartPath(sourceDir, targetAttr);
+                            if (IsReferencedElsewhere(zip, childPath, relPath)) continue;
                             DeletePartAndRels(zip, childPath); // recursion
                         }
                     }
@@ -272,6 +273,33 @@ namespace ValleRel.Classes
             }
 
             legacyPartEntry.Delete();
+        }
+
+        private static bool IsReferencedElsewhere(ZipArchive zip, string partPath, string ownRelPath)
+        {
+            foreach (var entry in zip.Entries)
+            {
+                string name = entry.FullName.Replace('\\', '/');
+                if (!name.EndsWith(".rels", StringComparison.OrdinalIgnoreCase) || string.Equals(name, ownRelPath, StringComparison.OrdinalIgnoreCase)) continue;
+                int idx = name.LastIndexOf("/_rels/", StringComparison.OrdinalIgnoreCase);
+                string ownerDir = idx < 0 ? "" : name.Substring(0, idx);
+                try
+                {
+                    var doc = OOXmlExportSanitizer.LoadXmlFromEntry(entry);
+                    var ns = new XmlNamespaceManager(doc.NameTable);
+                    ns.AddNamespace("rel", "http://schemas.openxmlformats.org/package/2006/relationships");
+                    var nodes = doc.SelectNodes("//rel:Relationship", ns);
+                    if (nodes == null) continue;
+                    foreach (XmlElement r in nodes)
+                    {
+                        if (string.Equals(r.GetAttribute("TargetMode"), "External", StringComparison.OrdinalIgnoreCase)) continue;
+                        string target = r.GetAttribute("Target");
+                        if (!string.IsNullOrEmpty(target) && string.Equals(ResolvePartPath(ownerDir, target), partPath, StringComparison.OrdinalIgnoreCase)) return true;
+                    }
+                }
+                catch (XmlException) { }
+            }
+            return false;
         }
 
         private static string ResolvePartPath(string sourceDir, string targetPath)
