@@ -176,11 +176,12 @@ namespace ValleRel.Classes.Tables
             try
             {
                 // Per-column formats are written by index into the target row; an index past the
-                // target width addresses a cell outside the selection.
+                // target width is skipped, so no cell outside the selection changes.
                 if (singleRow && rb.ColumnNumberFormats.Count > 0)
                 {
                     foreach (var kv in rb.ColumnNumberFormats)
                     {
+                        if (kv.Key > block.Columns.Count) continue;
                         var cell = block.Cells[1, kv.Key] as Range;
                         if (cell != null) cell.NumberFormat = kv.Value;
                     }
