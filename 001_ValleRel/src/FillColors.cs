@@ -124,6 +124,9 @@ namespace ValleRel
                 bool enableEvents = app.EnableEvents;
                 XlCalc calc = app.Calculation;
 
+                try
+                {
+
                 // Redraw, events and recalculation are suspended while the loop runs, so writing
                 // to many cells doesn't repaint, raise events or recalculate on each write.
                 app.ScreenUpdating = false;
@@ -159,9 +162,13 @@ namespace ValleRel
                     }
                 }
 
-                app.ScreenUpdating = screenUpdating;
-                app.EnableEvents = enableEvents;
-                app.Calculation = calc;
+                }
+                finally
+                {
+                    app.ScreenUpdating = screenUpdating;
+                    app.EnableEvents = enableEvents;
+                    app.Calculation = calc;
+                }
             }
             catch (Exception ex)
             {
@@ -639,9 +646,10 @@ namespace ValleRel
                 Microsoft.Office.Interop.Excel.FormatCondition stripeCondition = null;
                 // The first condition whose formula starts like a stripe formula decides the
                 // state. Other conditions are not examined further.
-                foreach (Microsoft.Office.Interop.Excel.FormatCondition fc in fcs)
+                foreach (object fcObj in fcs)
                 {
-                    if (fc.Type == (int)Microsoft.Office.Interop.Excel.XlFormatConditionType.xlExpression)
+                    var fc = fcObj as Microsoft.Office.Interop.Excel.FormatCondition;
+                    if (fc != null && fc.Type == (int)Microsoft.Office.Interop.Excel.XlFormatConditionType.xlExpression)
                     {
                         // Stripes are recognised only by the formula's leading text. Any MOD(ROW()
                         // or MOD(COLUMN() expression counts, whoever created it.
