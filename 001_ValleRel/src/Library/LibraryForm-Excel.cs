@@ -462,8 +462,8 @@ namespace ValleRel.Library
             // Clearing the search filters the old list before LoadAssets rebuilds it for the new
             // type.
             txtSearch.Text = string.Empty;
-            LoadAssets();
             InitializeFormSpecifics();
+            LoadAssets();
         }
 
         /// <summary>
@@ -707,7 +707,10 @@ namespace ValleRel.Library
                         // Avoid locking the file
                         using (var fs = new FileStream(asset.ThumbnailPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
-                            pictureBoxThumbnail.Image = Image.FromStream(fs);
+                        using (var img = Image.FromStream(fs))
+                        {
+                            pictureBoxThumbnail.Image = new Bitmap(img);
+                        }
                         }
                     }
                     catch
@@ -808,6 +811,8 @@ namespace ValleRel.Library
 
             if (result != DialogResult.Yes) return;
 
+            string backupX = null;
+            string backupP = null;
             try
             {
                 // Free file from any locks
@@ -818,11 +823,19 @@ namespace ValleRel.Library
                         pictureBoxThumbnail.Image.Dispose();
                         pictureBoxThumbnail.Image = null;
                     }
-                    // An IOException while deleting is only reported, and the replace still goes
-                    // ahead with the save. A file that is still in use can then make the save
-                    // below fail.
-                    if (File.Exists(asset.FilePath)) File.Delete(asset.FilePath);
-                    if (File.Exists(asset.ThumbnailPath)) File.Delete(asset.ThumbnailPath);
+                    // The old files are moved aside and restored if the save fails. An IOException
+                    // while moving is only reported, and the replace still goes ahead with the save.
+                    // A file that is still in use can then make the save below fail.
+                    if (File.Exists(asset.FilePath))
+                    {
+                        backupX = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+                        File.Move(asset.FilePath, backupX);
+                    }
+                    if (File.Exists(asset.ThumbnailPath))
+                    {
+                        backupP = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+                        File.Move(asset.ThumbnailPath, backupP);
+                    }
                 }
                 catch (IOException ioEx)
                 {
@@ -831,7 +844,7 @@ namespace ValleRel.Library
                 }
 
                 // The new path uses the label text, not the stored name, so a replace can also
-                // rename the asset. The old files were deleted above even when the name is
+                // rename the asset. The old files were moved aside above even when the name is
                 // unchanged.
                 string xlsxPath = Path.Combine(GetLibraryPath(), safe + ".xlsx");
                 string pngPath = Path.ChangeExtension(xlsxPath, ".png");
@@ -841,12 +854,33 @@ namespace ValleRel.Library
                 else
                     SaveActiveWorkbook(xlsxPath, pngPath);
 
+                try { if (backupX != null && File.Exists(backupX)) File.Delete(backupX); } catch { }
+                try { if (backupP != null && File.Exists(backupP)) File.Delete(backupP); } catch { }
+
                 MessageBox.Show($"Asset '{safe}' replaced successfully.", "Success",
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
                 LoadAssets();
             }
             catch (Exception ex)
             {
+                try
+                {
+                    if (backupX != null && File.Exists(backupX))
+                    {
+                        if (File.Exists(asset.FilePath)) File.Delete(asset.FilePath);
+                        File.Move(backupX, asset.FilePath);
+                    }
+                }
+                catch { }
+                try
+                {
+                    if (backupP != null && File.Exists(backupP))
+                    {
+                        if (File.Exists(asset.ThumbnailPath)) File.Delete(asset.ThumbnailPath);
+                        File.Move(backupP, asset.ThumbnailPath);
+                    }
+                }
+                catch { }
                 MessageBox.Show($"Error replacing asset: {ex.Message}", "Error",
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // Reloads after a failure too, because the old files may already be gone and the
