@@ -257,7 +257,7 @@ namespace ValleRel.Settings
             bool ctrl  = s.IndexOf('^') >= 0;
             // An uppercase letter counts as Shift even without '+': "^A" becomes "^+A".
             bool shift = s.IndexOf('+') >= 0
-                || s.Any(ch => char.IsLetter(ch) && char.IsUpper(ch));
+                || (s.IndexOf('{') < 0 && s.Any(ch => char.IsLetter(ch) && char.IsUpper(ch)));
             bool alt   = s.IndexOf('%') >= 0;
 
             // Every modifier character is removed, including a literal + or % meant as the key
