@@ -169,11 +169,12 @@ namespace ValleRel.Size
                     // Width and height are scaled independently, so with choice 3 the aspect ratio
                     // is preserved only when the shape does not lock it; e.g. 200 x 100 at 0.75
                     // becomes 150 x 75.
+                    double originalHeight = shape.Height;
                     if (choice == 1 || choice == 3)
                         shape.Width = ValleRel.Utilities.Utility.F(shape.Width * ratio);
 
                     if (choice == 2 || choice == 3)
-                        shape.Height = ValleRel.Utilities.Utility.F(shape.Height * ratio);
+                        shape.Height = ValleRel.Utilities.Utility.F(originalHeight * ratio);
                 }
                 catch (Exception)
                 {
