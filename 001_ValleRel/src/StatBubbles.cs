@@ -56,6 +56,7 @@ namespace ValleRel
                 // Fast path: we know the Y range from the chart
                 if (series1YValues != null)
                 {
+                    ws = series1YValues.Worksheet;
                     // The orientation is first guessed from the range shape (taller than wide
                     // means one series per column), then overridden by PlotBy when the chart
                     // reports it.
@@ -187,7 +188,7 @@ namespace ValleRel
                                             "Pick range to MAX", Type: 8) as Range;
                 if (maxRange == null) return;
 
-                string maxFormula = "=MAX(" + AbsA1(maxRange) + ")*1.25";
+                string maxFormula = "=MAX(" + (maxRange.Worksheet.Name == ws.Name ? "" : "'" + maxRange.Worksheet.Name.Replace("'", "''") + "'!") + AbsA1(maxRange) + ")*1.25";
 
                 if (plotByRows)
                 {
