@@ -48,6 +48,7 @@ namespace ValleRel
             app.Calculation = Excel.XlCalculation.xlCalculationManual;
 
             var precedents = new List<PrecedentInfo>();
+            _evalCache.Clear();
             try
             {
                 precedents.Capacity = 50;
@@ -79,6 +80,9 @@ namespace ValleRel
             public int Start { get; }
             public int Length { get; }
             public int Level { get; set; }
+
+            // For references only: the reference text as written in the formula
+            public string RefText { get; set; }
 
             // For references only: index into palette for stable cycling
             public int ColorIndex { get; set; } = -1;
@@ -1726,7 +1730,7 @@ namespace ValleRel
                 {
                     // An unresolved reference is retried here by opening its workbook read-only.
                     // Any workbook opened this way is closed again when the form closes.
-                    var refRange = ResolveClosedReference(sel.DisplayText);
+                    var refRange = ResolveClosedReference(sel.RefText ?? sel.DisplayText);
                     if (refRange != null)
                     {
                         sel.UpdateRange(refRange);          // fill it in
@@ -1842,8 +1846,8 @@ namespace ValleRel
         private static readonly Dictionary<string, string> _fmtCache =
             new Dictionary<string, string>(256);
         /// <summary>
-        /// Both caches are static, so they last across every form opened in this session and are
-        /// never cleared.
+        /// Both caches are static. The evaluation cache is cleared at the start of each trace;
+        /// the format cache lasts across every form opened in this session.
         /// </summary>
         private static readonly Dictionary<string, string> _evalCache =
             new Dictionary<string, string>(128);
@@ -2112,7 +2116,7 @@ namespace ValleRel
                 Excel.Range cellRange = TryGetOpenRange(app, refText);
 
                 // Store with simplified display text.
-                precedents.Add(new PrecedentInfo(cellRange, simplifiedRef, rm.Index, rm.Length));
+                precedents.Add(new PrecedentInfo(cellRange, simplifiedRef, rm.Index, rm.Length) { RefText = refText });
             }
         }
 
@@ -2159,16 +2163,20 @@ namespace ValleRel
 
                         bool isFuncCall = prev >= 0 &&
                                           (char.IsLetterOrDigit(formula[prev]) || formula[prev] == '_');
-                        // Unmatched ')' characters and function-call ')' characters are ignored,
-                        // because only pushed bare openers can be popped.
-                        if (!isFuncCall)
-                            stack.Push(i);
+                        // Function-call openers push -1, so their ')' pops that marker and is
+                        // ignored. Unmatched ')' characters are ignored too.
+                        stack.Push(isFuncCall ? -1 : i);
+                    }
+                    else
+                    {
+                        stack.Push(-1);
                     }
                 }
                 else if (c == ')' && stack.Count > 0)
                 {
                     // match closing of REAL bare paren
                     int start = stack.Pop();
+                    if (start < 0) continue;
                     // Inclusive span: for "=(A1+B1)*2" the opener is at 1 and the closer at 7,
                     // giving length 7 and the text "(A1+B1)".
                     int length = i - start + 1;
@@ -2183,12 +2191,13 @@ namespace ValleRel
 
         private static string GetCachedEvaluation(Excel.Application app, string funcText, Excel.Range originCell)
         {
-            // This cache is static and keyed only by the formula text. Two cells on different
-            // sheets with the same text "SUM(A1)" get the first cell's result.
-            if (_evalCache.TryGetValue(funcText, out string cached)) return cached;
+            // This cache is static and keyed by the origin cell's full address and the formula
+            // text, so the same text in different cells is evaluated separately.
+            string key = originCell.get_Address(External: true) + "|" + funcText;
+            if (_evalCache.TryGetValue(key, out string cached)) return cached;
             string result = EvaluateFunctionFormatted(app, funcText, originCell);
             // Once 1000 entries exist, new results are still returned but no longer stored.
-            if (_evalCache.Count < 1000) _evalCache[funcText] = result;
+            if (_evalCache.Count < 1000) _evalCache[key] = result;
             return result;
         }
 
@@ -2431,7 +2440,7 @@ namespace ValleRel
                        intValue == -2146826288 || // #NULL!
                        intValue == -2146826252 || // #NUM!
                        intValue == -2146826265 || // #REF!
-                       intValue == -2146826284;   // #VALUE!
+                       intValue == -2146826273;   // #VALUE!
             }
 
             // Alternative: check if Value is of type "CVErr"
@@ -2476,7 +2485,7 @@ namespace ValleRel
                         return "#NUM!";
                     case -2146826265:
                         return "#REF!";
-                    case -2146826284:
+                    case -2146826273:
                         return "#VALUE!";
                     default:
                         return "#ERROR!";
