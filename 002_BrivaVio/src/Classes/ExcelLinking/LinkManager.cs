@@ -439,7 +439,7 @@ namespace BrivaVio.Classes.ExcelLinking
                             }
                             if (hyperlink != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(hyperlink);
                             if (action != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(action);
-                            if (run != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(run);
+                            if (run != null && (links.Count == 0 || links[links.Count - 1].TextRange != run)) System.Runtime.InteropServices.Marshal.ReleaseComObject(run);
                         }
                     }
                 }
