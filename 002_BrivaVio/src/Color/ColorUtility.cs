@@ -20,7 +20,7 @@ namespace BrivaVio.Color
         {
             // Without an active presentation there is nothing to read a selection from, so the
             // method stops before touching ActiveWindow.
-            if (app == null || app.ActivePresentation == null)
+            if (app == null || app.Presentations.Count == 0 || app.ActivePresentation == null)
             {
                 MessageBox.Show(
                     "No active presentation found.",
