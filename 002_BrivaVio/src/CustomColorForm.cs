@@ -181,7 +181,7 @@ namespace BrivaVio
             };
 
             var apply = new ModernButton { Text = "&Apply", Width = 92, Height = 36, ButtonStyle = ModernButton.Style.Primary, Margin = new Padding(8, 0, 0, 0) };
-            var cancel = new ModernButton { Text = "C&ancel", Width = 92, Height = 36, ButtonStyle = ModernButton.Style.Secondary, Margin = new Padding(8, 0, 0, 0) };
+            var cancel = new ModernButton { Text = "Ca&ncel", Width = 92, Height = 36, ButtonStyle = ModernButton.Style.Secondary, Margin = new Padding(8, 0, 0, 0) };
             var clear = new ModernButton { Text = "&Clear", Width = 92, Height = 36, ButtonStyle = ModernButton.Style.Secondary, Margin = new Padding(8, 0, 0, 0) };
 
             apply.Click += BtnApply_Click;
