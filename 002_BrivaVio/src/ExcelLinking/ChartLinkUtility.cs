@@ -305,7 +305,7 @@ namespace BrivaVio.ExcelLinking
                                             if (embChartObj != null)
                                                 embChartObj.Copy();
                                             else
-                                                chartToUse.Copy();
+                                                chartToUse.ChartArea.Copy();
                                         };
 
                                         if (string.Equals(sizeMode, "Match All", StringComparison.OrdinalIgnoreCase) &&
@@ -537,7 +537,7 @@ namespace BrivaVio.ExcelLinking
                     if (selChartObj != null)
                         selChartObj.Copy();
                     else
-                        activeChart.Copy();
+                        activeChart.ChartArea.Copy();
                 };
 
                 // Resize in Excel before copying only when all dimensions must match and the size
