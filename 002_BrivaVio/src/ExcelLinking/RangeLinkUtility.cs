@@ -1031,7 +1031,7 @@ namespace BrivaVio.ExcelLinking
             else if (horizontalAlignment == (int)Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignLeft)
                 pptAlignment = PpParagraphAlignment.ppAlignLeft;
             else
-                pptAlignment = PpParagraphAlignment.ppAlignRight;
+                pptAlignment = excelCell.Value2 is string ? PpParagraphAlignment.ppAlignLeft : PpParagraphAlignment.ppAlignRight;
 
             ppCell.Shape.TextFrame.TextRange.ParagraphFormat.Alignment = pptAlignment;
 
