@@ -200,8 +200,16 @@ namespace BrivaVio.File
 
                     // Save new file
                     string newFullPath = Path.Combine(folder, newFileName);
-                    // If newFullPath already exists, SaveAs replaces it; this branch performs no
-                    // existence check.
+                    // If newFullPath already exists, nothing is saved or moved.
+                    if (File.Exists(newFullPath))
+                    {
+                        MessageBox.Show(
+                            $"Cannot save new version because the target file already exists:\n\n" +
+                            $"- {newFileName}\n\n" +
+                            "Remove/rename the conflicting file and try again.",
+                            "VersionUp Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                     pres.SaveAs(newFullPath, PpSaveAsFileType.ppSaveAsDefault, MsoTriState.msoTriStateMixed);
 
                     // If an archive folder exists, move the previous version (and its PDF) into it
