@@ -195,6 +195,7 @@ namespace BrivaVio.Image
             try
             {
                 dl = await DownloadBytesAsync(url);
+                EnsureLooksLikeImage(dl.ContentType ?? "", lr.ImageUrl, dl.Bytes);
             }
             // Fallback to thumb ONLY when server explicitly said “this isn’t an image”
             catch (HttpStatusException hs) when (hs.StatusCode == HttpStatusCode.UnsupportedMediaType)
