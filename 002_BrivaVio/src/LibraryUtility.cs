@@ -200,17 +200,6 @@ namespace BrivaVio
                                 // File patterns are "*_<ID>.pptx"; with several matches the first
                                 // found wins, personal folder before shared.
                                 string objectFile = foundObjectFiles[0];
-                                foreach (Microsoft.Office.Interop.PowerPoint.Shape staleShape in objectShapes)
-                                {
-                                    try
-                                    {
-                                        // The old shapes are deleted before the library file is
-                                        // opened; if the paste later fails, the object is gone
-                                        // with nothing in its place.
-                                        staleShape.Delete();
-                                    }
-                                    catch { }
-                                }
 
                                 Microsoft.Office.Interop.PowerPoint.Presentation libraryPresentation = null;
                                 Microsoft.Office.Interop.PowerPoint.Slide librarySlide = null;
@@ -233,9 +222,23 @@ namespace BrivaVio
                                             // Paste goes through the system clipboard and
                                             // overwrites whatever the user had copied.
                                             currentSlide.Shapes.Paste();
+                                            foreach (Microsoft.Office.Interop.PowerPoint.Shape staleShape in objectShapes)
+                                            {
+                                                try
+                                                {
+                                                    // The old shapes are deleted only after the
+                                                    // library version has been pasted.
+                                                    staleShape.Delete();
+                                                }
+                                                catch { }
+                                            }
                                             objectsUpdated++;
                                         }
                                     }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Console.WriteLine($"Error replacing object ID {objectId}: {ex.Message}");
                                 }
                                 finally
                                 {
@@ -304,12 +307,12 @@ namespace BrivaVio
                     Microsoft.Office.Interop.PowerPoint.Slide currentSlide = null;
                     try
                     {                        
-                        // Deleting first and inserting at slideIndex - 1 puts the new slide back
-                        // in the same position; for slide 1 the insert goes after index 0, i.e. at
-                        // the front.
-                        activePresentation.Slides[slideIndex].Delete();
+                        // Inserting after slideIndex - 1 puts the new slide in the same position
+                        // and shifts the old one to slideIndex + 1, where it is then deleted; for
+                        // slide 1 the insert goes after index 0, i.e. at the front.
                         int newSlideIndex = slideIndex - 1;
                         activePresentation.Slides.InsertFromFile(slideFile, newSlideIndex, 1, 1);
+                        activePresentation.Slides[slideIndex + 1].Delete();
                         currentSlide = activePresentation.Slides[slideIndex];
                         // The inserted slide is tagged again with the same ID so later updates
                         // still find it as linked.
