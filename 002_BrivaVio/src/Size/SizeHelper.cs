@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 
@@ -129,7 +130,7 @@ namespace BrivaVio.Size
             string ratioInput = Microsoft.VisualBasic.Interaction.InputBox("Enter resize ratio (e.g. 0.75 for 75 %):", "Ratio Resize", "0.75");
 
             // Zero and negative ratios are rejected. A ratio of 1 leaves the shapes unchanged.
-            if (!double.TryParse(ratioInput, out double ratio) || ratio <= 0)
+            if (!(double.TryParse(ratioInput, NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio) || double.TryParse(ratioInput, out ratio)) || ratio <= 0)
             {
                 ratio = 1.0; // Default to 100% if invalid or cancelled
             }
