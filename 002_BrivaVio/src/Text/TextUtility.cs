@@ -90,7 +90,7 @@ namespace BrivaVio.Text
             }
             // Shapes the loop did not reach, after the user chose No or an error occurred, are
             // released here; visited ones were released in the loop's finally.
-            for (int j = findIdx; j < foundShapes.Count; j++)
+            for (int j = findIdx + 1; j < foundShapes.Count; j++)
             {
                 if (foundShapes[j].Item1 != null && Marshal.IsComObject(foundShapes[j].Item1))
                     Marshal.ReleaseComObject(foundShapes[j].Item1);
