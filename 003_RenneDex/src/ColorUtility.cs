@@ -22,7 +22,7 @@ namespace RenneDex
         {
             // With no document there is nothing to change, so the error is reported and the method
             // returns before any COM object is touched.
-            if (app == null || app.ActiveDocument == null)
+            if (app == null || app.Documents.Count == 0)
             {
                 System.Windows.Forms.MessageBox.Show("No active document found.", "Error",
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -374,7 +374,7 @@ namespace RenneDex
             {
                 // A hidden line is left alone so that writing its colour cannot change how it
                 // renders.
-                if (line.Visible != MsoTriState.msoTrue) return;
+                if ((int)line.Visible != (int)MsoTriState.msoTrue) return;
 
                 int rgb = line.ForeColor.RGB;
                 line.ForeColor.RGB = rgb;
@@ -613,9 +613,9 @@ namespace RenneDex
                         try { w = words[i]; } catch { }
                         if (w != null)
                         {
-                            // Reading and writing back Font.Color this way is the same
+                            // Reading and writing back Font.TextColor.RGB this way is the same
                             // read-then-write pattern used for shapes.
-                            try { var col = w.Font.Color; w.Font.Color = col; } catch { }
+                            try { int col = w.Font.TextColor.RGB; w.Font.TextColor.RGB = col; } catch { }
                         }
                     }
                 }
@@ -726,8 +726,8 @@ namespace RenneDex
                     {
                         try
                         {
-                            var col = w.Font.Color;
-                            w.Font.Color = col; // materialize explicit RGB
+                            int col = w.Font.TextColor.RGB;
+                            w.Font.TextColor.RGB = col; // materialize explicit RGB
                         }
                         catch { /* ignore */ }
                     }

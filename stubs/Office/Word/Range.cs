@@ -223,6 +223,7 @@ namespace Microsoft.Office.Interop.Word
         public int Bold { get => (int)(Get("Bold", 0) ?? Undefined); set => Set("Bold", value); }
         public int Italic { get => (int)(Get("Italic", 0) ?? Undefined); set => Set("Italic", value); }
         public WdColor Color { get => (WdColor)(Get("Color", WdColor.wdColorAutomatic) ?? (WdColor)Undefined); set => Set("Color", value); }
+        public ColorFormat TextColor => new ColorFormat((int)Color, Microsoft.Office.Core.MsoColorType.msoColorTypeRGB) { Written = v => Color = (WdColor)v };
         public WdUnderline Underline { get => (WdUnderline)(Get("Underline", WdUnderline.wdUnderlineNone) ?? (WdUnderline)Undefined); set => Set("Underline", value); }
     }
 

@@ -164,7 +164,8 @@ namespace Microsoft.Office.Interop.Word
         internal ColorFormat(int rgb, MsoColorType type) { _rgb = rgb; Type = type; }
         private int _rgb;
         /// <summary>Setting RGB makes the colour an explicit RGB colour.</summary>
-        public int RGB { get => _rgb; set { _rgb = value; Type = MsoColorType.msoColorTypeRGB; } }
+        internal Action<int> Written; // Font.TextColor: the font's colour follows
+        public int RGB { get => _rgb; set { _rgb = value; Type = MsoColorType.msoColorTypeRGB; Written?.Invoke(value); } }
         public MsoColorType Type { get; private set; }
     }
 
