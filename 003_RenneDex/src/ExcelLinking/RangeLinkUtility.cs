@@ -230,7 +230,7 @@ namespace RenneDex.ExcelLinking
             }
             else
             {
-                paragraphAlignment = (hAlignment != -4131) ? Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphRight : Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphLeft;
+                paragraphAlignment = (hAlignment != -4131 && !(excelCell.Value2 is string)) ? Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphRight : Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphLeft;
             }
 
             wordCell.Range.ParagraphFormat.Alignment = paragraphAlignment;
