@@ -35,9 +35,9 @@ namespace RenneDex.ExcelLinking
 
             string baseName = versionMatch.Groups[1].Value;
             int currentVersion = int.Parse(versionMatch.Groups[2].Value);
-            // The search pattern always uses an underscore, so files named "Report v4" are not
-            // found even though the current name may use a space.
-            string pattern = $"{baseName}_v*{extension}";
+            // The search pattern accepts any single separator character; the regex below keeps
+            // only a space or an underscore.
+            string pattern = $"{baseName}?v*{extension}";
 
             try
             {
@@ -49,7 +49,7 @@ namespace RenneDex.ExcelLinking
 
                 foreach (var file in files)
                 {
-                    var verMatch = Regex.Match(Path.GetFileNameWithoutExtension(file), @"[ _]v(\d+)$", RegexOptions.IgnoreCase);
+                    var verMatch = Regex.Match(Path.GetFileNameWithoutExtension(file), "^" + Regex.Escape(baseName) + @"[ _]v(\d+)$", RegexOptions.IgnoreCase);
                     if (verMatch.Success)
                     {
                         int version = int.Parse(verMatch.Groups[1].Value);
