@@ -118,10 +118,10 @@ namespace RenneDex
                         // (assuming we have permission to create new docs there).
 
                         // 1) Save the original doc as "MyFile _v1.docx"
-                        doc.SaveAs2(vAOldName);
+                        doc.SaveAs2(folder.TrimEnd('/') + "/" + vAOldName);
 
                         // 2) Now the doc is "MyFile _v1.docx", SaveAs2 again to "MyFile _v2.docx"
-                        doc.SaveAs2(vBNewName);
+                        doc.SaveAs2(folder.TrimEnd('/') + "/" + vBNewName);
 
                         MessageBox.Show(
                             $"Versioning added.\nNew version: \"{vBNewName}\"",
@@ -218,7 +218,7 @@ namespace RenneDex
                         // SHAREPOINT / ONEDRIVE
                         // SaveAs2 under the new filename.
                         // The older version remains at its old URL.
-                        doc.SaveAs2(newVersionName);
+                        doc.SaveAs2(folder.TrimEnd('/') + "/" + newVersionName);
 
                         MessageBox.Show(
                             $"Saved new version: \"{newVersionName}\"",
@@ -231,6 +231,16 @@ namespace RenneDex
                         // LOCAL FILE
                         // 1) Save new version in the same folder
                         string newVersionPath = Path.Combine(folder, newVersionName);
+                        if (File.Exists(newVersionPath))
+                        {
+                            MessageBox.Show(
+                                $"Cannot save new version because \"{newVersionName}\" already exists.\n\n" +
+                                "Remove/rename the conflicting file and try again.",
+                                "VersionUp Error",
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Error);
+                            return;
+                        }
                         doc.SaveAs2(newVersionPath);
 
                         // 2) Move the old file to the Archive folder
