@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Interop.Word;
 using System.Windows.Forms;
@@ -72,7 +73,7 @@ namespace RenneDex.Text
                     string numberText = match.Value;
 
                     // Parse the number
-                    if (double.TryParse(numberText.Replace(",", ""), out double number))
+                    if (double.TryParse(numberText.Replace(",", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
                     {
                         // Convert the number to words
                         string wordsText = NumberToWords(number) + " (" + numberText + ")";
@@ -137,7 +138,7 @@ namespace RenneDex.Text
                     if (relativePos >= start && relativePos <= end)
                     {
                         string numStr = m.Value;
-                        if (double.TryParse(numStr.Replace(",", ""), out double number))
+                        if (double.TryParse(numStr.Replace(",", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
                         {
                             // Create a range covering the found number in the doc
                             Range numberRange = renumberRange.Duplicate;
