@@ -2,6 +2,7 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.VisualBasic;
 using ValleRel.Utilities; // Import the utility class
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -154,7 +155,7 @@ namespace ValleRel.Size
                 
             // Unparsable, zero or negative ratios become 1, so a bad entry leaves sizes unchanged
             // rather than collapsing or flipping shapes.
-            if (!double.TryParse(input, out ratio) || ratio <= 0) ratio = 1;
+            if (!(double.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out ratio) || double.TryParse(input, out ratio)) || ratio <= 0) ratio = 1;
 
             // Apply the chosen resize option to each selected shape
             for (int i = 1; i <= sr.Count; i++)
