@@ -302,7 +302,7 @@ namespace BrivaVio.Color
             {
                 // Invisible chart lines are left as they are. A line whose Visible is mixed is
                 // also skipped here.
-                if (line.Visible != MsoTriState.msoTrue)
+                if ((int)line.Visible != (int)MsoTriState.msoTrue)
                     return;
 
                 int color = line.ForeColor.RGB;
