@@ -234,14 +234,16 @@ namespace ValleRel.Classes.Charting
             string xRange = formulaParts[1];
             string yRange = formulaParts[2];
 
-            // Strip sheet name from ranges
-            if (xRange.Contains("!"))
+            // Strip sheet name from ranges on the chart's own sheet; a range on another sheet
+            // keeps it, so the formulas below read the data sheet
+            if (xRange.Contains("!") && app.Range[xRange].Worksheet.Name == ws.Name)
                 xRange = xRange.Substring(xRange.IndexOf("!") + 1);
-            if (yRange.Contains("!"))
+            if (yRange.Contains("!") && app.Range[yRange].Worksheet.Name == ws.Name)
                 yRange = yRange.Substring(yRange.IndexOf("!") + 1);
+            string ySheet = yRange.Contains("!") ? yRange.Substring(0, yRange.IndexOf("!") + 1) : "";
 
             // Determine table size from data width
-            var range = ws.Range[xRange];
+            var range = app.Range[xRange];
             // When there are more than four x points, an extra middle point is added. The label
             // then sits centred on the flat top of the elbow, not on a corner.
             bool isWideData = range.Columns.Count > 4;
@@ -272,7 +274,7 @@ namespace ValleRel.Classes.Charting
             tableArea.Clear();
 
             // Get start and end cells from original data
-            var yrange = ws.Range[yRange];
+            var yrange = app.Range[yRange];
 
             // Determine if data is horizontal or vertical
             bool isVertical = range.Columns.Count == 1;
@@ -286,6 +288,9 @@ namespace ValleRel.Classes.Charting
             string endCellAddress = isVertical ?
                 yrange.Cells[yrange.Rows.Count, 1].Address[false, false] :
                 yrange.Cells[1, yrange.Columns.Count].Address[false, false];
+
+            startCellAddress = ySheet + startCellAddress;
+            endCellAddress = ySheet + endCellAddress;
 
             // Populate intermediate calculations table
             tableLocation.Value = "Label";
