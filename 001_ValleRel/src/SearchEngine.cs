@@ -105,7 +105,7 @@ namespace ValleRel
                                   : sheet.UsedRange;
                         // An empty used range still reports one cell, so a single blank cell is
                         // treated as nothing to search.
-                        if (rng == null || (rng.Count == 1 && string.IsNullOrEmpty(Convert.ToString(rng.Value2)))) return;
+                        if (rng == null || (rng.CountLarge == 1 && string.IsNullOrEmpty(Convert.ToString(rng.Value2)))) return;
 
                         if ((o.Mask & (ContentMask.Values | ContentMask.Formulas)) != 0)
                             ScanCellContents(rng, wb.Name, sheet.Name, o, hits, token);
