@@ -86,8 +86,8 @@ namespace BrivaVio.File
                 string baseNoExt = Path.GetFileNameWithoutExtension(fileName);
                 string ext       = Path.GetExtension(fileName);
 
-                // For cloud documents only a bare file name is passed to SaveAs and SaveCopyAs,
-                // and no archive, move or recent-files step runs.
+                // For cloud documents the file name is joined to the document's folder URL for
+                // SaveAs and SaveCopyAs, and no archive, move or recent-files step runs.
                 bool isCloud = IsCloudDoc(pres);
 
                 // Does file already have _vN?
@@ -112,8 +112,8 @@ namespace BrivaVio.File
 
                     if (isCloud)
                     {
-                        pres.SaveCopyAs(newV1FileName, PpSaveAsFileType.ppSaveAsDefault, MsoTriState.msoTriStateMixed);
-                        pres.SaveAs(newV2FileName, PpSaveAsFileType.ppSaveAsDefault, MsoTriState.msoTriStateMixed);
+                        pres.SaveCopyAs(folder.TrimEnd('/') + "/" + newV1FileName, PpSaveAsFileType.ppSaveAsDefault, MsoTriState.msoTriStateMixed);
+                        pres.SaveAs(folder.TrimEnd('/') + "/" + newV2FileName, PpSaveAsFileType.ppSaveAsDefault, MsoTriState.msoTriStateMixed);
                         MessageBox.Show(
                             "Versioning added.\n" +
                             $"New version: \"{newV2FileName}\"",
@@ -192,7 +192,7 @@ namespace BrivaVio.File
 
                     if (isCloud)
                     {
-                        pres.SaveAs(newFileName, PpSaveAsFileType.ppSaveAsDefault, MsoTriState.msoTriStateMixed);
+                        pres.SaveAs(folder.TrimEnd('/') + "/" + newFileName, PpSaveAsFileType.ppSaveAsDefault, MsoTriState.msoTriStateMixed);
                         MessageBox.Show($"Saved new version: \"{newFileName}\"", "VersionUp",
                             MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
