@@ -464,8 +464,8 @@ namespace BrivaVio
             // Clearing the search filters the old list before LoadAssets rebuilds it for the new
             // type.
             txtSearch.Text = string.Empty;
-            LoadAssets();
             InitializeFormSpecifics();
+            LoadAssets();
         }
 
         /// <summary>
@@ -721,7 +721,10 @@ namespace BrivaVio
                         // Avoid locking the file
                         using (var fs = new FileStream(asset.ThumbnailPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
-                            pictureBoxThumbnail.Image = System.Drawing.Image.FromStream(fs);
+                        using (var img = System.Drawing.Image.FromStream(fs))
+                        {
+                            pictureBoxThumbnail.Image = new Bitmap(img);
+                        }
                         }
                     }
                     catch
@@ -819,6 +822,8 @@ namespace BrivaVio
 
             if (result != DialogResult.Yes) return;
 
+            string backupX = null;
+            string backupP = null;
             try
             {
                 // Free file from any locks
@@ -829,11 +834,19 @@ namespace BrivaVio
                         pictureBoxThumbnail.Image.Dispose();
                         pictureBoxThumbnail.Image = null;
                     }
-                    // An IOException while deleting is only reported, and the replace still goes
-                    // ahead with the save. A file that is still in use can then make the save
-                    // below fail.
-                    if (System.IO.File.Exists(asset.FilePath)) System.IO.File.Delete(asset.FilePath);
-                    if (System.IO.File.Exists(asset.ThumbnailPath)) System.IO.File.Delete(asset.ThumbnailPath);
+                    // The old files are moved aside and restored if the save fails. An IOException
+                    // while moving is only reported, and the replace still goes ahead with the save.
+                    // A file that is still in use can then make the save below fail.
+                    if (System.IO.File.Exists(asset.FilePath))
+                    {
+                        backupX = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pptx");
+                        System.IO.File.Move(asset.FilePath, backupX);
+                    }
+                    if (System.IO.File.Exists(asset.ThumbnailPath))
+                    {
+                        backupP = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+                        System.IO.File.Move(asset.ThumbnailPath, backupP);
+                    }
                 }
                 catch (IOException ioEx)
                 {
@@ -850,12 +863,33 @@ namespace BrivaVio
 
                 SaveCurrent(pptxPath, pngPath, id);
 
+                try { if (backupX != null && System.IO.File.Exists(backupX)) System.IO.File.Delete(backupX); } catch { }
+                try { if (backupP != null && System.IO.File.Exists(backupP)) System.IO.File.Delete(backupP); } catch { }
+
                 MessageBox.Show($"Asset '{safe}' replaced successfully.", "Success",
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
                 LoadAssets();
             }
             catch (Exception ex)
             {
+                try
+                {
+                    if (backupX != null && System.IO.File.Exists(backupX))
+                    {
+                        if (System.IO.File.Exists(asset.FilePath)) System.IO.File.Delete(asset.FilePath);
+                        System.IO.File.Move(backupX, asset.FilePath);
+                    }
+                }
+                catch { }
+                try
+                {
+                    if (backupP != null && System.IO.File.Exists(backupP))
+                    {
+                        if (System.IO.File.Exists(asset.ThumbnailPath)) System.IO.File.Delete(asset.ThumbnailPath);
+                        System.IO.File.Move(backupP, asset.ThumbnailPath);
+                    }
+                }
+                catch { }
                 MessageBox.Show($"Error replacing asset: {ex.Message}", "Error",
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // Reloads after a failure too, because the old files may already be gone and the
