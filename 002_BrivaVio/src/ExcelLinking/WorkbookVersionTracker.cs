@@ -78,8 +78,8 @@ namespace BrivaVio.ExcelLinking
             string baseName = vMatch.Groups[1].Value;
             int currentVersion = int.Parse(vMatch.Groups[2].Value);
 
-            // Build search pattern
-            string searchPattern = baseName + "_v*" + extension;
+            // Build search pattern: any single separator; the regex below keeps only a space or an underscore
+            string searchPattern = baseName + "?v*" + extension;
 
             try
             {
@@ -92,7 +92,7 @@ namespace BrivaVio.ExcelLinking
             foreach (var file in matchingFiles)
                 {
                 string fileNameOnly = Path.GetFileNameWithoutExtension(file);
-                var vMatchOther = Regex.Match(fileNameOnly, @"[ _]v(\d+)$", RegexOptions.IgnoreCase);
+                var vMatchOther = Regex.Match(fileNameOnly, "^" + Regex.Escape(baseName) + @"[ _]v(\d+)$", RegexOptions.IgnoreCase);
 
                 if (vMatchOther.Success)
                 {
