@@ -1080,7 +1080,7 @@ namespace BrivaVio.Classes.ExcelLinking
                         }
                         else
                         {
-                            chartToProcess.Copy();
+                            chartToProcess.ChartArea.Copy();
                         }
 
                         // Slightly increase throttle time for Excel of natively exported charts!
@@ -1116,7 +1116,7 @@ namespace BrivaVio.Classes.ExcelLinking
                                 }
                                 else
                                 {
-                                    chartToProcess.Copy();
+                                    chartToProcess.ChartArea.Copy();
                                 }
 
                                 ClipboardHelper.WaitForClipboardReady(300, 30);
