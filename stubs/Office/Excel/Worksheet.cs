@@ -158,7 +158,7 @@ namespace Microsoft.Office.Interop.Excel
         // A quoted text or sheet name is matched first and kept as it is, both ways.
         const string Quoted = @"""[^""]*""|'[^']*'|";
         static bool IsQuoted(Match m) => m.Value[0] == '"' || m.Value[0] == '\'';
-        static readonly Regex RefA1 = new Regex(Quoted + @"(?<![A-Za-z_\d!\.])(\$?)([A-Z]{1,3})(\$?)(\d+)(?![\d(A-Za-z_])");
+        static readonly Regex RefA1 = new Regex(Quoted + @"(?<![A-Za-z_\d\.])(\$?)([A-Z]{1,3})(\$?)(\d+)(?![\d(A-Za-z_!])");
         static readonly Regex RefR1C1 = new Regex(Quoted + @"R(\[-?\d+\]|\d+)?C(\[-?\d+\]|\d+)?(?![A-Za-z_(])");
 
         internal string GetFormulaR1C1(int r, int c)
