@@ -97,6 +97,24 @@ namespace Tests
         }
 
         [Fact]
+        public void Library_ReplaceThatCannotSave_KeepsTheOldAsset()
+        {
+            {
+                var xl = SavedBook(out string home);
+                var dialogs = new Dialogs(
+                    Library(f => Dialogs.Click(f, "New")), Dialogs.Input("Pack"), Dialogs.Message("OK"),
+                    // The workbook's file is gone, so the new version cannot be saved.
+                    Library(f => { File.Delete(xl.Book.FullName); Dialogs.Click(f, "Replace"); }), Dialogs.Message("Yes"), Dialogs.Message("OK"),
+                    Library(f => f.Close()));
+                using (dialogs) xl.Press("btnLibrary");
+
+                Assert.Equal("Error: Error replacing asset: Please save the workbook locally before exporting sheets to the library.", dialogs.Seen[dialogs.Seen.Count - 1]);
+                string folder = Path.Combine(home, "CaldeTia_Library", "XLS", "Sheets");
+                Assert.Equal(new[] { "Pack.png", "Pack.xlsx" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
         public void Library_NewAssetUnderATakenName_IsRefused()
         {
             {

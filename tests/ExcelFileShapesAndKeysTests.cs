@@ -42,6 +42,19 @@ namespace Tests
             Assert.Equal(new[] { 60f, 285 - 60 - 0.375f }, new[] { a.Top, a.Height });
         }
 
+        [Fact]
+        public void SnapToGrid_AShapeBelowTheData_TakesTheBoxOfItsOwnCells()
+        {
+            var xl = new ExcelHost("A1=1");
+            Excel.Shape a = Box(xl, "A", 100, 200, 50, 30);
+            SelectShapes(xl, "A");
+            Excel.Range own = xl.Sheet.Range[a.TopLeftCell, a.BottomRightCell];
+
+            xl.Press("btnSnapToGrid");
+
+            Assert.Equal(new[] { (float)own.Left, (float)own.Top, (float)own.Width, (float)own.Height }, new[] { a.Left, a.Top, a.Width, a.Height });
+        }
+
         [Theory]
         [InlineData("btnFitHorz", 250.375f, 60f, 219.25f, 40f)]
         [InlineData("btnFitVert", 340f, 10.375f, 100f, 264.25f)]

@@ -11,13 +11,13 @@ namespace Tests
     public class ExcelFileTests
     {
         /// <summary>A workbook with a Model sheet that reads a Data sheet, saved as folder/Plan.xlsx.</summary>
-        private static ExcelHost SavedPlan(string folder)
+        private static ExcelHost SavedPlan(string folder, string dataSheet = "Data")
         {
-            var xl = new ExcelHost("A1=Revenue", "B1=1200", "B2==B1*2", "C1==Data!A1*3");
+            var xl = new ExcelHost("A1=Revenue", "B1=1200", "B2==B1*2", "C1==" + dataSheet + "!A1*3");
             xl.Sheet.Name = "Model";
             xl.Sheet.SetFormulaValue(xl["C1"], 15);
             Excel.Worksheet data = xl.Book.Worksheets.Add(After: xl.Sheet);
-            data.Name = "Data";
+            data.Name = dataSheet;
             data.Range["A1"].Value2 = 5;
             xl.Sheet.Activate();
             xl.Select("B1");
@@ -137,13 +137,15 @@ namespace Tests
             Assert.False(second.DisplayPageBreaks);
         }
 
-        [Fact]
-        public void ExportSheet_KeepsOnlyTheSelectedSheetAndNothingThatPointsAtTheOthers()
+        [Theory]
+        [InlineData("Data")]
+        [InlineData("odel")]   // the tail of the kept sheet's name: Model!$B$1 stays
+        public void ExportSheet_KeepsOnlyTheSelectedSheetAndNothingThatPointsAtTheOthers(string dataSheet)
         {
             string dir = Dialogs.TempFolder();
-            var xl = SavedPlan(dir);
+            var xl = SavedPlan(dir, dataSheet);
             xl.Book.Names.Add("Rate", "=Model!$B$1");
-            xl.Book.Names.Add("DataCell", "=Data!$A$1");
+            xl.Book.Names.Add("DataCell", "=" + dataSheet + "!$A$1");
             xl.Book.Save();
             xl.Book.SaveAs(Path.Combine(dir, "Plan.xlsx"));
 

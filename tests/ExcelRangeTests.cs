@@ -340,6 +340,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FillRight_FromARowOnAnotherSheet_FillsAsFarAsThatRowRuns()
+        {
+            var xl = new ExcelHost("B2==Data2!B1*2");
+            Excel.Worksheet data = xl.Book.Worksheets.Add(After: xl.Sheet);
+            data.Name = "Data2";
+            foreach (var cell in new[] { "B1", "C1", "D1" }) data.Range[cell].Value2 = 1;
+            xl.Sheet.Activate();
+            xl.Select("B2");
+
+            xl.Press("b_FillRight");
+
+            Assert.Equal("=Data2!D1*2", xl["D2"].Formula);
+            Assert.Null(xl["E2"].Value2);
+        }
+
+        [Fact]
         public void FillDown_FillsAsFarAsTheFirstPrecedentRunsDownAndKeepsAnchors()
         {
             var xl = new ExcelHost("A1=5", "A2=6", "A3=7", "D1=10", "B1==A1*$D$1");

@@ -37,7 +37,7 @@ namespace Tests
                 const string method = nameof(AddInUtilities.RunSumLine);
 
                 // The user ticks "Disable F1" and the automatic font colour, unticks align-to-border,
-                // gives RunSumLine the key Ctrl+Alt+Q and presses Save.
+                // gives RunSumLine the key Ctrl+Alt+Q and DeleteBlankRows Ctrl+F5, and presses Save.
                 using (new Dialogs(Dialogs.On<SettingsForm>(form =>
                 {
                     ((CheckBox)form.Controls.Find("chkDisableF1", true)[0]).Checked = true;
@@ -46,6 +46,8 @@ namespace Tests
                     var grid = (DataGridView)form.Controls.Find("gridShortcuts", true)[0];
                     grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Method"].Value == method)
                         .Cells["OnKey"].Value = "^%q";
+                    grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Method"].Value == nameof(AddInUtilities.DeleteBlankRows))
+                        .Cells["OnKey"].Value = "^{F5}";
                     ((Button)form.Controls.Find("btnSave", true)[0]).PerformClick();
                 })))
                 {
@@ -60,6 +62,8 @@ namespace Tests
                 // and a shape aligns on its own edge (no half line weight).
                 Assert.Equal("", xl.App.KeyBindings["{F1}"]);
                 Assert.Contains(("^%q", method), AddInUtilities._shortcuts);
+                // A named key keeps its combination: the capital F adds no Shift.
+                Assert.Contains(("^{F5}", nameof(AddInUtilities.DeleteBlankRows)), AddInUtilities._shortcuts);
                 xl["B1"].Value2 = 5;
                 Assert.Equal(ColorTranslator.ToOle(Color.Blue), (int)xl["B1"].Font.Color);
                 Excel.Shape box = SelectedShape(xl);

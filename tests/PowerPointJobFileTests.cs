@@ -60,20 +60,23 @@ namespace Tests
             Assert.Equal("Title 3", pp.App.Presentations.Open(Path.Combine(_dir, "Deck_v10.pptx"), WithWindow: MsoTriState.msoFalse).Slides[3].Shapes[1].TextFrame.TextRange.Text);
         }
 
-        [Fact]
-        public void VersionUp_ATargetThatExists_IsReportedAndNothingIsWritten()
+        [Theory]
+        [InlineData("Deck.pptx", "Deck _v2.pptx", new[] { "Yes", "No", "OK" }, "Cannot add versioning because a target file already exists")]
+        [InlineData("Deck v9.pptx", "Deck_v10.pptx", new[] { "OK" }, "Cannot save new version because the target file already exists")]
+        public void VersionUp_ATargetThatExists_IsReportedAndNothingIsWritten(string deck, string target, string[] answers, string error)
         {
-            var pp = Deck("Deck.pptx");
-            File.WriteAllText(Path.Combine(_dir, "Deck _v2.pptx"), "someone else's");
+            var pp = Deck(deck);
+            File.WriteAllText(Path.Combine(_dir, target), "someone else's");
 
-            using (var d = new PowerPointDialogs(Press("Yes"), Press("No"), Press("OK")))
+            using (var d = new PowerPointDialogs(answers.Select(a => Press(a)).ToArray()))
             {
                 pp.Press("btnVersionUp");
-                Assert.StartsWith("VersionUp Error: Cannot add versioning because a target file already exists", d.Seen.Last());
+                Assert.StartsWith("VersionUp Error: " + error, d.Seen.Last());
             }
 
-            Assert.Equal(new[] { "Deck _v2.pptx", "Deck.pptx" }, Files());
-            Assert.Equal(Path.Combine(_dir, "Deck.pptx"), pp.Presentation.FullName);
+            Assert.Equal(new[] { deck, target }.OrderBy(f => f), Files());
+            Assert.Equal("someone else's", File.ReadAllText(Path.Combine(_dir, target)));
+            Assert.Equal(Path.Combine(_dir, deck), pp.Presentation.FullName);
         }
 
         [Fact]

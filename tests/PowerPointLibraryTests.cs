@@ -126,8 +126,10 @@ namespace Tests
             Assert.Equal(new[] { "Quarterly review", "Outlook" }, opened.Slides.Cast<PowerPoint.Slide>().SelectMany(Texts));
         }
 
-        [Fact]
-        public void UpdateLibraryLinks_ReplacesLinkedObjectsAndSlidesByTheirLibraryFilesAndSaysHowMany()
+        [Theory]
+        [InlineData(false, "Slides updated: 1\nObjects updated: 1", new[] { "Own text", "Logo v2" }, "Agenda v2")]
+        [InlineData(true, "Slides updated: 0\nObjects updated: 0", new[] { "Logo v1", "Own text" }, "Agenda v1")]   // library files that do not open
+        public void UpdateLibraryLinks_ReplacesLinkedObjectsAndSlidesByTheirLibraryFilesAndSaysHowMany(bool unreadable, string counts, string[] slide1, string slide2)
         {
             var pp = new PowerPointHost(slides: 3);
             // The library as it is now: an object and a slide that changed since they were inserted.
@@ -140,6 +142,9 @@ namespace Tests
             Directory.CreateDirectory(Folder("Slides"));
             lib.SaveAs(Path.Combine(Folder("Slides"), "Agenda_22222222222222222222222222222222.pptx"));
             lib.Close();
+            if (unreadable)
+                foreach (string file in Directory.GetFiles(Folder("Objects")).Concat(Directory.GetFiles(Folder("Slides"))))
+                    File.WriteAllText(file, "not a deck");
 
             Box(pp.Slide(1), 500, 20, "Logo v1").Tags.Add("Pragmatics_LinkedLibrary_ID", "11111111111111111111111111111111");
             Box(pp.Slide(1), 40, 40, "Own text");
@@ -151,9 +156,9 @@ namespace Tests
             var dialogs = new Dialogs(Dialogs.Message("OK"));
             using (dialogs) pp.Press("btnUpdateLibraryLinks");
 
-            Assert.Equal(new[] { "Update Links: Update complete.\nSlides updated: 1\nObjects updated: 1" }, dialogs.Seen);
-            Assert.Equal(new[] { "Own text", "Logo v2" }, Texts(pp.Slide(1)));
-            Assert.Equal(new[] { "Agenda v2" }, Texts(pp.Slide(2)));
+            Assert.Equal(new[] { "Update Links: Update complete.\n" + counts }, dialogs.Seen);
+            Assert.Equal(slide1, Texts(pp.Slide(1)));
+            Assert.Equal(new[] { slide2 }, Texts(pp.Slide(2)));
             Assert.Equal("22222222222222222222222222222222", pp.Slide(2).Tags[IdTag]);
             Assert.Equal(new[] { "Closing" }, Texts(pp.Slide(3)));
         }

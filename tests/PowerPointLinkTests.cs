@@ -239,6 +239,9 @@ namespace Tests
             var header = table.Cell(1, 3).Shape;
             Assert.Equal(new object[] { MsoTriState.msoTrue, 0xFFFFFF, 0x794E1F, PowerPoint.PpParagraphAlignment.ppAlignCenter },
                 new object[] { header.TextFrame.TextRange.Font.Bold, header.TextFrame.TextRange.Font.Color.RGB, header.Fill.ForeColor.RGB, header.TextFrame.TextRange.ParagraphFormat.Alignment });
+            // General alignment: text to the left and numbers to the right, as Excel shows them.
+            Assert.Equal(new[] { PowerPoint.PpParagraphAlignment.ppAlignLeft, PowerPoint.PpParagraphAlignment.ppAlignRight },
+                new[] { table.Cell(2, 1).Shape.TextFrame.TextRange.ParagraphFormat.Alignment, table.Cell(2, 2).Shape.TextFrame.TextRange.ParagraphFormat.Alignment });
             // "_)" leaves the width of ")" at the right: half the 11-point font size; "(980)" has none
             Assert.Equal(new[] { 5.5f, 0f }, new[] { table.Cell(2, 2).Shape.TextFrame.MarginRight, table.Cell(3, 2).Shape.TextFrame.MarginRight });
             Assert.Equal(new[] { MsoTriState.msoTrue, MsoTriState.msoFalse },

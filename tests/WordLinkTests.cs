@@ -93,6 +93,9 @@ namespace Tests
             var table = TableIn(box);
             Assert.Equal("1500\r\a", table.Cell(2, 2).Range.Text);
             Assert.Equal(0x00FFFF, (int)table.Cell(2, 2).Shading.BackgroundPatternColor);
+            // General alignment: text to the left and numbers to the right, as Excel shows them.
+            Assert.Equal(new[] { Word.WdParagraphAlignment.wdAlignParagraphLeft, Word.WdParagraphAlignment.wdAlignParagraphRight },
+                new[] { table.Cell(2, 1).Range.ParagraphFormat.Alignment, table.Cell(2, 2).Range.ParagraphFormat.Alignment });
         }
 
         [Fact]

@@ -127,6 +127,13 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(dir, "Report _v2.docx")));
             Assert.True(File.Exists(Path.Combine(dir, "Archive", "Report _v1.docx")));
             Assert.False(File.Exists(Path.Combine(dir, "Report.docx")));
+
+            // Again, with the next version's name taken: it is reported and nothing is written.
+            File.WriteAllText(Path.Combine(dir, "Report _v3.docx"), "someone else's");
+            using (new WordDialogs("OK"))
+                word.Press("btnVersionUp");
+            Assert.Equal("someone else's", File.ReadAllText(Path.Combine(dir, "Report _v3.docx")));
+            Assert.Equal(Path.Combine(dir, "Report _v2.docx"), word.Doc.FullName);
         }
 
         [Fact]
