@@ -177,7 +177,7 @@ namespace RenneDex.Text
                 if (number != Math.Floor(number))
                 {
                     // For decimals, format as "123.45" and convert
-                    string decimalString = number.ToString("F2");
+                    string decimalString = number.ToString("F2", CultureInfo.InvariantCulture);
                     var parts = decimalString.Split('.');
                     // A value that rounds up, such as 2.999, gives "3.00" and so "three and
                     // 0/100".
