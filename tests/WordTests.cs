@@ -77,15 +77,23 @@ namespace Tests
             Assert.Equal(MsoAutoSize.msoAutoSizeNone, a.TextFrame2.AutoSize);
         }
 
-        [Fact]
-        public void NumberToWords_SpellsOutTheNumbersInTheSelectionAndTheOneAtTheCaret()
+        [Theory]
+        [InlineData("")]
+        [InlineData("de-DE")]   // a locale whose decimal separator is a comma
+        public void NumberToWords_SpellsOutTheNumbersInTheSelectionAndTheOneAtTheCaret(string culture)
         {
             var word = new WordHost("The contract covers 1,250 units at 3.5 each.", "Payment is due within 30 days.");
-            word.Find("1,250 units at 3.5 each").Select();
-            word.Press("btnNumberToWords");
+            var before = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(culture);
+            try
+            {
+                word.Find("1,250 units at 3.5 each").Select();
+                word.Press("btnNumberToWords");
 
-            word.Find("30", caret: true).Select();
-            word.Press("btnNumberToWords");
+                word.Find("30", caret: true).Select();
+                word.Press("btnNumberToWords");
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = before; }
 
             Assert.Equal("The contract covers one thousand two hundred fifty (1,250) units at three and 50/100 (3.5) each.\r" +
                          "Payment is due within thirty (30) days.\r", word.Doc.Content.Text);
