@@ -298,7 +298,7 @@ namespace BrivaVio.Chart
             {
                 var chart = sr[1].Chart;
 
-                double lMarin = 0, rMarin = 0, tMarin = 0;
+                double leftMargin = 0, rightMargin = 0, bottomMargin = 0;
                 double legWidthAdj = 0, legHeightAdj = 0, legLeftShift = 0, legTopShift = 0;
                 // This defaults to bottom and is only used when the chart has a legend. A value
                 // outside 1 to 4 leaves every legend adjustment at zero.
@@ -330,7 +330,7 @@ namespace BrivaVio.Chart
                                                      Microsoft.Office.Interop.PowerPoint.XlAxisGroup.xlPrimary);
                     if (primaryAxis.HasTitle)
                     {
-                        lMarin = primaryAxis.AxisTitle.Width;
+                        leftMargin = primaryAxis.AxisTitle.Width;
                         // Chart-area coordinates are offset by ChartArea.Left, so -ChartArea.Left
                         // puts the title at the outer left edge, after any left legend.
                         primaryAxis.AxisTitle.Left = (float)(-chart.ChartArea.Left + legLeftShift);
@@ -345,11 +345,11 @@ namespace BrivaVio.Chart
                                                        Microsoft.Office.Interop.PowerPoint.XlAxisGroup.xlSecondary);
                     if (secondaryAxis.HasTitle)
                     {
-                        rMarin = secondaryAxis.AxisTitle.Width;
+                        rightMargin = secondaryAxis.AxisTitle.Width;
                         // The secondary title is placed just past the plot's right edge.
                         // PlotArea.Width is read here before it is recomputed below, so this uses
                         // the old width.
-                        secondaryAxis.AxisTitle.Left = (float)(-chart.ChartArea.Left + lMarin + chart.PlotArea.Width + legLeftShift);
+                        secondaryAxis.AxisTitle.Left = (float)(-chart.ChartArea.Left + leftMargin + chart.PlotArea.Width + legLeftShift);
                     }
                 }
 
@@ -361,18 +361,18 @@ namespace BrivaVio.Chart
                                                  Microsoft.Office.Interop.PowerPoint.XlAxisGroup.xlPrimary);
                     if (catAxis.HasTitle)
                     {
-                        tMarin = catAxis.AxisTitle.Height;
+                        bottomMargin = catAxis.AxisTitle.Height;
                     }
                 }
 
                 // Re‑compute plot size
-                chart.PlotArea.Height = (float)(chart.ChartArea.Height - tMarin + legHeightAdj);
+                chart.PlotArea.Height = (float)(chart.ChartArea.Height - bottomMargin + legHeightAdj);
                 // The plot is pinned to the top and left of the chart area, shifted past a top or
                 // left legend, and shrunk by the space the titles and legend take. The 0.75 offset
                 // and 1.5 width reduction leave a 0.75-point gap on each side.
                 chart.PlotArea.Top = (float)(-chart.ChartArea.Top + legTopShift);
-                chart.PlotArea.Left = (float)(-chart.ChartArea.Left + lMarin + legLeftShift + 0.75);
-                chart.PlotArea.Width = (float)(chart.ChartArea.Width - lMarin - rMarin + legWidthAdj - 1.5);
+                chart.PlotArea.Left = (float)(-chart.ChartArea.Left + leftMargin + legLeftShift + 0.75);
+                chart.PlotArea.Width = (float)(chart.ChartArea.Width - leftMargin - rightMargin + legWidthAdj - 1.5);
 
                 // Position legend
                 if (chart.HasLegend)
@@ -383,10 +383,10 @@ namespace BrivaVio.Chart
                             chart.Legend.Left = -chart.ChartArea.Left;
                             break;
                         case 2:
-                            // The legend is placed after the plot's new right edge, plus lMarin.
+                            // The legend is placed after the plot's new right edge, plus leftMargin.
                             // The secondary axis title, if there is one, was positioned against
                             // the old plot width.
-                            chart.Legend.Left = (float)(chart.PlotArea.Left + chart.PlotArea.Width + lMarin);
+                            chart.Legend.Left = (float)(chart.PlotArea.Left + chart.PlotArea.Width + leftMargin);
                             break;
                         case 3:
                             chart.Legend.Top = -chart.ChartArea.Top;
@@ -394,7 +394,7 @@ namespace BrivaVio.Chart
                         case 4:
                             // The bottom legend goes below the new plot bottom plus the category
                             // title height.
-                            chart.Legend.Top = (float)(chart.PlotArea.Top + chart.PlotArea.Height + tMarin);
+                            chart.Legend.Top = (float)(chart.PlotArea.Top + chart.PlotArea.Height + bottomMargin);
                             break;
                     }
                 }
