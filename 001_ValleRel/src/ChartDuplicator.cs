@@ -262,9 +262,9 @@ namespace ValleRel
             bool toNeedsQuotes = SheetNameNeedsQuotes(toSheet);
             // Embedded apostrophes are doubled inside quotes. For example, "Bob's" becomes
             // "'Bob''s'!".
-            string quotedOld = "'" + toSheet.Replace("'", "''") + "'!";
-            string plainOld = toSheet + "!";
-            string newToken = toNeedsQuotes ? quotedOld : plainOld;
+            string toQuoted = "'" + toSheet.Replace("'", "''") + "'!";
+            string toPlain = toSheet + "!";
+            string newToken = toNeedsQuotes ? toQuoted : toPlain;
             string fromQuoted = "'" + fromSheet.Replace("'", "''") + "'!";
             string fromPlain = fromSheet + "!";
             string wb = wbName;
@@ -279,7 +279,7 @@ namespace ValleRel
             string r = formula
                 .Replace(fromBookedQuoted, toBookedToken)
                 .Replace(fromBookedPlain, toBookedToken)
-                .Replace(fromQuoted, quotedOld);
+                .Replace(fromQuoted, toQuoted);
             return ReplaceUnquotedSkippingOtherBooks(r, fromPlain, newToken);
         }
         private static bool SheetNameNeedsQuotes(string name)
