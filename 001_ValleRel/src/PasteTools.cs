@@ -1172,11 +1172,10 @@ namespace ValleRel
                     dstInt.Pattern = srcInt.Pattern;
 
                     int pattern      = (int)srcInt.Pattern;
-                    // Despite the name, this is true when the source cell has a fill pattern, and
-                    // only then is its colour copied.
-                    bool noColorPatt = (pattern != (int)Excel.XlPattern.xlPatternNone);
+                    // Only a source cell with a fill pattern has its colour copied.
+                    bool hasPattern = (pattern != (int)Excel.XlPattern.xlPatternNone);
 
-                    if (noColorPatt)
+                    if (hasPattern)
                     {
                         dstInt.Color = srcInt.Color;
                     }
