@@ -737,9 +737,9 @@ namespace ValleRel
             // Handle false (user cancel)
             if (userChoice is bool)
             {
-                bool cancelled = (bool)userChoice;
+                bool picked = (bool)userChoice;
                 // The value false means Cancel, so the method quits without a message.
-                if (!cancelled) return;
+                if (!picked) return;
             }
 
             Range target = userChoice as Range;
