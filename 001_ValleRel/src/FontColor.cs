@@ -35,8 +35,8 @@ namespace ValleRel
         // -----------------------------------------------------------------
         // Public entry points
         // -----------------------------------------------------------------
-        public static void RunBBColorCycle() => CycleFontColor(BBCycleColors, intialColorIndex: 0);
-        public static void RunModelColorCycle() => CycleFontColor(ModelCycleColors, intialColorIndex: 0);
+        public static void RunBBColorCycle() => CycleFontColor(BBCycleColors, initialColorIndex: 0);
+        public static void RunModelColorCycle() => CycleFontColor(ModelCycleColors, initialColorIndex: 0);
 
         /// <summary>
         /// Colours a multi-cell selection, or the active sheet's UsedRange when a single cell is
@@ -174,7 +174,7 @@ namespace ValleRel
         // -----------------------------------------------------------------
         // Colour cycle
         // -----------------------------------------------------------------
-        private static void CycleFontColor(int[] colors, int intialColorIndex)
+        private static void CycleFontColor(int[] colors, int initialColorIndex)
         {
             try
             {
@@ -195,7 +195,7 @@ namespace ValleRel
                 int idx = Array.IndexOf(colors, currentColor);
                 // With the model cycle: Purple (index 4) goes to White (5), and White goes to
                 // (5+1)%6 = 0, Black.
-                int nextIdx = idx == -1 ? intialColorIndex : (idx + 1) % colors.Length;
+                int nextIdx = idx == -1 ? initialColorIndex : (idx + 1) % colors.Length;
 
                 cell.Font.Color = colors[nextIdx];
             }
