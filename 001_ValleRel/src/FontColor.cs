@@ -50,7 +50,7 @@ namespace ValleRel
             try
             {
                 app.ScreenUpdating = false;
-                // 2. Select the whole model. 
+                // Select the whole model. 
                 // Using the UsedRange ensures we don't process empty space unnecessarily, 
                 // and behaves correctly if the model doesn't start at A1.
                 Excel.Range rangeToColor;
@@ -100,13 +100,13 @@ namespace ValleRel
         "FDS(", "PITCHBOOK(", "CIQ(", "BDP(", "BDH(", "BDS(", "TR(", "RDATA(", "YCHARTS(", "MSTAR("
     };
 
-            // 3. Loop through every cell in the selected range
+            // Loop through every cell in the selected range
             foreach (Excel.Range cell in range.Cells)
             {
                 // First, set it to black as our baseline
                 cell.Font.Color = blackColor;
 
-                // 4. Check if the cell contains a formula (starts with =)
+                // Check if the cell contains a formula (starts with =)
                 if (cell.HasFormula == true)
                 {
                     dynamic cellFormula = cell.Formula;
