@@ -108,8 +108,8 @@ namespace RenneDex
                     if (result == DialogResult.No)
                         return;
 
-                    string vAOldName = nameNoExt + " _v1" + ext;
-                    string vBNewName = nameNoExt + " _v2" + ext;
+                    string v1FileName = nameNoExt + " _v1" + ext;
+                    string v2FileName = nameNoExt + " _v2" + ext;
 
                     if (isCloud)
                     {
@@ -118,13 +118,13 @@ namespace RenneDex
                         // (assuming we have permission to create new docs there).
 
                         // 1) Save the original doc as "MyFile _v1.docx"
-                        doc.SaveAs2(folder.TrimEnd('/') + "/" + vAOldName);
+                        doc.SaveAs2(folder.TrimEnd('/') + "/" + v1FileName);
 
                         // 2) Now the doc is "MyFile _v1.docx", SaveAs2 again to "MyFile _v2.docx"
-                        doc.SaveAs2(folder.TrimEnd('/') + "/" + vBNewName);
+                        doc.SaveAs2(folder.TrimEnd('/') + "/" + v2FileName);
 
                         MessageBox.Show(
-                            $"Versioning added.\nNew version: \"{vBNewName}\"",
+                            $"Versioning added.\nNew version: \"{v2FileName}\"",
                             "VersionUp",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Information);
@@ -135,7 +135,7 @@ namespace RenneDex
                         // Move the old doc to Archive, then SaveAs2 for the new version.
 
                         // Current _v2 file:
-                        string newVersionPath = Path.Combine(folder, vBNewName);
+                        string newVersionPath = Path.Combine(folder, v2FileName);
 
                         // Create or find an Archive folder
                         string archiveFolder = FindArchiveFolder(folder);
@@ -157,8 +157,8 @@ namespace RenneDex
 
                         // Move the old doc if we created/found a folder
                         string locationOfOldVersion = (archiveFolder != null)
-                            ? Path.Combine(archiveFolder, vAOldName)
-                            : Path.Combine(folder, vAOldName);
+                            ? Path.Combine(archiveFolder, v1FileName)
+                            : Path.Combine(folder, v1FileName);
 
                         // If the target file (or new version) exists, warn the user
                         if (File.Exists(locationOfOldVersion) || File.Exists(newVersionPath))
@@ -193,7 +193,7 @@ namespace RenneDex
                         AddToRecentFiles(newVersionPath, nameNoExt + " _v2");
 
                         MessageBox.Show(
-                            $"Versioning added.\nNew version: \"{vBNewName}\"\n" +
+                            $"Versioning added.\nNew version: \"{v2FileName}\"\n" +
                             $"Original renamed/moved to: \"{locationOfOldVersion}\"",
                             "VersionUp",
                             MessageBoxButtons.OK,
