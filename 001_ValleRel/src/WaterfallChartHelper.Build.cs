@@ -74,53 +74,53 @@ namespace ValleRel
             ListObject lo = ws.ListObjects.Add(XlListObjectSourceType.xlSrcRange, dataRange, Type.Missing,
                                                XlYesNoGuess.xlYes, Type.Missing);
             // If the name is rejected, for example because it is already taken, the table keeps
-            // the name Excel generated; T reads back whichever name is in effect, so the formulas
+            // the name Excel generated; tableName reads back whichever name is in effect, so the formulas
             // still resolve.
             try { lo.Name = "WaterfallTbl"; } catch { }
 
-            string T = lo.Name;
+            string tableName = lo.Name;
 
             // =========================
             // 4) Helpers
             // =========================
-            Range LC(string headerName) => lo.ListColumns[headerName].DataBodyRange;
+            Range ColumnData(string headerName) => lo.ListColumns[headerName].DataBodyRange;
 
             // =========================
             // 5) Columns (formulas)
             // =========================
 
-            LC("Idx").Formula = string.Concat("=ROW()-ROW(", T, "[[#Headers],[Idx]])");
+            ColumnData("Idx").Formula = string.Concat("=ROW()-ROW(", tableName, "[[#Headers],[Idx]])");
 
             // A row starts a new running sum if it is the first row or all four categories are
             // blank. In the sample, that applies to Part 1, Subtotal and Total (Idx 1, 5 and 7).
             // Part 5 has a value in Category 4, so it is not a reset.
-            LC("Reset").Formula =
+            ColumnData("Reset").Formula =
                 "=IF(OR([@Idx]=1,COUNTBLANK([@[Category 1]]:[@[Category 4]])=4),\"y\",\"\")";
 
             // LOOKUP(2,1/(...)) returns the Idx of the last earlier row marked "y", or 0 if there
             // is none. In the sample, Subtotal gets 1 and Total gets 5.
-            LC("PrevResetIdx").Formula =
+            ColumnData("PrevResetIdx").Formula =
                 "=IF([@Idx]=1,0,IFERROR(LOOKUP(2,1/(INDEX([Reset],1):INDEX([Reset],[@Idx]-1)=\"y\"), INDEX([Idx],1):INDEX([Idx],[@Idx]-1)),0))";
 
             // These are segment heights, so they are always non-negative. Direction comes from the
             // Blank base instead. A Subtotal sums the rows from PrevResetIdx up to the row before
             // it, and a Total sums every row above it.
-            LC("ABS 1").Formula =
+            ColumnData("ABS 1").Formula =
                 "=IF([@Label]=\"Subtotal\", ABS(SUMIFS([Category 1],[Idx],\">=\"&[@PrevResetIdx],[Idx],\"<=\"&[@Idx]-1)), IF([@Label]=\"Total\", ABS(SUMIFS([Category 1],[Idx],\"<=\"&[@Idx]-1)), ABS([@[Category 1]])))";
 
-            LC("ABS 2").Formula =
+            ColumnData("ABS 2").Formula =
                 "=IF([@Label]=\"Subtotal\", ABS(SUMIFS([Category 2],[Idx],\">=\"&[@PrevResetIdx],[Idx],\"<=\"&[@Idx]-1)), IF([@Label]=\"Total\", ABS(SUMIFS([Category 2],[Idx],\"<=\"&[@Idx]-1)), ABS([@[Category 2]])))";
 
-            LC("ABS 3").Formula =
+            ColumnData("ABS 3").Formula =
                 "=IF([@Label]=\"Subtotal\", ABS(SUMIFS([Category 3],[Idx],\">=\"&[@PrevResetIdx],[Idx],\"<=\"&[@Idx]-1)), IF([@Label]=\"Total\", ABS(SUMIFS([Category 3],[Idx],\"<=\"&[@Idx]-1)), ABS([@[Category 3]])))";
 
-            LC("ABS 4").Formula =
+            ColumnData("ABS 4").Formula =
                 "=IF([@Label]=\"Subtotal\", ABS(SUMIFS([Category 4],[Idx],\">=\"&[@PrevResetIdx],[Idx],\"<=\"&[@Idx]-1)), IF([@Label]=\"Total\", ABS(SUMIFS([Category 4],[Idx],\"<=\"&[@Idx]-1)), ABS([@[Category 4]])))";
 
             // Signed row value. Subtotal is 1400+780+1400-1200 = 2380. Total sums Idx 1..6, which
             // gives 2380+500 = 2880. The Subtotal row adds nothing to that sum, because its own
             // category cells are blank.
-            LC("Total").Formula =
+            ColumnData("Total").Formula =
                 "=IF([@Label]=\"Subtotal\", " +
                 "  SUM(SUMIFS([Category 1],[Idx],\">=\"&[@PrevResetIdx],[Idx],\"<=\"&[@Idx]-1), " +
                 "      SUMIFS([Category 2],[Idx],\">=\"&[@PrevResetIdx],[Idx],\"<=\"&[@Idx]-1), " +
@@ -135,50 +135,50 @@ namespace ValleRel
 
             // Running level. Reset rows restart at their own Total, so the sample gives 1400,
             // 2180, 3580, 2380, 2380, 2880, 2880.
-            LC("Cumulative").Formula =
+            ColumnData("Cumulative").Formula =
                 "=IF([@Idx]=1, [@Total], IF([@Reset]=\"y\", [@Total], [@Total] + INDEX([Cumulative],[@Idx]-1)))";
 
             // Invisible base under the visible segments. A rise sits on the previous level, while
             // a drop sits on the previous level plus the (negative) Total. For Part 4 that is
             // 3580-1200 = 2380. Reset rows start from 0.
-            LC("Blank").Formula =
+            ColumnData("Blank").Formula =
                 "=IF([@Idx]=1,0,(IF([@Total]>0, INDEX([Cumulative],[@Idx]-1), INDEX([Cumulative],[@Idx]-1)+[@Total])))*IF([@Reset]=\"y\",0,1)";
 
             // Bar edges are Idx ± 0.3533. The same half-width is used for HalfSpan, so the caps
             // and connectors line up with these edges.
-            LC("LeftX").Formula = "=[@Idx] - (1/3 + 0.02)";
-            LC("RightX").Formula = "=[@Idx] + (1/3 + 0.02)";
+            ColumnData("LeftX").Formula = "=[@Idx] - (1/3 + 0.02)";
+            ColumnData("RightX").Formula = "=[@Idx] + (1/3 + 0.02)";
 
             // Top Y as #N/A on rows without label and values
-            LC("TopY").Formula =
+            ColumnData("TopY").Formula =
                 "=IF(AND([@[Label]]=\"\",COUNTBLANK([@[Category 1]]:[@[Category 4]])=4), NA(), [@Cumulative])";
 
             // Bottom of each bar: 0 on reset rows, otherwise the previous Cumulative. This column
             // is used by the BaseCaps series.
-            LC("BaseY").Formula =
-                "=IF(AND([@[Label]]=\"\",COUNTBLANK([@[Category 1]]:[@[Category 4]])=4), NA(), IF([@Idx]=1,0,IF([@Reset]=\"y\",0,INDEX(" + T + "[Cumulative],[@Idx]-1))))";
+            ColumnData("BaseY").Formula =
+                "=IF(AND([@[Label]]=\"\",COUNTBLANK([@[Category 1]]:[@[Category 4]])=4), NA(), IF([@Idx]=1,0,IF([@Reset]=\"y\",0,INDEX(" + tableName + "[Cumulative],[@Idx]-1))))";
 
-            LC("HalfSpan").Formula = "=(1/3 + 0.02)";
+            ColumnData("HalfSpan").Formula = "=(1/3 + 0.02)";
 
             // The last row has no following bar, so it returns #N/A and gets no connector.
-            LC("NextLeftX").Formula =
-                "=IF([@Idx]=MAX(" + T + "[Idx]), NA(), INDEX(" + T + "[LeftX], [@Idx]+1))";
+            ColumnData("NextLeftX").Formula =
+                "=IF([@Idx]=MAX(" + tableName + "[Idx]), NA(), INDEX(" + tableName + "[LeftX], [@Idx]+1))";
 
-            LC("ConnMidX").Formula =
+            ColumnData("ConnMidX").Formula =
                 "=IF(ISNA([@NextLeftX]), NA(), ([@RightX]+[@NextLeftX])/2)";
 
             // Gap between this bar's right edge and the next bar's left edge is 1-2×0.3533 =
             // 0.2933, so the half-width is 0.1467 on each side of ConnMidX.
-            LC("ConnHalf").Formula =
+            ColumnData("ConnHalf").Formula =
                 "=IF(ISNA([@NextLeftX]), NA(), ([@NextLeftX]-[@RightX])/2)";
 
             // =========================
             // 6) Chart
             // =========================
-            Range plotArea = ws.Range[ws.Cells[startRow + 1, startCol + 1],
+            Range valueCells = ws.Range[ws.Cells[startRow + 1, startCol + 1],
                                       ws.Cells[startRow + rowCount, startCol + headers.Length - 1]];
             // Format sections: positives, negatives in parentheses, a dash for zero, then text.
-            plotArea.NumberFormat = "#,##0_);(#,##0);\"–\"_);_)@";
+            valueCells.NumberFormat = "#,##0_);(#,##0);\"–\"_);_)@";
 
             ChartObjects chartObjects = (ChartObjects)ws.ChartObjects(Type.Missing);
 
@@ -207,22 +207,22 @@ namespace ValleRel
             // 7) Series
             // =========================
             var context = new ChartContext { lo = lo, ch = ch, xCats = xCats };
-            AddSeries("Blank", LC("Blank"), true, ref context);
+            AddSeries("Blank", ColumnData("Blank"), true, ref context);
 
             for (int k = 0; k < 4; k++)
-                AddSeries("Category " + (k + 1), LC("ABS " + (k + 1)), false, ref context);
+                AddSeries("Category " + (k + 1), ColumnData("ABS " + (k + 1)), false, ref context);
 
             // Connectors: scatter, gray short lines
             dynamic connectors = ch.SeriesCollection(Type.Missing).NewSeries();
             connectors.Name = "Connectors";
             connectors.ChartType = XlChartType.xlXYScatter;
             connectors.AxisGroup = XlAxisGroup.xlPrimary;
-            connectors.XValues = LC("ConnMidX");
-            connectors.Values = LC("TopY");
+            connectors.XValues = ColumnData("ConnMidX");
+            connectors.Values = ColumnData("TopY");
             connectors.MarkerStyle = XlMarkerStyle.xlMarkerStyleNone;
             connectors.Format.Line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
 
-            Range rHalfForErrBar = LC("ConnHalf");
+            Range rHalfForErrBar = ColumnData("ConnHalf");
             connectors.ErrorBar(XlErrorBarDirection.xlX,
                                 XlErrorBarInclude.xlErrorBarIncludeBoth,
                                 XlErrorBarType.xlErrorBarTypeCustom,
@@ -240,23 +240,23 @@ namespace ValleRel
             Marshal.ReleaseComObject(connectors);
 
             // Top caps: horizontal gray lines at each bar's top
-            dynamic sEmpty = ch.SeriesCollection(Type.Missing).NewSeries();
-            sEmpty.Name = "TopCaps";
-            sEmpty.ChartType = XlChartType.xlXYScatter;
-            sEmpty.AxisGroup = XlAxisGroup.xlPrimary;
-            sEmpty.XValues = LC("Idx");
-            sEmpty.Values = LC("TopY");
-            sEmpty.MarkerStyle = XlMarkerStyle.xlMarkerStyleNone;
-            sEmpty.Format.Line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
+            dynamic topCaps = ch.SeriesCollection(Type.Missing).NewSeries();
+            topCaps.Name = "TopCaps";
+            topCaps.ChartType = XlChartType.xlXYScatter;
+            topCaps.AxisGroup = XlAxisGroup.xlPrimary;
+            topCaps.XValues = ColumnData("Idx");
+            topCaps.Values = ColumnData("TopY");
+            topCaps.MarkerStyle = XlMarkerStyle.xlMarkerStyleNone;
+            topCaps.Format.Line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
 
-            Range rHalf = LC("HalfSpan");
-            sEmpty.ErrorBar(XlErrorBarDirection.xlX,
+            Range rHalf = ColumnData("HalfSpan");
+            topCaps.ErrorBar(XlErrorBarDirection.xlX,
                             XlErrorBarInclude.xlErrorBarIncludeBoth,
                             XlErrorBarType.xlErrorBarTypeCustom,
                             rHalf, rHalf);
             try
             {
-                dynamic eb2 = sEmpty.ErrorBars;
+                dynamic eb2 = topCaps.ErrorBars;
                 eb2.EndStyle = XlEndStyleCap.xlNoCap;
                 eb2.Format.Line.Weight = 1.25F;
                 eb2.Format.Line.ForeColor.RGB = 8421504;
@@ -264,26 +264,26 @@ namespace ValleRel
             }
             catch { }
 
-            Marshal.ReleaseComObject(sEmpty);
+            Marshal.ReleaseComObject(topCaps);
 
             // Base caps: horizontal gray lines at each bar's base
-            dynamic sBaseSummaryOnly = ch.SeriesCollection(Type.Missing).NewSeries();
-            sBaseSummaryOnly.Name = "BaseCaps";
-            sBaseSummaryOnly.ChartType = XlChartType.xlXYScatter;
-            sBaseSummaryOnly.AxisGroup = XlAxisGroup.xlPrimary;
-            sBaseSummaryOnly.XValues = LC("Idx");
-            sBaseSummaryOnly.Values = LC("BaseY");
-            sBaseSummaryOnly.MarkerStyle = XlMarkerStyle.xlMarkerStyleNone;
-            sBaseSummaryOnly.Format.Line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
+            dynamic baseCaps = ch.SeriesCollection(Type.Missing).NewSeries();
+            baseCaps.Name = "BaseCaps";
+            baseCaps.ChartType = XlChartType.xlXYScatter;
+            baseCaps.AxisGroup = XlAxisGroup.xlPrimary;
+            baseCaps.XValues = ColumnData("Idx");
+            baseCaps.Values = ColumnData("BaseY");
+            baseCaps.MarkerStyle = XlMarkerStyle.xlMarkerStyleNone;
+            baseCaps.Format.Line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
 
-            Range rHalfBase = LC("HalfSpan");
-            sBaseSummaryOnly.ErrorBar(XlErrorBarDirection.xlX,
+            Range rHalfBase = ColumnData("HalfSpan");
+            baseCaps.ErrorBar(XlErrorBarDirection.xlX,
                                       XlErrorBarInclude.xlErrorBarIncludeBoth,
                                       XlErrorBarType.xlErrorBarTypeCustom,
                                       rHalfBase, rHalfBase);
             try
             {
-                dynamic eb3 = sBaseSummaryOnly.ErrorBars;
+                dynamic eb3 = baseCaps.ErrorBars;
                 eb3.EndStyle = XlEndStyleCap.xlNoCap;
                 eb3.Format.Line.Weight = 1.25F;
                 eb3.Format.Line.ForeColor.RGB = 8421504;
@@ -291,15 +291,15 @@ namespace ValleRel
             }
             catch { }
 
-            Marshal.ReleaseComObject(sBaseSummaryOnly);
+            Marshal.ReleaseComObject(baseCaps);
 
             // Invisible points at each Cumulative level. The series only carries the value labels.
             dynamic sCum = ch.SeriesCollection(Type.Missing).NewSeries();
             sCum.Name = "Cumulative Labels";
             sCum.ChartType = XlChartType.xlXYScatter;
             sCum.AxisGroup = XlAxisGroup.xlPrimary;
-            sCum.XValues = LC("Idx");
-            sCum.Values = LC("Cumulative");
+            sCum.XValues = ColumnData("Idx");
+            sCum.Values = ColumnData("Cumulative");
             sCum.MarkerStyle = XlMarkerStyle.xlMarkerStyleNone;
             sCum.Format.Line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
             sCum.ApplyDataLabels(XlDataLabelsType.xlDataLabelsShowValue);
@@ -307,7 +307,7 @@ namespace ValleRel
             try
             {
                 dynamic dataLabels = sCum.DataLabels();
-                Range rTotals = LC("Total");
+                Range rTotals = ColumnData("Total");
                 int n = rTotals.Rows.Count;
                 for (int i = 1; i <= n; i++)
                 {
@@ -398,7 +398,7 @@ namespace ValleRel
 
             // Clean-up
             Marshal.ReleaseComObject(xCats);
-            Marshal.ReleaseComObject(plotArea);
+            Marshal.ReleaseComObject(valueCells);
             Marshal.ReleaseComObject(ch);
             Marshal.ReleaseComObject(chartObject);
             Marshal.ReleaseComObject(chartObjects);
