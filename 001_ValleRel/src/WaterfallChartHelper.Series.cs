@@ -7,20 +7,20 @@ namespace ValleRel
 {
     public static partial class WaterfallChartHelper
     {
-        private static Excel.Range GetColumnData(string name, ref ChartContext a)
+        private static Excel.Range GetColumnData(string name, ref ChartContext context)
         {
             // DataBodyRange excludes the header row.
-            return a.lo.ListColumns[name].DataBodyRange;
+            return context.lo.ListColumns[name].DataBodyRange;
         }
 
         // Adds one stacked-column series; hides its fill and line when `hide` is true.
-        private static void AddSeries(string name, Excel.Range values, [Optional, DefaultParameterValue(false)] bool hide, ref ChartContext a)
+        private static void AddSeries(string name, Excel.Range values, [Optional, DefaultParameterValue(false)] bool hide, ref ChartContext context)
         {
-            dynamic seriesCollection = a.ch.SeriesCollection();
+            dynamic seriesCollection = context.ch.SeriesCollection();
             dynamic series = seriesCollection.NewSeries();
             series.Name = name;
             series.Values = values;        // the Y data for this one bar
-            series.XValues = a.xCats;      // use the same cats as the other bars
+            series.XValues = context.xCats;      // use the same cats as the other bars
             series.ChartType = Excel.XlChartType.xlColumnStacked;
 
             if (hide)
