@@ -59,7 +59,7 @@ namespace ValleRel.Classes.Charting
             if (yRange.Contains("!"))
                 yRange = yRange.Substring(yRange.IndexOf("!") + 1);
 
-            Excel.Range range;
+            Excel.Range xValuesRange;
 
 
             // Get user input for table location
@@ -84,24 +84,24 @@ namespace ValleRel.Classes.Charting
             tableArea.Clear();
 
             // Get start and end cells from original data
-            range = app.Range[xSheet + xRange];
-            var yrange = app.Range[ySheet + yRange];
+            xValuesRange = app.Range[xSheet + xRange];
+            var yValuesRange = app.Range[ySheet + yRange];
             // A range on the chart's own sheet needs no sheet part
-            if (range.Worksheet.Name == ws.Name) xSheet = "";
-            if (yrange.Worksheet.Name == ws.Name) ySheet = "";
+            if (xValuesRange.Worksheet.Name == ws.Name) xSheet = "";
+            if (yValuesRange.Worksheet.Name == ws.Name) ySheet = "";
 
             // Determine if data is horizontal or vertical
-            bool isVertical = range.Columns.Count == 1;
+            bool isVertical = xValuesRange.Columns.Count == 1;
             string countFunction = isVertical ? "ROWS" : "COLUMNS";
 
             // Get start and end cell addresses
             string startCellAddress = isVertical ?
-                yrange.Cells[1, 1].Address[false, false] :
-                yrange.Cells[1, 1].Address[false, false];
+                yValuesRange.Cells[1, 1].Address[false, false] :
+                yValuesRange.Cells[1, 1].Address[false, false];
 
             string endCellAddress = isVertical ?
-                yrange.Cells[yrange.Rows.Count, 1].Address[false, false] :
-                yrange.Cells[1, yrange.Columns.Count].Address[false, false];
+                yValuesRange.Cells[yValuesRange.Rows.Count, 1].Address[false, false] :
+                yValuesRange.Cells[1, yValuesRange.Columns.Count].Address[false, false];
 
             startCellAddress = ySheet + startCellAddress;
             endCellAddress = ySheet + endCellAddress;
@@ -243,10 +243,10 @@ namespace ValleRel.Classes.Charting
             string ySheet = yRange.Contains("!") ? yRange.Substring(0, yRange.IndexOf("!") + 1) : "";
 
             // Determine table size from data width
-            var range = app.Range[xRange];
+            var xValuesRange = app.Range[xRange];
             // When there are more than four x points, an extra middle point is added. The label
             // then sits centred on the flat top of the elbow, not on a corner.
-            bool isWideData = range.Columns.Count > 4;
+            bool isWideData = xValuesRange.Columns.Count > 4;
             // The column offset is the last table column, 0-based. Five columns (offset 4) fit the
             // 4-point elbow and six (offset 5) fit the 5-point one.
             int tableStartingColumnOffset = isWideData ? 5 : 4;
@@ -274,20 +274,20 @@ namespace ValleRel.Classes.Charting
             tableArea.Clear();
 
             // Get start and end cells from original data
-            var yrange = app.Range[yRange];
+            var yValuesRange = app.Range[yRange];
 
             // Determine if data is horizontal or vertical
-            bool isVertical = range.Columns.Count == 1;
+            bool isVertical = xValuesRange.Columns.Count == 1;
             string countFunction = isVertical ? "ROWS" : "COLUMNS";
 
             // Get start and end cell addresses
             string startCellAddress = isVertical ?
-                yrange.Cells[1, 1].Address[false, false] :
-                yrange.Cells[1, 1].Address[false, false];
+                yValuesRange.Cells[1, 1].Address[false, false] :
+                yValuesRange.Cells[1, 1].Address[false, false];
 
             string endCellAddress = isVertical ?
-                yrange.Cells[yrange.Rows.Count, 1].Address[false, false] :
-                yrange.Cells[1, yrange.Columns.Count].Address[false, false];
+                yValuesRange.Cells[yValuesRange.Rows.Count, 1].Address[false, false] :
+                yValuesRange.Cells[1, yValuesRange.Columns.Count].Address[false, false];
 
             startCellAddress = ySheet + startCellAddress;
             endCellAddress = ySheet + endCellAddress;
