@@ -21,8 +21,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using System.Windows.Forms;
-using WinFormsPoint = System.Drawing.PointF;
-using WinFormsRect = System.Drawing.RectangleF;
 
 namespace BrivaVio.Image
 {
@@ -700,7 +698,7 @@ namespace BrivaVio.Image
         // ---------------------------------------------------------------------
         // Placement: first free cell in a grid right of the slide
         // ---------------------------------------------------------------------
-        private static WinFormsPoint FindSpot(Slide s, float w, float h)
+        private static PointF FindSpot(Slide s, float w, float h)
         {
             float startX = s.Master.Width + 15f;
             int rows = (int)Math.Floor((s.Master.Height - 0f) / 50.4f);
@@ -711,9 +709,9 @@ namespace BrivaVio.Image
             {
                 float x = startX + col * 144f;
                 float y = 0f + row * 50.4f + (50.4f - h) / 2f;
-                var r = new WinFormsRect(x, y, w, h);
+                var r = new RectangleF(x, y, w, h);
                 if (!Collides(s, r))
-                    return new WinFormsPoint(x, y);
+                    return new PointF(x, y);
 
                 if (++row >= rows)
                 {
@@ -721,14 +719,14 @@ namespace BrivaVio.Image
                     col++;
                 }
             }
-            return new WinFormsPoint(startX, 0f);
+            return new PointF(startX, 0f);
         }
 
-        private static bool Collides(Slide s, WinFormsRect r)
+        private static bool Collides(Slide s, RectangleF r)
         {
             foreach (Shape sh in s.Shapes)
             {
-                if (r.IntersectsWith(new WinFormsRect(sh.Left, sh.Top, sh.Width, sh.Height)))
+                if (r.IntersectsWith(new RectangleF(sh.Left, sh.Top, sh.Width, sh.Height)))
                     return true;
             }
             return false;
