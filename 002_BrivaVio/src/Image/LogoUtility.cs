@@ -750,9 +750,9 @@ namespace BrivaVio.Image
             private static extern IntPtr SendMessage(IntPtr h, uint m, IntPtr w, IntPtr l);
 
             private static void Cue(TextBox box, string text)
-                => SendMessage(box.Handle, EM_SETCUEBANNER, (IntPtr)EC_LEFTMARGIN, text);
+                => SendMessage(box.Handle, EM_SETCUEBANNER, (IntPtr)1, text);
 
-            private static void LM(TextBox box, int px)
+            private static void LeftMargin(TextBox box, int px)
                 => SendMessage(box.Handle, EM_SETMARGINS, (IntPtr)EC_LEFTMARGIN, (IntPtr)px);
 
             private readonly int MIN_THUMB;
@@ -843,7 +843,7 @@ namespace BrivaVio.Image
                 Load += (_, __) =>
                 {
                     Cue(_txt, "Search logos…");
-                    LM(_txt, Theme.PadSm);
+                    LeftMargin(_txt, Theme.PadSm);
                     if (LogoUtility.Recent.Count > 0) Populate(LogoUtility.Recent);
                     ResizeThumbs();
                 };
