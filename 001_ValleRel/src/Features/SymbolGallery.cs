@@ -1,6 +1,4 @@
-using RuntimeExcel = Microsoft.Office.Interop.Excel;
-using RuntimeExcelExcel = Microsoft.Office.Interop.Excel;
-using CoreXL = Microsoft.Office.Core;
+using Excel = Microsoft.Office.Interop.Excel;
 using System;
 using System.Windows.Forms;
 
@@ -36,7 +34,7 @@ namespace ValleRel.Features
             try
             {
                 // A shape or chart selection does not cast to Range and gets the prompt instead.
-                var sel = app.Selection as RuntimeExcel.Range;
+                var sel = app.Selection as Excel.Range;
                 if (sel == null)
                 {
                     MessageBox.Show("Select one or more cells first.",
@@ -53,7 +51,7 @@ namespace ValleRel.Features
                 {
                     // Areas covers a multi-area selection; assigning Value2 to each area fills
                     // every cell in it with the symbol.
-                    foreach (RuntimeExcel.Range cell in sel.Areas)
+                    foreach (Excel.Range cell in sel.Areas)
                         cell.Value2 = symbol;
                 }
                 finally { app.ScreenUpdating = prevScreenUpdating; }

@@ -1,5 +1,5 @@
 using Microsoft.Office.Interop.Excel;
-using Office = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 using System;
 using System.IO;
 using System.Linq;
@@ -56,11 +56,11 @@ namespace ValleRel.Helpers
         /// Matches on full path only, case-insensitive; returns null when nothing is registered at
         /// that path, even if an add-in with the same file name exists elsewhere.
         /// </summary>
-        private static Office.AddIn FindAddIn(Office.Application app, string path)
+        private static Excel.AddIn FindAddIn(Excel.Application app, string path)
         {
             // If an unrelated stub with the same name is registered at another path,
             // ignore it (we never touch it). We only match the exact path we own.
-            return app.AddIns.Cast<Office.AddIn>().FirstOrDefault(ad =>
+            return app.AddIns.Cast<Excel.AddIn>().FirstOrDefault(ad =>
                            ad.FullName?.Equals(path, StringComparison.OrdinalIgnoreCase) == true);
         }
     }

@@ -1,6 +1,3 @@
-using RuntimeExcel = Microsoft.Office.Interop.Excel;
-using RuntimeExcelExcel = Microsoft.Office.Interop.Excel;
-using CoreXL = Microsoft.Office.Core;
 using System.Windows.Forms;
 
 namespace ValleRel.Size

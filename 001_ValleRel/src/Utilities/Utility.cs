@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using ValleRel.Settings;
-using RuntimeExcelExcel = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ValleRel.Utilities
 {
@@ -16,7 +16,7 @@ namespace ValleRel.Utilities
         /// Line weight (points) to subtract from a shape's footprint when border
         /// compensation is on.
         /// </summary>
-        public static double GetLineWeight(RuntimeExcelExcel.Shape? shp)
+        public static double GetLineWeight(Excel.Shape? shp)
         {
             if (shp == null) return 0;
             try
@@ -47,7 +47,7 @@ namespace ValleRel.Utilities
         /// <summary>
         /// True for Excel shapes representing a table, OLE control object, or chart.
         /// </summary>
-        private static bool IsTableShape(RuntimeExcelExcel.Shape shp)
+        private static bool IsTableShape(Excel.Shape shp)
         {
             try
             {
@@ -68,13 +68,13 @@ namespace ValleRel.Utilities
         /// Check if a shape overlaps any ListObject (Excel Table) on its sheet.
         /// Fail-safe: returns false on any error.
         /// </summary>
-        public static bool IsShapeOverTable(RuntimeExcelExcel.Shape shp)
+        public static bool IsShapeOverTable(Excel.Shape shp)
         {
             try
             {
                 // A shape whose parent is not a worksheet, such as one on a chart sheet, is never
                 // over a table.
-                var ws = shp.Parent as RuntimeExcelExcel.Worksheet;
+                var ws = shp.Parent as Excel.Worksheet;
                 if (ws == null) return false;
                 if (ws.ListObjects.Count == 0) return false;
 
@@ -83,9 +83,9 @@ namespace ValleRel.Utilities
                 // runs on the shape's unrotated bounding box.
                 float shpR = shpL + shp.Width, shpB = shpT + shp.Height;
 
-                foreach (RuntimeExcelExcel.ListObject lo in ws.ListObjects)
+                foreach (Excel.ListObject lo in ws.ListObjects)
                 {
-                    RuntimeExcelExcel.Range loRng = lo.Range;
+                    Excel.Range loRng = lo.Range;
                     double loL = Convert.ToDouble(loRng.Left), loT = Convert.ToDouble(loRng.Top);
                     double loR = loL + Convert.ToDouble(loRng.Width), loB = loT + Convert.ToDouble(loRng.Height);
 
@@ -215,7 +215,7 @@ namespace ValleRel.Utilities
         /// <summary>
         /// Excel host application, or null when it is not available.
         /// </summary>
-        public static RuntimeExcelExcel.Application? GetExcelApplication()
+        public static Excel.Application? GetExcelApplication()
         {
             // Any failure reaching the host becomes null, so callers must handle a missing
             // application.
@@ -223,13 +223,13 @@ namespace ValleRel.Utilities
             catch { return null; }
         }
 
-        public static RuntimeExcelExcel.Worksheet? GetActiveWorksheet()
+        public static Excel.Worksheet? GetActiveWorksheet()
         {
             try
             {
                 var app = GetExcelApplication();
                 // A chart sheet or other non-worksheet sheet being active gives null.
-                return (app?.ActiveSheet as RuntimeExcelExcel.Worksheet);
+                return (app?.ActiveSheet as Excel.Worksheet);
             }
             catch { return null; }
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Ax = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ValleRel.Classes.Charting
 {
@@ -19,7 +19,7 @@ namespace ValleRel.Classes.Charting
         public static void OpenChartPane() 
         { 
             var app = Globals.ThisAddIn.Application; // Excel.Application
-            Ax.Chart chart = null;
+            Excel.Chart chart = null;
 
             try
             {
@@ -55,9 +55,9 @@ namespace ValleRel.Classes.Charting
         public static void StackSort()
         {
             var app = Globals.ThisAddIn.Application; // Excel.Application
-            Ax.Chart chart = null;
-            Ax.SeriesCollection seriesCol = null;
-            var seriesTotals = new List<(Ax.Series, double)>();
+            Excel.Chart chart = null;
+            Excel.SeriesCollection seriesCol = null;
+            var seriesTotals = new List<(Excel.Series, double)>();
 
             try
             {
@@ -70,8 +70,8 @@ namespace ValleRel.Classes.Charting
                 }
                 // Only plain and 100% stacked columns are accepted; other chart types return after
                 // a message.
-                if (chart.ChartType != Ax.XlChartType.xlColumnStacked &&
-                    chart.ChartType != Ax.XlChartType.xlColumnStacked100)
+                if (chart.ChartType != Excel.XlChartType.xlColumnStacked &&
+                    chart.ChartType != Excel.XlChartType.xlColumnStacked100)
                 {
                     MessageBox.Show("StackSort works only on stacked column charts.",
                                     "Wrong Chart Type", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -158,8 +158,8 @@ namespace ValleRel.Classes.Charting
                 return;
             }
 
-            HideAxisCompletely(chart, Ax.XlAxisGroup.xlPrimary);
-            HideAxisCompletely(chart, Ax.XlAxisGroup.xlSecondary);
+            HideAxisCompletely(chart, Excel.XlAxisGroup.xlPrimary);
+            HideAxisCompletely(chart, Excel.XlAxisGroup.xlSecondary);
 
             Marshal.ReleaseComObject(chart);
         }
@@ -178,8 +178,8 @@ namespace ValleRel.Classes.Charting
                 return;
             }
 
-            ForceAxisStartsAtZero(chart, Ax.XlAxisGroup.xlPrimary);
-            ForceAxisStartsAtZero(chart, Ax.XlAxisGroup.xlSecondary);
+            ForceAxisStartsAtZero(chart, Excel.XlAxisGroup.xlPrimary);
+            ForceAxisStartsAtZero(chart, Excel.XlAxisGroup.xlSecondary);
 
             Marshal.ReleaseComObject(chart);
         }
@@ -223,9 +223,9 @@ namespace ValleRel.Classes.Charting
         public static void CenterPlot()
         {
             var app = Globals.ThisAddIn.Application; // Excel.Application
-            Ax.Chart chart = null;
-            Ax.Legend legend = null;
-            Ax.ChartTitle title = null;
+            Excel.Chart chart = null;
+            Excel.Legend legend = null;
+            Excel.ChartTitle title = null;
 
             try
             {
@@ -252,18 +252,18 @@ namespace ValleRel.Classes.Charting
                     {
                         // A top legend takes up height and pushes the free space down, so it adds
                         // both an offset and a height reduction.
-                        case Ax.XlLegendPosition.xlLegendPositionTop:
+                        case Excel.XlLegendPosition.xlLegendPositionTop:
                             offsetY += legend.Height; 
                             height -= legend.Height;
                             break;
-                        case Ax.XlLegendPosition.xlLegendPositionRight:
+                        case Excel.XlLegendPosition.xlLegendPositionRight:
                             width -= legend.Width;
                             break;
-                        case Ax.XlLegendPosition.xlLegendPositionLeft:
+                        case Excel.XlLegendPosition.xlLegendPositionLeft:
                             offsetX += legend.Width;
                             width -= legend.Width;
                             break;
-                        case Ax.XlLegendPosition.xlLegendPositionBottom:
+                        case Excel.XlLegendPosition.xlLegendPositionBottom:
                         // Positions not listed, such as corner, are handled like a bottom legend.
                         default:
                             height -= legend.Height;
@@ -306,32 +306,32 @@ namespace ValleRel.Classes.Charting
         /// <summary>
         /// True for pie and doughnut types, including the exploded variants.
         /// </summary>
-        private static bool IsPieLike(Ax.XlChartType t)
-            => t == Ax.XlChartType.xlPie
-            || t == Ax.XlChartType.xlPieExploded
-            || t == Ax.XlChartType.xlDoughnut
-            || t == Ax.XlChartType.xlDoughnutExploded;
+        private static bool IsPieLike(Excel.XlChartType t)
+            => t == Excel.XlChartType.xlPie
+            || t == Excel.XlChartType.xlPieExploded
+            || t == Excel.XlChartType.xlDoughnut
+            || t == Excel.XlChartType.xlDoughnutExploded;
 
         /// <summary>
         /// Returns null when Axes throws because the chart has no axis of that type and group.
         /// </summary>
-        internal static Ax.Axis TryGetAxis(Ax.Chart ch, Ax.XlAxisType type,
-                                          Ax.XlAxisGroup grp = Ax.XlAxisGroup.xlPrimary)
+        internal static Excel.Axis TryGetAxis(Excel.Chart ch, Excel.XlAxisType type,
+                                          Excel.XlAxisGroup grp = Excel.XlAxisGroup.xlPrimary)
         {
-            try { return (Ax.Axis)ch.Axes(type, grp); }
+            try { return (Excel.Axis)ch.Axes(type, grp); }
             catch { return null; }
         }
 
-        private static void HideAxisCompletely(Ax.Chart ch, Ax.XlAxisGroup grp)
+        private static void HideAxisCompletely(Excel.Chart ch, Excel.XlAxisGroup grp)
         {
-            var val = TryGetAxis(ch, Ax.XlAxisType.xlValue, grp);
+            var val = TryGetAxis(ch, Excel.XlAxisType.xlValue, grp);
             if (val == null) return;
 
             // Labels, tick marks, gridlines and the axis line are all turned off; the axis itself
             // still exists and keeps its scale.
-            val.TickLabelPosition = Ax.XlTickLabelPosition.xlTickLabelPositionNone;
-            val.MajorTickMark = Ax.XlTickMark.xlTickMarkNone;
-            val.MinorTickMark = Ax.XlTickMark.xlTickMarkNone;
+            val.TickLabelPosition = Excel.XlTickLabelPosition.xlTickLabelPositionNone;
+            val.MajorTickMark = Excel.XlTickMark.xlTickMarkNone;
+            val.MinorTickMark = Excel.XlTickMark.xlTickMarkNone;
             val.HasMajorGridlines = false;
             val.HasMinorGridlines = false;
             val.Format.Line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
@@ -339,13 +339,13 @@ namespace ValleRel.Classes.Charting
             Marshal.ReleaseComObject(val);
         }
 
-        private static void ForceAxisStartsAtZero(Ax.Chart ch, Ax.XlAxisGroup grp)
+        private static void ForceAxisStartsAtZero(Excel.Chart ch, Excel.XlAxisGroup grp)
         {
-            var val = TryGetAxis(ch, Ax.XlAxisType.xlValue, grp);
+            var val = TryGetAxis(ch, Excel.XlAxisType.xlValue, grp);
             if (val == null) return;
 
             // A logarithmic scale cannot start at 0, so such an axis is left as it is.
-            if (val.ScaleType == Ax.XlScaleType.xlScaleLogarithmic)
+            if (val.ScaleType == Excel.XlScaleType.xlScaleLogarithmic)
             {
                 Marshal.ReleaseComObject(val);
                 return;
@@ -364,12 +364,12 @@ namespace ValleRel.Classes.Charting
         /// One layout pass. Negative legendTop and legendLeft values take the legend's size out of
         /// the height and width sums below.
         /// </summary>
-        private static void ApplyMaxPlotArea(Ax.Chart ch)
+        private static void ApplyMaxPlotArea(Excel.Chart ch)
         {
-            Ax.Axis yAxis = null;
-            Ax.Axis y2Axis = null;
-            Ax.Axis categoryAxis = null;
-            Ax.Legend legend = null;
+            Excel.Axis yAxis = null;
+            Excel.Axis y2Axis = null;
+            Excel.Axis categoryAxis = null;
+            Excel.Legend legend = null;
 
             double yWidth = 0.0;
             double y2Width = 0.0;
@@ -393,7 +393,7 @@ namespace ValleRel.Classes.Charting
 
                     switch (legend.Position)
                     {
-                        case Ax.XlLegendPosition.xlLegendPositionTop:
+                        case Excel.XlLegendPosition.xlLegendPositionTop:
                             // legend sits above the plot
                             legendTop = -legend.Height;
                             // A top or left legend moves the plot's origin by its height or width,
@@ -401,12 +401,12 @@ namespace ValleRel.Classes.Charting
                             top = legend.Height;
                             break;
 
-                        case Ax.XlLegendPosition.xlLegendPositionRight:
+                        case Excel.XlLegendPosition.xlLegendPositionRight:
                             // legend to the right of the plot
                             legendLeft = -legend.Width;
                             break;
 
-                        case Ax.XlLegendPosition.xlLegendPositionLeft:
+                        case Excel.XlLegendPosition.xlLegendPositionLeft:
                             // legend to the left of the plot
                             legendLeft = -legend.Width;
                             left = legend.Width;
@@ -420,7 +420,7 @@ namespace ValleRel.Classes.Charting
                 }
 
                 // primary y axis
-                yAxis = TryGetAxis(ch, Ax.XlAxisType.xlValue, Ax.XlAxisGroup.xlPrimary);
+                yAxis = TryGetAxis(ch, Excel.XlAxisType.xlValue, Excel.XlAxisGroup.xlPrimary);
                 if (yAxis != null)
                 {
                     yWidth = yAxis.Width;
@@ -432,7 +432,7 @@ namespace ValleRel.Classes.Charting
                 }
 
                 // secondary y axis, title goes to the right of the plot
-                y2Axis = TryGetAxis(ch, Ax.XlAxisType.xlValue, Ax.XlAxisGroup.xlSecondary);
+                y2Axis = TryGetAxis(ch, Excel.XlAxisType.xlValue, Excel.XlAxisGroup.xlSecondary);
                 if (y2Axis != null)
                 {
                     y2Width = y2Axis.Width;
@@ -445,7 +445,7 @@ namespace ValleRel.Classes.Charting
                 }
 
                 // height
-                categoryAxis = TryGetAxis(ch, Ax.XlAxisType.xlCategory, Ax.XlAxisGroup.xlPrimary);
+                categoryAxis = TryGetAxis(ch, Excel.XlAxisType.xlCategory, Excel.XlAxisGroup.xlPrimary);
                 if (categoryAxis?.HasTitle == true)
                 {
                     titleHeight = categoryAxis.AxisTitle.Height;
@@ -470,13 +470,13 @@ namespace ValleRel.Classes.Charting
                     // to the edge opposite the plot.
                     switch (legend.Position)
                     {
-                        case Ax.XlLegendPosition.xlLegendPositionTop:
+                        case Excel.XlLegendPosition.xlLegendPositionTop:
                             legend.Top = 0;
                             break;
-                        case Ax.XlLegendPosition.xlLegendPositionRight:
+                        case Excel.XlLegendPosition.xlLegendPositionRight:
                             legend.Left = ch.PlotArea.Left + ch.PlotArea.Width + yTitleWidth;
                             break;
-                        case Ax.XlLegendPosition.xlLegendPositionLeft:
+                        case Excel.XlLegendPosition.xlLegendPositionLeft:
                             legend.Left = 0;
                             break;
                         default:

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Ax = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
 
 namespace ValleRel.Classes.Charting
@@ -20,8 +20,8 @@ namespace ValleRel.Classes.Charting
         public static void StackedTotal()
         {
             var app = Globals.ThisAddIn.Application; // Excel.Application
-            Ax.Chart chart = null;
-            Ax.SeriesCollection seriesCol = null;
+            Excel.Chart chart = null;
+            Excel.SeriesCollection seriesCol = null;
 
             try
             {
@@ -34,7 +34,7 @@ namespace ValleRel.Classes.Charting
                 }
                 // Only plain stacked columns are accepted. On a 100% stack the axis runs to 100%,
                 // and a line at the real totals would squash the columns.
-                if (chart.ChartType != Ax.XlChartType.xlColumnStacked)
+                if (chart.ChartType != Excel.XlChartType.xlColumnStacked)
                 {
                     MessageBox.Show("Stacked totals work only on stacked column charts.",
                                     "Wrong Chart Type", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -53,7 +53,7 @@ namespace ValleRel.Classes.Charting
                 for (int i = 1; i <= seriesCol.Count; i++)
                 {
                     var s = seriesCol.Item(i);
-                    if (s.ChartType == Ax.XlChartType.xlColumnStacked && s.Values is Array vals)
+                    if (s.ChartType == Excel.XlChartType.xlColumnStacked && s.Values is Array vals)
                     {
                         int k = 0;
                         // Values can come back 1-based, so the array is walked in order rather
@@ -74,13 +74,13 @@ namespace ValleRel.Classes.Charting
                 dynamic total = seriesCol.NewSeries();
                 total.Name = "Total";
                 total.Values = totals.ToArray();
-                total.ChartType = Ax.XlChartType.xlLine;
-                total.AxisGroup = Ax.XlAxisGroup.xlPrimary;
-                total.MarkerStyle = Ax.XlMarkerStyle.xlMarkerStyleNone;
+                total.ChartType = Excel.XlChartType.xlLine;
+                total.AxisGroup = Excel.XlAxisGroup.xlPrimary;
+                total.MarkerStyle = Excel.XlMarkerStyle.xlMarkerStyleNone;
                 total.Format.Line.Visible = Office.MsoTriState.msoFalse;
-                total.ApplyDataLabels(Ax.XlDataLabelsType.xlDataLabelsShowValue);
+                total.ApplyDataLabels(Excel.XlDataLabelsType.xlDataLabelsShowValue);
                 dynamic labels = total.DataLabels();
-                labels.Position = Ax.XlDataLabelPosition.xlLabelPositionAbove;
+                labels.Position = Excel.XlDataLabelPosition.xlLabelPositionAbove;
                 Marshal.ReleaseComObject(labels);
                 Marshal.ReleaseComObject(total);
 

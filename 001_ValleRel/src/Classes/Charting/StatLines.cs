@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Ax = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ValleRel.Classes.Charting
 {
@@ -19,9 +19,9 @@ namespace ValleRel.Classes.Charting
         public static void AddMedianLine()
         {
             var app = Globals.ThisAddIn.Application; // Excel.Application
-            Ax.Chart chart = null;
-            Ax.SeriesCollection seriesCol = null;
-            Ax.Series first = null;
+            Excel.Chart chart = null;
+            Excel.SeriesCollection seriesCol = null;
+            Excel.Series first = null;
 
             try
             {
@@ -67,9 +67,9 @@ namespace ValleRel.Classes.Charting
                 dynamic line = seriesCol.NewSeries();
                 line.Name = "Median";
                 line.Values = Enumerable.Repeat(median, points).ToArray();
-                line.ChartType = Ax.XlChartType.xlLine;
+                line.ChartType = Excel.XlChartType.xlLine;
                 line.AxisGroup = first.AxisGroup;
-                line.MarkerStyle = Ax.XlMarkerStyle.xlMarkerStyleNone;
+                line.MarkerStyle = Excel.XlMarkerStyle.xlMarkerStyleNone;
                 Marshal.ReleaseComObject(line);
             }
             catch (Exception ex)
