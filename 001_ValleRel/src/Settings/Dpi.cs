@@ -14,7 +14,7 @@ namespace ValleRel.Settings
         // Design-time DPI (the value all sizes below 96 DPI assume)
         public const float DesignDpi = 96f;
 
-        private static int _dpi = 96;
+        private static int _dpi = (int)DesignDpi;
         private static bool _initialized = false;
 
         // ---- P/Invoke ----
@@ -154,12 +154,12 @@ namespace ValleRel.Settings
             {
                 int d = GetDpiForSystem();
                 // Implausible results fall back to the 96 DPI design value.
-                return (d >= 50 && d <= 1000) ? d : 96;
+                return (d >= 50 && d <= 1000) ? d : (int)DesignDpi;
             }
             catch
             {
                 // Also covers systems where GetDpiForSystem is not exported.
-                return 96;
+                return (int)DesignDpi;
             }
         }
     }
