@@ -86,10 +86,9 @@ namespace ValleRel
             Excel.Range r = GetSelection(); if (r == null) return;
 
             Excel.Range cell = r.Cells[1, 1];
-            Excel.XlUnderlineStyle[] cycle = _underlineCycle;
             // The first cell decides the next style for the whole range. A style not in the cycle,
             // such as a mixed value, restarts at Single.
-            int cur = Array.IndexOf(cycle, (Excel.XlUnderlineStyle)cell.Font.Underline);
+            int cur = Array.IndexOf(_underlineCycle, (Excel.XlUnderlineStyle)cell.Font.Underline);
             int next = cur == -1 ? 0 : (cur + 1) % _underlineCycle.Length;
 
             foreach (Excel.Range c in r.Cells) c.Font.Underline = _underlineCycle[next];

@@ -2497,8 +2497,7 @@ namespace ValleRel
             {
                 // Non-int errors, such as the text form caught by IsExcelError, are shown as their
                 // own string.
-                string strError = errorValue.ToString();
-                return strError;
+                return errorValue.ToString();
             }
             catch
             {
