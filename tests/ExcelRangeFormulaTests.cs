@@ -49,10 +49,12 @@ namespace Tests
         {
             var xl = WithFormula("=B1+C1");
             xl["A2"].Formula = "=B1+C1*10^3";
-            xl.Select("A1:A2");
+            xl["A3"].Formula = "=Price-C1*10^3";   // a name that ends in E
+            xl.Select("A1:A3");
             xl.Press("b_Magnitude_Plus");
             Assert.Equal("=(B1+C1)*10^3", xl["A1"].Formula);
             Assert.Equal("=(B1+C1*10^3)*10^3", xl["A2"].Formula);
+            Assert.Equal("=(Price-C1*10^3)*10^3", xl["A3"].Formula);
         }
 
         [Fact]

@@ -628,8 +628,10 @@ namespace ValleRel.Classes
                     // count.
                     if (!(k < 0 || "=+*/^&,(<>".IndexOf(text[k]) >= 0))
                     {
-                        // Exponent sign is part of number, not a real add/sub
-                        if (k >= 0 && (text[k] == 'E' || text[k] == 'e')) continue;
+                        // Exponent sign is part of number (1E-3), not a real add/sub; a name that
+                        // ends in E, as in "Price-Cost", is no number.
+                        if (k >= 0 && (text[k] == 'E' || text[k] == 'e')
+                            && Regex.IsMatch(text.Substring(0, k), @"(?<![\w.$])(\d+\.?\d*|\.\d+)$")) continue;
                         return true;
                     }
                     continue;
