@@ -631,7 +631,7 @@ namespace ValleRel.Classes
                         // Exponent sign is part of number (1E-3), not a real add/sub; a name that
                         // ends in E, as in "Price-Cost", is no number.
                         if (k >= 0 && (text[k] == 'E' || text[k] == 'e')
-                            && Regex.IsMatch(text.Substring(0, k), @"(?<![\w.$])(\d+\.?\d*|\.\d+)$")) continue;
+                            && Regex.IsMatch(text.Substring(0, k), @"(?<![\w.$])[\d.]+$")) continue;
                         return true;
                     }
                     continue;
